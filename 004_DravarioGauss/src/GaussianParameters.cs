@@ -1,0 +1,4 @@
+namespace Dravario.Gauss;
+
+/// <summary>The mean and the standard deviation of a Gaussian.</summary>
+public readonly record struct GaussianParameters(double Mu, double Sigma);
