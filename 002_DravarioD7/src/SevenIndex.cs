@@ -229,7 +229,7 @@ sealed partial class SevenIndex {
          // Any error stops the walk: the pages already taken stay, and the scan goes on from the
          // last trusted index.
          if (!TryParseIndex(message, found, noting)) break;
-         Check(found, length);
+         try { Check(found, length); } catch (InvalidDataException) { break; }
          if (!Running(found, last)) break;
          foreach ((uint id, long offset) in found) {
             pages[id].Add(offset);

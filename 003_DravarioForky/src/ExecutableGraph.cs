@@ -292,11 +292,6 @@ public sealed class ExecutableGraph
     }
 }
 
-/// <summary>
-/// NotRun is the default value, so a zero-filled BotRun already reads as NotRun.
-/// </summary>
-public enum BotStatus { NotRun, Ran, Skipped, Failed, Poisoned }
-
 public sealed class ExecutionReport
 {
     private readonly Dictionary<Bot, BotRun> _runs;
