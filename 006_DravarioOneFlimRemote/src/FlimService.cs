@@ -120,12 +120,12 @@ public sealed class FlimService
     // Registers every FLIM method with the dispatcher.
     public void Map(Dispatcher d)
     {
-        d.Add<DocumentRequest, FlimRecord>(GetFlimRecord, (r, _) => new FlimRecord
+        d.Add<DocumentRequest, FlimRecord>(GetRecord, (r, _) => new FlimRecord
         {
             Json = FlimFile.ToJson(Find(r.Id).Document.Content.Value)
         });
         d.Add<DocumentRequest, FlimState>(
-            GetFlimState, (r, _) => Find(r.Id).State());
+            GetState, (r, _) => Find(r.Id).State());
         Verb<IntRequest>(d, SetPixelSize, (x, r) => x.SetPixelSize(r.Value));
         Verb<IntRequest>(d, StepPixelSize, (x, r) => x.StepPixelSize(r.Value));
         Verb<IntRequest>(d, SetTdcChannel, (x, r) => x.SetTdcChannel(r.Value));
@@ -182,7 +182,7 @@ public sealed class FlimService
             x.SetResponseFloor(r.HasValue ? r.Value : null));
         Verb<DoubleRequest>(d, SetReference, (x, r) => x.SetReference(r.Value));
         Verb<BoolRequest>(d, SetReferenceFree, (x, r) => x.SetReferenceFree(r.Value));
-        Verb<ParameterRequest>(d, SetBeta, (x, r) => x.SetBeta(Wire.Guess(r.Guess)));
+        Verb<ParameterRequest>(d, SetBackground, (x, r) => x.SetBeta(Wire.Guess(r.Guess)));
         Verb<ParameterRequest>(d, SetShift, (x, r) => x.SetShift(Wire.Guess(r.Guess)));
         Verb<BoolRequest>(d, SetOwnModel, (x, r) => x.SetOwnModel(r.Value));
         Verb<DocumentRequest>(d, ApplyModelToAll, (x, _) => x.ApplyModelToAll());
@@ -232,7 +232,7 @@ public sealed class FlimService
         Verb<DocumentRequest>(d, CopyRegions, (x, _) => x.CopyRegions());
         Verb<PathRequest>(d, Locate, (x, r) => x.Locate(r.Path));
 
-        d.Add<FitRequest, JobState>(FitActive, (r, ct) =>
+        d.Add<FitRequest, JobState>(Fit, (r, ct) =>
             Job(r.Id, fits => r.All ? fits.FitAll() : fits.FitActive(), ct));
         d.Add<FindIrfRequest, JobState>(FindIrf, (r, ct) =>
             Job(r.Id, fits => fits.FindIrf(r.FromResponse), ct));
@@ -243,7 +243,7 @@ public sealed class FlimService
         d.Add<PathRequest, JobState>(ExportAll, (r, ct) =>
             Job(r.Id, fits => fits.ExportAll(r.Path), ct));
         // Stop returns the settled state, so clients need not re-read.
-        d.Add<DocumentRequest, FlimState>(StopFits, (r, ct) =>
+        d.Add<DocumentRequest, FlimState>(Stop, (r, ct) =>
         {
             var analysis = Find(r.Id);
             analysis.Fits.Stop();
@@ -252,7 +252,7 @@ public sealed class FlimService
             return analysis.Settled(ct);
         });
 
-        d.Add<PathRequest, ExportReply>(ExportImages, (r, ct) =>
+        d.Add<PathRequest, ExportReply>(Export, (r, ct) =>
         {
             var analysis = Find(r.Id);
             // The reply names the files it wrote.
@@ -262,7 +262,7 @@ public sealed class FlimService
             var paths = Wait(() => export.Export(r.Path, ct));
             return new ExportReply { Paths = { paths } };
         });
-        d.Add<DocumentRequest, ResultsReply>(ExportResults, (r, _) =>
+        d.Add<DocumentRequest, ResultsReply>(Results, (r, _) =>
         {
             var analysis = Find(r.Id);
             // The CSV is built from the current graph without a settle wait, so it reflects the

@@ -79,37 +79,37 @@ internal static class Wire
     /// <summary>Reads a wire region shape.</summary>
     public static RegionShape Of(Proto.OneV1.RegionShape shape) => shape switch
     {
-        Proto.OneV1.RegionShape.Point => RegionShape.Point,
         Proto.OneV1.RegionShape.Rectangle => RegionShape.Rectangle,
         Proto.OneV1.RegionShape.Ellipse => RegionShape.Ellipse,
+        Proto.OneV1.RegionShape.Polygon => RegionShape.Polygon,
         _ => throw Refusal.Invalid($"No region shape {(int)shape}"),
     };
 
     /// <summary>Reads a wire estimator.</summary>
     public static Estimator Of(Proto.OneV1.Estimator estimator) => estimator switch
     {
-        Proto.OneV1.Estimator.MaximumLikelihood => Estimator.MaximumLikelihood,
-        Proto.OneV1.Estimator.LeastSquares => Estimator.LeastSquares,
+        Proto.OneV1.Estimator.Median => Estimator.Median,
+        Proto.OneV1.Estimator.Mean => Estimator.Mean,
         _ => throw Refusal.Invalid($"No estimator {(int)estimator}"),
     };
 
     /// <summary>Reads a wire fit mode.</summary>
     public static FlimMode Of(Proto.OneV1.FlimMode mode) => mode switch
     {
-        Proto.OneV1.FlimMode.Auto => FlimMode.Auto,
-        Proto.OneV1.FlimMode.One => FlimMode.One,
-        Proto.OneV1.FlimMode.Two => FlimMode.Two,
-        Proto.OneV1.FlimMode.Stack => FlimMode.Stack,
+        Proto.OneV1.FlimMode.Intensity => FlimMode.Intensity,
+        Proto.OneV1.FlimMode.Lifetime => FlimMode.Lifetime,
+        Proto.OneV1.FlimMode.Fitted => FlimMode.Fitted,
         Proto.OneV1.FlimMode.Phasor => FlimMode.Phasor,
+        Proto.OneV1.FlimMode.Cursors => FlimMode.Cursors,
         _ => throw Refusal.Invalid($"No mode {(int)mode}"),
     };
 
     /// <summary>Reads a wire model kind.</summary>
     public static ModelKind Of(Proto.OneV1.ModelKind kind) => kind switch
     {
-        Proto.OneV1.ModelKind.Gate => ModelKind.Gate,
-        Proto.OneV1.ModelKind.PsfMeasured => ModelKind.PsfMeasured,
-        Proto.OneV1.ModelKind.PsfModel => ModelKind.PsfModel,
+        Proto.OneV1.ModelKind.Tail => ModelKind.Tail,
+        Proto.OneV1.ModelKind.GaussIrf => ModelKind.GaussIrf,
+        Proto.OneV1.ModelKind.MeasuredIrf => ModelKind.MeasuredIrf,
         _ => throw Refusal.Invalid($"No model kind {(int)kind}"),
     };
 

@@ -103,11 +103,11 @@ public sealed class Entitlements
         _demo || !System.IO.File.Exists(File) ? "" : System.IO.File.ReadAllText(File).Trim();
 
     /// <summary>Whether to use this feature by this device now.</summary>
-    public bool Allows(string feature, string device) =>
+    public bool Allows(string feature, string? device) =>
         Current.Why(feature, device, Today) is null;
 
     /// <summary>Why not to use this feature by this device now (and how to have it); null when to.</summary>
-    public string? Why(string feature, string device) => Current.Why(feature, device, Today);
+    public string? Why(string feature, string? device) => Current.Why(feature, device, Today);
 
     /// <summary>Whether this is the Demo's: <see cref="Current"/> is then
     /// <see cref="Entitlement.Everything"/>, and saying that is the whole summary.</summary>

@@ -37,14 +37,15 @@ public static class KernelServices
         services.AddSingleton(new Edition(demo));
         // Each file sits under appData under a fixed name; two kernels given the same folder would
         // share these files.
-        services.AddSingleton(sp => new Settings(sp.GetRequiredService<AppKernel>(),
-            Path.Combine(appData, "settings.json"), remoteAccess));
+        // A file set aside at the start is said in Notices, for the shell to show.
+        services.AddSingleton(sp => Said(sp, new Settings(sp.GetRequiredService<AppKernel>(),
+            Path.Combine(appData, "settings.json"), remoteAccess), s => s.LoadError));
         // demo forces everything, so the Demo grants all features even if everything was not asked
         // for.
-        services.AddSingleton(sp => new Entitlements(sp.GetRequiredService<AppKernel>(),
-            Path.Combine(appData, "license.txt"), everything || demo, time, demo));
-        services.AddSingleton(sp => new RecentFiles(sp.GetRequiredService<AppKernel>(),
-            Path.Combine(appData, "recent.json")));
+        services.AddSingleton(sp => Said(sp, new Entitlements(sp.GetRequiredService<AppKernel>(),
+            Path.Combine(appData, "license.txt"), everything || demo, time, demo), e => e.LoadError));
+        services.AddSingleton(sp => Said(sp, new RecentFiles(sp.GetRequiredService<AppKernel>(),
+            Path.Combine(appData, "recent.json")), r => r.LoadError));
         // Built by the container from their constructors, unlike the file-backed services, which
         // get their paths here.
         services.AddSingleton<DocumentList>();
@@ -62,6 +63,14 @@ public static class KernelServices
         // Returned for chaining; nothing is resolved yet, so no file is read until the container
         // resolves these services.
         return services;
+    }
+
+    /// <summary>Says the service's load error, if any, in the container's Notices.</summary>
+    static T Said<T>(IServiceProvider services, T service, Func<T, string?> loadError)
+    {
+        if (loadError(service) is { } error)
+            services.GetRequiredService<Notices>().Say(error);
+        return service;
     }
 }
 

@@ -59,6 +59,9 @@ public sealed class Settings : IDisposable
 	/// <summary>The pinned remote access if there is one, else the saved one.</summary>
 	public RemoteAccess RemoteAccess => _pinned ?? Volatile.Read ( in _content ).RemoteAccess;
 
+	/// <summary>The build pins the remote access: SetRemoteAccess refuses.</summary>
+	public bool RemoteAccessPinned => _pinned is not null;
+
 	/// <summary>
 	/// How much memory the computations of suspended cells keep. Until it is set,
 	/// this is 1/4 of the memory the machine has.

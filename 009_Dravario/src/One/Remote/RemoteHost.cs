@@ -8,6 +8,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Dravario.One.Kernel;
 using Dravario.Proto.OneV1;
 using Dravario.Wood;
+using Settings = Dravario.One.Kernel.Settings;
+using RemoteAccess = Dravario.One.Kernel.RemoteAccess;
 
 
 namespace Dravario.One.Remote;
@@ -75,7 +77,7 @@ public sealed class RemoteHost : IDisposable
             service.Map(_kernel, _dispatcher);
 
         // Local answers this machine only; anything else asks for the network's reach.
-        bool published = _kernel.GetRequiredService<Settings>().RemoteAccess == RemoteAccess.AllInterfaces;
+        bool published = _kernel.GetRequiredService<Settings>().RemoteAccess == RemoteAccess.Network;
 
         try
         {
@@ -296,6 +298,8 @@ public sealed class RemoteHost : IDisposable
             // so each step must bear repeating.
             _gone.Cancel();
             _connection?.Dispose();
+            // Closes a stream whose handshake never ended, which ends the read thread's wait.
+            _stream.Dispose();
             _host.Ended(this);
         }
     }
