@@ -52,7 +52,7 @@ internal static partial class Sorted2DFill
         // One chunk per 32768 values, capped at 96; e.g. 1000 bins with partShift 6 give 16 parts.
         int parts = ((bins - 1) >> partShift) + 1, chunks = options is null ? 1 : Math.Clamp(n >> 15, 1, 96);
         // Row layout per chunk: parts counts, then the chunk's key minimum and maximum, which the
-        // tally and pack kernels are expected to record.
+        // counting pass records.
         int stride = parts + 2;     // each chunk's part counts, then its key range
 
         // Laid out as chunks rows of stride, then parts + 1 part starts; pooled arrays may be
@@ -76,8 +76,13 @@ internal static partial class Sorted2DFill
             // state.
             int m = n, chunkStride = stride;
             Each(chunks, options, k =>
+            {
                 Histogram<TXY>((TXY*)X, (TXY*)Y, Bound(m, k, chunks), Bound(m, k + 1, chunks),
-                               xMap, yMap, partShift, (int*)H + k * chunkStride));
+                               xMap, yMap, partShift, (int*)H + k * chunkStride);
+                // The key range is recorded here, before the fold below reads it; min starts above max.
+                ((int*)H)[k * chunkStride + parts] = -1;
+                KeyRange<TKey>((TKey*)V, Bound(m, k, chunks), Bound(m, k + 1, chunks), (int*)H + k * chunkStride + parts);
+            });
 
             // Part starts sit after all chunk rows; starts[p] and starts[p + 1] bound part p.
             int* starts = (int*)H + chunks * chunkStride;

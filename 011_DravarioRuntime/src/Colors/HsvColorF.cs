@@ -59,9 +59,9 @@ public readonly struct HsvColorF
 		var q = Value * (1 - Saturation * f);
 		var t = Value * (1 - Saturation * (1 - f));
 
-		// In each of sectors 0 to 5 one channel sits at Value. Any i above 5 lands in the last
-		// arm.
-		return i switch
+		// In each of sectors 0 to 5 one channel sits at Value. Hue 360 is sector 6, which wraps
+		// to sector 0 (red).
+		return (i % 6) switch
 		{
 			0 => new RgbColorF(Value, t, p),
 			1 => new RgbColorF(q, Value, p),

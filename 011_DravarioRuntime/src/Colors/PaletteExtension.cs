@@ -44,4 +44,37 @@ public static class PaletteExtension
 			image[i] = double.IsNaN(v) ? default! : palette[ToneCurve.PaletteIndex(curve.Fraction(v), t)];
 		}
 	}
+	/// <summary>
+	/// Applies a two-dimensional palette: <paramref name="hue"/>, taken linearly over
+	/// <paramref name="from"/>..<paramref name="to"/>, picks the column of <paramref name="hueByLevel"/>,
+	/// and each value, through the tone curve, picks the level (row) within it.
+	/// </summary>
+	/// <param name="hue">Per-element hue values; the same length as <paramref name="values"/>.</param>
+	public static void ApplyTone<TL, T, C>(ReadOnlySpan<TL> hue, double from, double to, ReadOnlySpan<T> values,
+		ToneCurve tone, ReadOnlySpan2D<C> hueByLevel, Span<C> image)
+		where TL : INumber<TL>
+		where T : INumber<T>
+	{
+		if (values.Length != image.Length || hue.Length != image.Length)
+		{
+			throw new ArgumentException("hue, values and image must have the same length");
+		}
+
+		if (hueByLevel.Rows == 0 || hueByLevel.Cols == 0)
+		{
+			throw new ArgumentException("palette is empty");
+		}
+
+		var curve = tone.Prepare();
+		var hueCurve = new ToneCurve(from, to).Prepare();
+		int n = values.Length, levels = hueByLevel.Rows, hues = hueByLevel.Cols;
+
+		for (int i = 0; i < n; i++)
+		{
+			double v = double.CreateTruncating(values[i]), h = double.CreateTruncating(hue[i]);
+			// As above, a NaN value or hue leaves default(C).
+			image[i] = double.IsNaN(v) || double.IsNaN(h) ? default! : hueByLevel.UnsafeAt(
+				ToneCurve.PaletteIndex(curve.Fraction(v), levels), ToneCurve.PaletteIndex(hueCurve.Fraction(h), hues));
+		}
+	}
 }

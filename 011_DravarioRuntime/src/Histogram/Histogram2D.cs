@@ -10,7 +10,7 @@ namespace Dravario.Runtime.Histogram
     /// A 2D histogram over a caller-owned <see cref="Span2D{T}"/>, one bin per cell, with X along Rows and
     /// Y along Cols, each mapped by its own <see cref="IBinAxis"/>. The buffer is not owned.
     /// </summary>
-    public readonly ref struct Histogram2D<T> : IHistogram2D<T>
+    public readonly ref partial struct Histogram2D<T> : IHistogram2D<T>
         where T : INumber<T>
     {
         private readonly IBinAxis _xBinAxis;
