@@ -1,3 +1,4 @@
+using Dravario.Runtime;
 using System.Linq;
 using Dravario.Runtime.Histogram;
 
@@ -50,5 +51,40 @@ public sealed class ExpTailBinShapes : ISeparableModel
     /// <summary>The bins initially.</summary>
     public int Bins => Before + Tail.Count;
     /// <inheritdoc/>
-    public ReadOnlySpan<(int Parameter, int Component)> Pairs => _pairs;
+    public ReadOnlySpan<(int Shape, int Term)> Pairs => _pairs;
+
+    /// <inheritdoc/>
+    public void Evaluate(ReadOnlySpan<double> theta, Span2D<double> shapes, Span2D<double> derivatives)
+    {
+        int bins = Bins, off = Background ? 1 : 0, tail = Tail.Count;
+        bool wanted = derivatives.Rows > 0;
+        if (theta.Length != Components || shapes.Rows != Shapes || shapes.Cols != bins
+            || (wanted && (derivatives.Rows != Components || derivatives.Cols != bins)))
+            throw new ArgumentException("Shapes differ.");
+        shapes.Clear();
+        if (wanted) derivatives.Clear();
+        Span<double> r = stackalloc double[2];
+        for (int k = 0; k < Components; k++)
+        {
+            // A lifetime that is not finite and positive poisons its row, so the fitter rejects the step.
+            if (!(theta[k] > 0) || double.IsInfinity(theta[k]))
+            {
+                for (int b = 0; b < bins; b++) shapes[off + k, b] = double.NaN;
+                continue;
+            }
+            // The factor is formed once per run of equal widths.
+            int width = 0;
+            ExpTailBinYFull e = default;
+            for (int i = 0; i < tail; i++)
+            {
+                if (Tail.Width(i) != width) e = new ExpTailBinYFull(theta[k], width = Tail.Width(i));
+                e.Eval(r, Tail.Edge(i));
+                shapes[off + k, Before + i] = r[0];
+                if (wanted) derivatives[k, Before + i] = r[1];
+            }
+        }
+        // The background is a count per channel, so a doubling bin holds its width's worth.
+        if (Background)
+            for (int b = 0; b < bins; b++) shapes[0, b] = b < Before ? 1 : Tail.Width(b - Before);
+    }
 }

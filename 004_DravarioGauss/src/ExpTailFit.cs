@@ -60,6 +60,24 @@ public readonly struct ExpTailFitResult
         return Amplitude(k) / sum;
     }
 
+    /// <summary>The fraction's error from the amplitudes' block of <see cref="Covariance"/>, through its Jacobian.</summary>
+    public double FractionError(int k)
+    {
+        Component(k);
+        var total = 0.0;
+        for (var j = 0; j < Components; ++j)
+            total += Amplitude(j);
+        // ∂(a_k / Σ)/∂a_j = (δ_jk·Σ − a_k) / Σ², the amplitudes at 1 … Components past the background.
+        var variance = 0.0;
+        for (var i = 0; i < Components; ++i)
+        {
+            var left = ((i == k ? total : 0) - Amplitude(k)) / (total * total);
+            for (var j = 0; j < Components; ++j)
+                variance += left * Covariance(1 + i, 1 + j) * ((j == k ? total : 0) - Amplitude(k)) / (total * total);
+        }
+        return Math.Sqrt(Math.Max(0, variance));
+    }
+
     private int Component(int k) => DecayComponents.Component(k, Components);
 }
 

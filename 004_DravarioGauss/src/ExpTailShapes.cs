@@ -1,3 +1,4 @@
+using Dravario.Runtime;
 using System.Linq;
 
 namespace Dravario.Gauss;
@@ -32,5 +33,36 @@ public sealed class ExpTailShapes(int before, int tail, int components, bool bac
     /// <summary>The bins initially.</summary>
     public int Bins => Before + Tail;
     /// <inheritdoc/>
-    public ReadOnlySpan<(int Parameter, int Component)> Pairs => _pairs;
+    public ReadOnlySpan<(int Shape, int Term)> Pairs => _pairs;
+
+    /// <inheritdoc/>
+    public void Evaluate(ReadOnlySpan<double> theta, Span2D<double> shapes, Span2D<double> derivatives)
+    {
+        int bins = Bins, off = Background ? 1 : 0;
+        bool wanted = derivatives.Rows > 0;
+        if (theta.Length != Components || shapes.Rows != Shapes || shapes.Cols != bins
+            || (wanted && (derivatives.Rows != Components || derivatives.Cols != bins)))
+            throw new ArgumentException("Shapes differ.");
+        shapes.Clear();
+        if (wanted) derivatives.Clear();
+        Span<double> r = stackalloc double[2];
+        for (int k = 0; k < Components; k++)
+        {
+            // A lifetime that is not finite and positive poisons its row, so the fitter rejects the step.
+            if (!(theta[k] > 0) || double.IsInfinity(theta[k]))
+            {
+                for (int b = 0; b < bins; b++) shapes[off + k, b] = double.NaN;
+                continue;
+            }
+            var e = new ExpTailYFull(theta[k]);
+            for (int j = 0; j < Tail; j++)
+            {
+                e.Eval(r, j);
+                shapes[off + k, Before + j] = r[0];
+                if (wanted) derivatives[k, Before + j] = r[1];
+            }
+        }
+        if (Background)
+            for (int b = 0; b < bins; b++) shapes[0, b] = 1;
+    }
 }

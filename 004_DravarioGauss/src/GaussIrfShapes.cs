@@ -1,4 +1,5 @@
 using Dravario.Runtime;
+using Dravario.Runtime.Histogram;
 
 namespace Dravario.Gauss;
 
@@ -38,7 +39,7 @@ public sealed class GaussIrfShapes : ISeparableModel
     private readonly double[] _r, _dr, _l, _dl, _phi, _rows;
 
     /// <inheritdoc cref="GaussIrfShapes(int,int,int,bool)"/>
-    public GaussIrfShapes(Histogram.DoublingBins bins, int pieces,
+    public GaussIrfShapes(DoublingBins bins, int pieces,
                           int lifetimes, bool background = true)
         : this(bins?.Channels ?? 1, pieces, lifetimes, background, bins)
     { ArgumentNullException.ThrowIfNull(bins); }
@@ -51,7 +52,7 @@ public sealed class GaussIrfShapes : ISeparableModel
         : this(channels, pieces, lifetimes, background, null) { }
 
     private GaussIrfShapes(int channels, int pieces, int lifetimes,
-                           bool background, Histogram.DoublingBins? bins)
+                           bool background, DoublingBins? bins)
     {
         if (channels < 1) throw new ArgumentOutOfRangeException(nameof(channels), channels, "must be > 0");
         if (pieces < 1) throw new ArgumentOutOfRangeException(nameof(pieces), pieces, "must be > 0");
@@ -88,7 +89,7 @@ public sealed class GaussIrfShapes : ISeparableModel
     public int Channels { get; }
 
     /// <summary>The bins the shapes are tabulated at, null where integer channels.</summary>
-    public Histogram.DoublingBins? Layout { get; }
+    public DoublingBins? Layout { get; }
 
     /// <summary>The number of pieces the response has at most.</summary>
     public int Pieces { get; }
@@ -112,7 +113,7 @@ public sealed class GaussIrfShapes : ISeparableModel
     public int Bins => Layout?.Count ?? Channels;
 
     /// <summary>The shape and parameter each derivative row belongs to.</summary>
-    public ReadOnlySpan<(int Shape, int Param)> Pairs => _pairs;
+    public ReadOnlySpan<(int Shape, int Term)> Pairs => _pairs;
 
     /// <summary>The slot of the shift in the parameters.</summary>
     public static int ShiftAt(int pieces) => 4 * pieces - 1;

@@ -6,5 +6,5 @@ namespace Dravario.Gauss;
 public interface ILoss
 {
     /// <summary>The loss and its derivatives at s.</summary>
-    (double, double, double) Evaluate(double s);
+    (double Value, double Weight, double Curvature) Evaluate(double s);
 }

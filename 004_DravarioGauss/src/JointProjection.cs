@@ -488,7 +488,7 @@ public sealed class JointProjection : IReducedFunction
 
                 var (value, _, weight) =
                     ProjectionKernel.Bin(counts[m], reduced, shape, derivatives.Col(m), terms,
-                        map, freeIndex[..nf], jacobian: true,
+                        map, freeIndex[..nf], fisher: true,
                         column, free[..nf], gram, cross);
                 // A NaN bin value makes this histogram's contribution unusable, so it is excluded
                 // rather than letting NaN reach the shared curvature.

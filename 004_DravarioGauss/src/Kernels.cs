@@ -134,7 +134,7 @@ public sealed class RebinnedShapes : ISeparableModel
     /// <inheritdoc />
     public int Bins => Layout.Count;
     /// <inheritdoc />
-    public ReadOnlySpan<(int L, int I)> Pairs => Model.Pairs;
+    public ReadOnlySpan<(int Shape, int Term)> Pairs => Model.Pairs;
 
     /// <inheritdoc />
     public void Evaluate(ReadOnlySpan<double> theta, Span2D<double> shapes, Span2D<double> derivatives)

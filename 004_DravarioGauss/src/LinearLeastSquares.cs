@@ -15,7 +15,7 @@ public static class LinearLeastSquares {
 	/// <exception cref="System.ArgumentException">if <paramref name="a"/> is empty, has fewer rows than columns, or
 	/// holds a value that is not finite; if <paramref name="b"/> has no column, does not have one row per row of
 	/// <paramref name="a"/>, or holds a value that is not finite; or if, with
-	/// <see cref="LeastSquaresMethod.Normal"/>, the normal equations are too near singular.</exception>
+	/// <see cref="LeastSquaresMethod.NormalEquations"/>, the normal equations are too near singular.</exception>
 	/// <exception cref="System.ArgumentOutOfRangeException"><paramref name="method"/> is not defined.</exception>
 	/// <exception cref="System.ArithmeticException">with <see cref="LeastSquaresMethod.Svd"/>, if the decomposition
 	/// fails.</exception>
@@ -88,7 +88,7 @@ public static class LinearLeastSquares {
 	/// <summary>The least squares polynomial of the given <paramref name="degree"/> through the points
 	/// <c>(x, y)</c>; the coefficients come in order of rising degree, in the chosen <paramref name="basis"/>.</summary>
 	/// <exception cref="System.ArgumentException">if there are fewer points than the <paramref name="degree"/> needs, the
-	/// sample carries a value that is not finite, or (with <paramref name="method"/> <see cref="LeastSquaresMethod.Normal"/>) the fit is too
+	/// sample carries a value that is not finite, or (with <paramref name="method"/> <see cref="LeastSquaresMethod.NormalEquations"/>) the fit is too
 	/// near degenerate; or if <paramref name="x"/> and <paramref name="y"/> differ in length.</exception>
 	/// <exception cref="System.ArgumentOutOfRangeException"><paramref name="degree"/> is below 1.</exception>
 	public static double[] FitPolynomial(ReadOnlySpan<double> x, ReadOnlySpan<double> y, int degree, PolynomialBasis basis, LeastSquaresMethod method = LeastSquaresMethod.Qr)

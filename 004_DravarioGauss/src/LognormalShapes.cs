@@ -107,7 +107,7 @@ public sealed class LognormalShapes : ISeparableModel {
     private readonly ValueTuple<int, int>[] _pairs;
 
     /// <inheritdoc />
-    public ReadOnlySpan<(int Shape, int Index)> Pairs => _pairs;
+    public ReadOnlySpan<(int Shape, int Term)> Pairs => _pairs;
 
     /// <inheritdoc />
     public void Evaluate(ReadOnlySpan<double> theta, Span2D<double> shapes, Span2D<double> derivatives) {

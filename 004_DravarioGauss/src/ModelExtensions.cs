@@ -15,6 +15,10 @@ public static class ModelExtensions
     public static void Evaluate(this IModel model, ReadOnlySpan<double> x,
                                 Span<double> g, Span2D<double> dg)
         => model.Evaluate(x, Identity.UpTo(model.Bins), g, dg);
+
+    /// <summary>The shapes alone, no derivative rows.</summary>
+    internal static void Evaluate(this ISeparableModel model, ReadOnlySpan<double> theta, Span2D<double> shapes)
+        => model.Evaluate(theta, shapes, default);
 }
 
 /// <summary>

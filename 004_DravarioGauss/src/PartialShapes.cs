@@ -75,7 +75,7 @@ public sealed class PartialShapes : ISeparableModel
     public int Bins => Model.Bins;
 
     /// <inheritdoc/>
-    public ReadOnlySpan<(int Shape, int Parameter)> Pairs => _pairs;
+    public ReadOnlySpan<(int Shape, int Term)> Pairs => _pairs;
 
     /// <summary>
     /// The model's full parameter vector for the free <paramref name="theta"/>, the held at their values.
