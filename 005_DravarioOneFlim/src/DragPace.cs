@@ -69,7 +69,7 @@ internal sealed class DragPace<T> where T : class
     {
         // Failed, cancelled or non-drawing completions neither mark a frame drawn nor release an
         // owed cut.
-        if (status != BotStatus.Completed || !_draws(bot)) return;
+        if (status != BotStatus.Ran || !_draws(bot)) return;
         bool cut;
         using (_gate.EnterScope())
         {

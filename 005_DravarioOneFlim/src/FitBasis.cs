@@ -94,6 +94,6 @@ public sealed class FitBasis
 		}
 		// The plain tail starts at the window's start, ungated, with offset zero.
 		return new(from, new(count, BinsPerWidth, 0),
-			ExpTailFit.Basis(taus, new(count, BinsPerWidth, 0)));
+			ExpTailFit.Basis(taus, new DoublingBins(count, BinsPerWidth, 0)));
 	}
 }

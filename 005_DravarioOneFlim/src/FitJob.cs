@@ -8,7 +8,7 @@ namespace Dravario.One.Flim;
 /// <param name="Total">The frames in all of the fit.</param>
 /// <param name="Running">Whether a fit was running.</param>
 /// <param name="Said">The last message of the fit.</param>
-public sealed record FitJob(int Done, int Total, bool Running, string? Said)
+public sealed record FitJob(int Done, int Total, bool Running, string? Said = null)
 {
     /// <summary>Whether the job fit the recording's impulse response (IRF).</summary>
     public bool Irf { get; init; }

@@ -297,8 +297,7 @@ public sealed class FlimCommands(Document document, FlimGraph graph, FlimType ty
 	{
 		Grid(grid =>
 		{
-			grid.First = nanoseconds;
-			return grid;
+			return grid with { First = nanoseconds };
 		});
 	}
 
@@ -306,8 +305,7 @@ public sealed class FlimCommands(Document document, FlimGraph graph, FlimType ty
 	{
 		Grid(grid =>
 		{
-			grid.Last = nanoseconds;
-			return grid;
+			return grid with { Last = nanoseconds };
 		});
 	}
 
@@ -315,8 +313,7 @@ public sealed class FlimCommands(Document document, FlimGraph graph, FlimType ty
 	{
 		Grid(grid =>
 		{
-			grid.Count = count;
-			return grid;
+			return grid with { Count = count };
 		});
 	}
 

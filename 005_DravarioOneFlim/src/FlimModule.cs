@@ -26,5 +26,8 @@ public sealed class FlimModule : IFeatureModule
         // A singleton, so the ONNX enhancer is shared across all documents.
         services.AddSingleton<IEnhancer, OnnxEnhancer>();
         services.AddScoped<FlimEnhance>();
+        // The Demo keeps nothing, so it has no export: Export and ExportAll are refused there.
+        services.AddScoped<IFlimExport>(sp => sp.GetRequiredService<Edition>().IsDemo
+            ? null! : ActivatorUtilities.CreateInstance<FlimExport>(sp));
     }
 }

@@ -152,11 +152,11 @@ public sealed class GaussIrfFitter
       irfBox,
       Pieces,
       TailsNs / ns,
-      cancellationToken: ct,
-      trying: (pass, _) => seeded?.Invoke(pass),
+      ct: ct,
+      seeded: (pass, _) => seeded?.Invoke(pass),
       bins: new DoublingBins(to - from, BinsPerWidth, tailFrom));
     ct.ThrowIfCancellationRequested();
-    if (result.Termination == Termination.Failed)
+    if (result.Termination == Termination.Failure)
       throw new InvalidOperationException("no IRF: its fit failed");
 
     // The fitted IRF is in window channels, so it is converted back with the same from.
@@ -286,7 +286,7 @@ public sealed class GaussIrfFitter
       null,
       ct);
     ct.ThrowIfCancellationRequested();
-    return fit.Termination == Termination.Failed
+    return fit.Termination == Termination.Failure
       ? throw new InvalidOperationException("no IRF: its fit failed")
       : Record(fit.Irf, ns, window.From, name);
   }
@@ -359,11 +359,11 @@ public sealed class GaussIrfFitter
       // bins start doubling from there.
       GaussIrfFit.Model(response, 0.0, 1.0, peak);
       fit = _fit.Run(decay.Photons.AsSpan(from, to - from), response,
-        guess, new(min, max), shift, cancellationToken: ct,
+        guess, new(min, max), shift, ct: ct,
         bins: new DoublingBins(to - from, widthFactor, Passed(peak)),
         shiftBounds: TailFitter.ShiftBox(model, ns,
           GaussIrfDecayFit.ShiftBounds(response, shift)),
-        betaBounds: TailFitter.BetaBox(model));
+        beta: TailFitter.BetaBox(model));
     }
     catch (ArgumentException e)
     {

@@ -63,7 +63,7 @@ public sealed class IrfCurveBot : Bot
     {
         PooledDecay? decay = Decay.Value;
         FlimModel?   model = Model.Value;
-        if (decay is not { Photons.Length: > 0 } || model is not { Kind: not ModelKind.None })
+        if (decay is not { Photons.Length: > 0 } || model is not { Kind: not ModelKind.Tail })
         {
             return null;
         }

@@ -182,9 +182,9 @@ public sealed class MapBot : Bot {
 				weighted += view.Amplitude(m) * times[m];
 			}
 			// The converged and the timed-out endings are counted.
-			bool converging = view.Termination is Termination.Convergence;
+			bool converging = view.Termination is Termination.Converged;
 			converged += converging ? 1 : 0;
-			timedOut += view.Termination is Termination.EmptyFrame or Termination.IterationLimit ? 1 : 0;
+			timedOut += view.Termination is Termination.TooFewCounts or Termination.NoConvergence ? 1 : 0;
 			// A pixel counts as settled only when the fit converged with positive total amplitude;
 			// otherwise its lifetime, shares, amplitudes and sigma are NaN, while the errors stay
 			// as fitted.

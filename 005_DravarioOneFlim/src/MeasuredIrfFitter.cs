@@ -19,7 +19,7 @@ public sealed class MeasuredIrfFitter
   public static double Floor(ReadOnlySpan<int> response)
   {
     // The peak is searched from the dt range's start, so earlier bins never count.
-    var (before, _, after) = DtRangeFinder.Find(response);
+    var (before, after, _) = DtRangeFinder.Find(response);
     int peak = before;
     for (int j = before; j < response.Length; j++)
       if (response[j] > response[peak]) peak = j;

@@ -40,7 +40,7 @@ public sealed class OrientPhasorBot : Bot
         (int width, int height) = way.Transposed ? (map.Height, map.Width) : (map.Width, map.Height);
         // Every image is turned from the map's original width and height; passing the already
         // swapped width and height would scramble a transposed map.
-        float[] position(float[] coordinate) => OrientBot.Turn(coordinate, map.Width, map.Height, way, ct).Image;
+        float[] position(float[] coordinate) => OrientBot.Turn(coordinate, map.Width, map.Height, way, ct).Values;
 
         // The cloud keeps its original pixel indices, which now refer to the unturned layout.
         var oriented = map with
@@ -53,9 +53,9 @@ public sealed class OrientPhasorBot : Bot
             TauPhiError = position(map.TauPhiError),
             TauM     = position(map.TauM),
             TauMError = position(map.TauMError),
-            Photons  = OrientBot.Turn(map.Photons, map.Width, map.Height, way, ct).Image,
+            Photons  = OrientBot.Turn(map.Photons, map.Width, map.Height, way, ct).Values,
             Fractions = map.Fractions?.Select(position).ToArray(),
-            Labels   = OrientBot.Turn(map.Labels, map.Width, map.Height, way, ct).Image
+            Labels   = OrientBot.Turn(map.Labels, map.Width, map.Height, way, ct).Values
         };
 
         return oriented;

@@ -69,7 +69,7 @@ public sealed class PhasorCalibrationBot : Bot
         var window = Phasors(flat, m, h2);
         Complex[] beginning;
         string word;
-        if (model.Kind == ModelKind.TimeZero)
+        if (model.Kind == ModelKind.Tail)
         {
             var zero = Phasor.TimeZero(decay.Photons);
             // Harmonics count from one, so the n-th phasor turns by n times the time-zero channel

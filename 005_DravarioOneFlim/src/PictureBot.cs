@@ -111,7 +111,7 @@ public sealed class PictureBot : Bot
         int width = image.Width;
         // Hue is used only in lifetime-coloured modes and only when a lifetime window could be
         // found; otherwise every row is toned gray.
-        var hue = display.Mode is not FlimMode.Intensities
+        var hue = display.Mode is not FlimMode.Intensity
             && display.Mode is not FlimMode.Cursors
             && lifetimes is { } window
             ? (lifetime.Lifetime, window)
@@ -144,7 +144,7 @@ public sealed class PictureBot : Bot
         return new FlimPicture(image, lifetime, pixels, photons, lifetimes)
         {
             Map = display.Mode is FlimMode.Fitted ? map : null,
-            Phasors = display.Mode is FlimMode.Phasors or FlimMode.Cursors ? phasors : null,
+            Phasors = display.Mode is FlimMode.Phasor or FlimMode.Cursors ? phasors : null,
             Tiles = tiles,
             Components = display.Mode is FlimMode.Fitted ? count : 0,
         };

@@ -32,7 +32,7 @@ public sealed class ShownLifetimeBot : Bot {
 		// The fitted mode shows the enhanced buffer's map before the original's, the phasor kinds show the average phasor picture, and the quick picture stands in otherwise.
 		Lifetime.Set(Mode.Value switch {
 			FlimMode.Fitted => EnhancedMap.Value is { } enhanced ? new LifetimeImage(enhanced.Width, enhanced.Height, enhanced.Lifetime) { Sigma = enhanced.Sigma } : Map.Value is { } map ? new LifetimeImage(map.Width, map.Height, map.Lifetime) { Sigma = map.Sigma } : Quick.Value,
-			FlimMode.Phasors or FlimMode.Fluorescence when Phasors.Value is { } image => new LifetimeImage(image.Width, image.Height, image.TauPhi),
+			FlimMode.Phasor or FlimMode.Cursors when Phasors.Value is { } image => new LifetimeImage(image.Width, image.Height, image.TauPhi),
 			_ => Quick.Value,
 		});
 		return Task.CompletedTask;

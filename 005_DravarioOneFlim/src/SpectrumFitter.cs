@@ -27,7 +27,7 @@ namespace Dravario.One.Flim
 			DoublingBins bins = basis.Bins;
 			// The background span, when the model fits one, becomes a leading column of its own width.
 			int fixedTails = 0, background0 = 0;
-			if(result.Model.Kind == ExponentialModelKind.FitB)
+			if(result.Model.Kind == ModelKind.Tail)
 			{
 				(int lo, int hi) = TailFitter.Channels(result.BackgroundSpan, tbin, 0, decay.Photons.Length);
 				fixedTails = hi;

@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -6,6 +7,7 @@ namespace Dravario.One.Flim;
 /// <summary>A read-only list with value identity: two lists compare equal when their items do,
 /// in order, and hash alike.</summary>
 [JsonConverter(typeof(ValueListConverter))]
+[CollectionBuilder(typeof(ValueList), nameof(ValueList.Create))]
 public sealed class ValueList<T> : IReadOnlyList<T>, IEquatable<ValueList<T>>
 {
     private readonly T[] _items;
@@ -31,6 +33,12 @@ public sealed class ValueList<T> : IReadOnlyList<T>, IEquatable<ValueList<T>>
     /// </summary>
     public override int GetHashCode() { var h = new HashCode(); foreach (var i in _items) h.Add(i); return h.ToHashCode(); }
     public override string ToString() => "[" + string.Join(", ", _items) + "]";
+}
+
+/// <summary>Builds a <see cref="ValueList{T}"/> from a collection expression.</summary>
+public static class ValueList
+{
+    public static ValueList<T> Create<T>(ReadOnlySpan<T> items) => new(items.ToArray());
 }
 
 internal sealed class ValueListConverter : JsonConverterFactory

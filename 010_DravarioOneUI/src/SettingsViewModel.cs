@@ -86,7 +86,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable {
     /// <summary>The honest part of the page; the pinned build says so instead of offering the box.</summary>
     public string RemoteAccessNote => !_settings.RemoteAccessPinned
         ? "Network lets anyone who reaches this machine open files, run jobs and write exports as you, with no password. A change takes effect at the next start."
-        : _settings.RemoteAccess == Kernel.RemoteAccess.Local
+        : _settings.RemoteAccess == Kernel.RemoteAccess.Off
             ? "Off in this build: only programs on this machine reach it."
             : "Always on in this build: anyone who reaches this machine opens files, runs jobs and writes exports as you, with no password.";
 

@@ -6,9 +6,9 @@ using Avalonia;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 
-using Dravario.Base.Forky;
-using Dravario.Base.Histogram;
-using Dravario.UI.Utils;
+using Dravario.Forky;
+using Dravario.Runtime.BinAxes;
+using Dravario.Runtime.Colors;
 
 namespace Dravario.UI.Bots
 {
@@ -23,49 +23,65 @@ namespace Dravario.UI.Bots
 	/// In linear mode a gamma exponent (norm^gamma) is applied when gamma != 1.
 	/// Palette indexing: idx = floor(norm × (size − 1)).
 	/// </summary>
-	public class XYHistBitmapBot : ForkyBot
+	public class XYHistBitmapBot : Bot
 	{
 		//---------------------------------------------------------------------
-		public ForkyRef<(double low, double high)> ContrastRef { get; init; } = new();
-		public ForkyRef<(double low, double high)> IntensityWindowRef { get; init; } = new();
-		public ForkyRef<bool> LogIntensityRef { get; init; } = new();
-		public ForkyRef<double> GammaRef { get; init; } = new();
-		public ForkyRef<Color[]> PaletteRef { get; init; } = new();
+		public Input<(double low, double high)> ContrastRef { get; }
+		public Input<(double low, double high)> IntensityWindowRef { get; }
+		public Input<bool> LogIntensityRef { get; }
+		public Input<double> GammaRef { get; }
+		public Input<ArgbColor[]> PaletteRef { get; }
 		//---------------------------------------------------------------------
 
 		//---------------------------------------------------------------------
-		public ForkyPtr<int> CountsPtr { get; init; } = new();
-		public ForkyRef<BinAxis2D> BinAxis2DRef { get; init; } = new();
-		public ForkyRef<int> MinRef { get; init; } = new();
-		public ForkyRef<int> MaxRef { get; init; } = new();
+		public Input<ReadOnlyMemory<int>> CountsPtr { get; }
+		public Input<BinAxis2D> BinAxis2DRef { get; }
+		public Input<int> MinRef { get; }
+		public Input<int> MaxRef { get; }
 		//---------------------------------------------------------------------
 
 		//---------------------------------------------------------------------
-		public ForkyVar<WriteableBitmap> Bitmap { get; init; } = new();
+		public Output<WriteableBitmap> Bitmap { get; }
 		//---------------------------------------------------------------------
+
+		private static readonly ArgbColor[] BlackWhiteLab = Palettes.Cet("L1");
+
+		public XYHistBitmapBot()
+		{
+			ContrastRef = AddInput<(double low, double high)>(nameof(ContrastRef));
+			IntensityWindowRef = AddInput<(double low, double high)>(nameof(IntensityWindowRef));
+			LogIntensityRef = AddInput<bool>(nameof(LogIntensityRef));
+			GammaRef = AddInput<double>(nameof(GammaRef));
+			PaletteRef = AddInput<ArgbColor[]>(nameof(PaletteRef));
+			CountsPtr = AddInput<ReadOnlyMemory<int>>(nameof(CountsPtr));
+			BinAxis2DRef = AddInput<BinAxis2D>(nameof(BinAxis2DRef));
+			MinRef = AddInput<int>(nameof(MinRef));
+			MaxRef = AddInput<int>(nameof(MaxRef));
+			Bitmap = AddOutput<WriteableBitmap>(nameof(Bitmap));
+		}
 
 		//=====================================================================
-		protected override unsafe Task RunIfNeeded(CancellationToken cancellationToken = default)
+		protected override unsafe Task RunBot(CancellationToken cancellationToken)
 		{
 			if (BinAxis2DRef.Value is null) throw new ArgumentNullException("BinAxis2D is not set");
 			// This check keeps the loops below inside the counts span.
 			if (CountsPtr.Value.Length != BinAxis2DRef.Value!.TotalBins) throw new ArgumentNullException("BinAxis2D inconsistent with Counts");
 
-			var palette = Luts1D.BlackWhiteLab;
+			var palette = BlackWhiteLab;
 			// A palette needs at least two entries, or the default is used.
 			if (PaletteRef.Value is not null && PaletteRef.Value.Length > 1)
 				palette = PaletteRef.Value;
-			bool log = LogIntensityRef.Target is not null && LogIntensityRef.Value!;
-			double gamma = GammaRef.Target is not null && GammaRef.Value! > 0 ? GammaRef.Value! : 1.0;
+			bool log = LogIntensityRef.Source is not null && LogIntensityRef.Value!;
+			double gamma = GammaRef.Source is not null && GammaRef.Value! > 0 ? GammaRef.Value! : 1.0;
 
 			// Window precedence: a non-empty IntensityWindow, else ContrastRef × (Min, Max),
 			// where a missing ContrastRef means (0, 1).
-			(double low, double high) = IntensityWindowRef.Target is not null
+			(double low, double high) = IntensityWindowRef.Source is not null
 				? IntensityWindowRef.Value!
 				: (0.0, 0.0);
 			if (high <= low)
 			{
-				(double contrastLow, double contrastHigh) = ContrastRef.Target is not null
+				(double contrastLow, double contrastHigh) = ContrastRef.Source is not null
 					? ContrastRef.Value!
 					: (0.0, 1.0);
 				// Each fraction scales its own bound. Contrast (0, 0.5) with Max 1000 gives a
@@ -76,13 +92,12 @@ namespace Dravario.UI.Bots
 
 			int paletteMax = palette.Length - 1;
 
-			int width = BinAxis2DRef.Value!.X.Bins;
-			int height = BinAxis2DRef.Value!.Y.Bins;
+			int width = BinAxis2DRef.Value!.X.BinCount;
+			int height = BinAxis2DRef.Value!.Y.BinCount;
 			var bmp = new WriteableBitmap(
 				new PixelSize(width, height),
 				new Vector(96, 96),
 				PixelFormat.Bgra8888, AlphaFormat.Unpremul);
-			Bitmap.Value = bmp;
 
 			int total = BinAxis2DRef.Value!.TotalBins;
 			var src = CountsPtr.Value.Span;
@@ -90,6 +105,8 @@ namespace Dravario.UI.Bots
 			{
 				byte* row = (byte*)fb.Address;
 				uint* argb = (uint*)row;
+				// Rows may be padded, so each row starts RowBytes after the one before.
+				int stride = fb.RowBytes / 4;
 				if (log)
 				{
 					// Max(1, x + 1) keeps both logs at zero or above. Example: window 0..99 gives
@@ -107,7 +124,7 @@ namespace Dravario.UI.Bots
 						// The cast truncates, so this is the floor. With 256 colours, norm 0.5
 						// gives index 127, and only norm 1 reaches 255.
 						int idx = (int)Math.Clamp(norm * paletteMax, 0, paletteMax);
-						argb[i] = (uint)palette[idx];
+						argb[i / width * stride + i % width] = (uint)palette[idx];
 					}
 				} else
 				{
@@ -120,11 +137,13 @@ namespace Dravario.UI.Bots
 						// lifts low counts.
 						if (gamma != 1.0) norm = Math.Pow(norm, gamma);
 						int idx = (int)Math.Clamp(norm * paletteMax, 0, paletteMax);
-						argb[i] = (uint)palette[idx];
+						argb[i / width * stride + i % width] = (uint)palette[idx];
 					}
 				}
 			}
 
+			// Published only once the pixels are in.
+			Bitmap.Set(bmp);
 			return Task.CompletedTask;
 		}
 	}

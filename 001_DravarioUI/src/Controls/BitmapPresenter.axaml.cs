@@ -150,8 +150,8 @@ public partial class BitmapPresenter : UserControl
         // The -3 centres each edge bar on the image boundary.
         TopBar.Margin = new Thickness(0, -1 * yRatio * yAxis.Item1 - 3, 0, 0);
         LeftBar.Margin = new Thickness(-1 * xRatio * xAxis.Item1 - 3, 0, 0, 0);
-        BottomBar.Margin = new Thickness(0, -1 * yRatio * yAxis.Item1 + yRatio, 0, 0);
-        RightBar.Margin = new Thickness(-1 * xRatio * xAxis.Item1 + InlaySizeX, 0, 0, 0);
+        BottomBar.Margin = new Thickness(0, -1 * yRatio * yAxis.Item1 + InlaySizeY - 3, 0, 0);
+        RightBar.Margin = new Thickness(-1 * xRatio * xAxis.Item1 + InlaySizeX - 3, 0, 0, 0);
     }
 
     private void determineOffset()
@@ -347,7 +347,7 @@ public partial class BitmapPresenter : UserControl
         {
             return;
         }
-        if (isLimitPan(yMin, yMax, 0.05, (1 / DataBitmap.Size.AspectRatio) - 0.5))
+        if (isLimitPan(yMin, yMax, 0.05, (1 / DataBitmap.Size.AspectRatio) - 0.05))
         {
             return;
         }

@@ -56,7 +56,8 @@ public class PlotItemsView : Avalonia.Controls.Control
         using var state = context.PushClip(new Rect(Bounds.Size));
 
         var plotItems = new List<PlotItem>();
-        foreach (var item in PlotItems)
+        // Bound to a plot's nullable item lists, so null draws nothing.
+        foreach (var item in PlotItems ?? [])
         {
             // Builds copies so the shared ranges never overwrite the caller's items.
             plotItems.Add(new PlotItem

@@ -6,7 +6,8 @@ using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using Dravario.UI.Plot;
 using Dravario.UI.Utils;
-using Point = Dravario.UI.Utils.Point;
+using Dravario.Runtime.Colors;
+using Point = Dravario.UI.Plot.PlotPoint;
 
 namespace Dravario.UI.Controls;
 
@@ -151,11 +152,13 @@ public partial class ResidualPlot : UserControl
 	}
 
 	/// <summary>
-	/// Demo data replaces any PlotItems or ResidualItems assigned before initialization completes.
+	/// Demo data fills both strips in the designer only; in the program it would replace the items
+	/// given or bound before initialization completes.
 	/// </summary>
 	protected override void OnInitialized()
 	{
-		GenerateCrazyPlot();
+		if (Design.IsDesignMode)
+			GenerateCrazyPlot();
 	}
 
 	/// <summary>
@@ -176,10 +179,10 @@ public partial class ResidualPlot : UserControl
 
 			var item = new PlotItem
 			{
-				Color = new Color(170, (byte)Random.Shared.Next(255), (byte)Random.Shared.Next(255), (byte)Random.Shared.Next(255)),
+				Color = new ArgbColor(170, (byte)Random.Shared.Next(255), (byte)Random.Shared.Next(255), (byte)Random.Shared.Next(255)),
 				Points = points,
 				StrokeWidth = 2,
-				Style = PlotItemStyle.Stairs
+				Style = PlotItemStyle.Steps
 			};
 			items.Add(item);
 		}

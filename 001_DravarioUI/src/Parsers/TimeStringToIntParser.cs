@@ -66,7 +66,7 @@ namespace Dravario.UI.Parsers
                 // A bare number is taken as seconds; an empty string throws FormatException.
                 seconds = Convert.ToInt64(input); // input is in seconds with no subparts
             }
-            // Example: "1d2h3m4s" gives 86400 + 7200 + 180 + 4 = 93604.
+            // Example: "1d2h3m4s" gives 86400 + 7200 + 180 + 4 = 93784.
             return days * 24 * 60 * 60 + hours * 60 * 60 + minutes * 60 + seconds;
         }
 

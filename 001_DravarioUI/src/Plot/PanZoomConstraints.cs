@@ -22,5 +22,10 @@ namespace Dravario.UI.Plot
         public PanZoomConstraints()
         {
         }
+
+        /// <summary>
+        /// No limits at all; a new instance each time, since the fields can be changed.
+        /// </summary>
+        public static PanZoomConstraints None => new();
     }
 }

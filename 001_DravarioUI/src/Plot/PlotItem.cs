@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-using Dravario.UI.Utils;
+using Dravario.Runtime.Colors;
 
 namespace Dravario.UI.Plot
 {
@@ -10,8 +10,8 @@ namespace Dravario.UI.Plot
     /// </summary>
     public class PlotItem
     {
-        public IList<Point> Points { get; set; } = Array.Empty<Point>();
-        public Color Color = (Color)"#000";
+        public IList<PlotPoint> Points { get; set; } = Array.Empty<PlotPoint>();
+        public ArgbColor Color = (ArgbColor)"#000";
         public PlotItemStyle Style = PlotItemStyle.Polyline;
         public double StrokeWidth = 1.0;
 

@@ -24,7 +24,7 @@ namespace Dravario.UI.Plot
             ICoordinateMapper ymap = item.YRange.MapToScreenReverse(size.Height);
             var pen = new Pen(item.Color.Value, item.StrokeWidth).ToImmutable();
 
-            IList<Point> data = item.Points;
+            IList<PlotPoint> data = item.Points;
             int n = item.Points.Count;
             // An empty series draws nothing, and the styles below all read data[0].
             if (n == 0) return;
@@ -43,7 +43,7 @@ namespace Dravario.UI.Plot
                     }
                     break;
 
-                case PlotItemStyle.Stairs:
+                case PlotItemStyle.Steps:
                     {
                         Avalonia.Point prev_pt = ClipPoint(size, xmap.Map(data[0].X), ymap.Map(data[0].Y));
                         Avalonia.Point pt;
@@ -98,7 +98,7 @@ namespace Dravario.UI.Plot
 
                 default:
                     // Any other style draws separate segments from consecutive pairs of points.
-                    for (int i = 0; i < n; i += 2)
+                    for (int i = 0; i + 1 < n; i += 2)
                     {
                         Avalonia.Point prev_pt = ClipPoint(size, xmap.Map(data[i + 0].X), ymap.Map(data[i + 0].Y));
                         Avalonia.Point pt = ClipPoint(size, xmap.Map(data[i + 1].X), ymap.Map(data[i + 1].Y));

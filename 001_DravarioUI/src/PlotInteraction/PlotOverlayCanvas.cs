@@ -48,12 +48,19 @@ namespace Dravario.UI.PlotInteraction
         private readonly Dictionary<string, Control> _controlsById = new();
         private readonly HashSet<XMarkerOverlay> _movedHooked = new();
         private readonly HashSet<XRoiOverlay> _roiHooked = new();
+        private INotifyCollectionChanged? _observed;
 
         public PlotOverlayCanvas()
         {
             Background = null;
             ClipToBounds = true;
+        }
 
+        /// <summary>
+        /// Class handlers are registered once for the type, not once per canvas.
+        /// </summary>
+        static PlotOverlayCanvas()
+        {
             BoundsProperty.Changed.AddClassHandler<PlotOverlayCanvas>((o, _) => o.RepositionAll());
             XRangeProperty.Changed.AddClassHandler<PlotOverlayCanvas>((o, _) => o.RepositionAll());
             YRangeProperty.Changed.AddClassHandler<PlotOverlayCanvas>((o, _) => o.RepositionAll());
@@ -71,16 +78,17 @@ namespace Dravario.UI.PlotInteraction
             Children.Clear();
             _controlsById.Clear();
 
-            // Overlays already holds the new list here, so this unsubscribe takes the handler off
-            // the current list, not the one it replaced.
-            if (Overlays is INotifyCollectionChanged oldObs)
-                oldObs.CollectionChanged -= OnCollectionChanged;
+            // The list subscribed last is let go, which is the replaced one after a swap.
+            if (_observed != null)
+                _observed.CollectionChanged -= OnCollectionChanged;
+            _observed = null;
 
             // A null list leaves the canvas empty.
             if (Overlays == null) return;
 
             // subscribe changes
-            (Overlays as INotifyCollectionChanged)!.CollectionChanged += OnCollectionChanged;
+            _observed = Overlays;
+            _observed.CollectionChanged += OnCollectionChanged;
 
             foreach (var o in Overlays)
                 AddOverlayControl(o);
