@@ -1,3 +1,5 @@
+using Dravario.One.Flim;
+using Dravario.One.Flim.Remote;
 using Dravario.One.Kernel;
 using Dravario.One.Remote;
 using Dravario.One.UI;
@@ -8,7 +10,7 @@ namespace Dravario.One;
 static class Program
 {
     /// <summary>The features this build composes, in order.</summary>
-    static IReadOnlyList<IFeatureModule> Modules => [new RemoteModule()];
+    static IReadOnlyList<IFeatureModule> Modules => [new FlimModule(), new RemoteModule(), new FlimRemoteModule()];
 
     [STAThread]
     static int Main(string[] args)

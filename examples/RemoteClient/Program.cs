@@ -1,6 +1,7 @@
 // What this is: a script's view of a running Dravario One. It finds the program through the
 // wood registry, connects to its socket and calls Info, ListDocuments, New, Open, Save As and
-// Close, printing each answer or refusal.
+// Close, printing each answer or refusal. An opened recording is analysed through the FLIM
+// methods: its state, pixel size, frames, a region, a fit, the intensity image and the results.
 //
 //     dotnet run --project examples/RemoteClient -- [recording to open] [path to save the new document as]
 using Dravario.One.Remote;
@@ -21,10 +22,10 @@ using Connection connection = Connection.Dial(service, Wood.Hello(Kind.Request, 
 ulong calls = 0;
 
 // One call: the request goes out under a new id, and its reply or its refusal comes back.
-TReply Call<TReply>(OneMethod method, IMessage request, MessageParser<TReply> parser) where TReply : IMessage<TReply>
+TReply Call<TReply>(Enum method, IMessage request, MessageParser<TReply> parser) where TReply : IMessage<TReply>
 {
     ulong id = ++calls;
-    connection.Request(id, (uint)method, request.ToByteArray());
+    connection.Request(id, Convert.ToUInt32(method), request.ToByteArray());
     Frame frame = connection.Read() ?? throw new IOException("The program closed the connection");
 
     return frame.Header.Type is FrameType.Fault
@@ -88,6 +89,38 @@ if (args.Length > 0)
         Console.WriteLine($"Open: '{opened.Title}'");
         List();
     });
+
+// A FLIM verb answers with the analysis' state once it has settled.
+void Flim(string what, FlimMethod method, IMessage request) => Try(what, () =>
+{
+    FlimState state = Call(method, request, FlimState.Parser);
+    Console.WriteLine($"{what}: {state.Frames.Count} frame(s), regions [{string.Join(", ", state.Frames[state.ActiveFrame].Regions)}]{(state.Problem.Length > 0 ? $", problem: {state.Problem}" : "")}");
+});
+
+if (opened is { Type: "FLIM" })
+{
+    string id = opened.Id;
+    Flim("GetState", FlimMethod.GetState, new DocumentRequest { Id = id });
+    Flim("SetPixelSize 2", FlimMethod.SetPixelSize, new IntRequest { Id = id, Value = 2 });
+    Flim("SplitFrames 50 ms", FlimMethod.SplitFrames, new SplitRequest { Id = id, DurationMs = 50 });
+    Flim("AddRegion", FlimMethod.AddRegion, new AddRegionRequest
+    {
+        Id = id,
+        Outline = new RegionOutline { Shape = RegionShape.Ellipse, Points = { new DetectorPoint { X = 8, Y = 8 }, new DetectorPoint { X = 40, Y = 40 } } },
+    });
+    // A fit needs the licence: without one it is refused.
+    Try("Fit", () =>
+    {
+        JobState job = Call(FlimMethod.Fit, new FitRequest { Id = id, All = true }, JobState.Parser);
+        Console.WriteLine($"Fit: {job.Done} of {job.Total} fitted{(job.Said.Length > 0 ? $": {job.Said}" : "")}");
+    });
+    Try("GetArray", () =>
+    {
+        ArrayReply intensity = Call(FlimMethod.GetArray, new ArrayRequest { Id = id, Name = "intensity" }, ArrayReply.Parser);
+        Console.WriteLine($"GetArray intensity: {intensity.Dtype} [{string.Join(" x ", intensity.Shape)}], {intensity.Data.Length} bytes");
+    });
+    Try("Results", () => Console.Write($"Results:\n{Call(FlimMethod.Results, new DocumentRequest { Id = id }, ResultsReply.Parser).Csv}"));
+}
 
 if (created is not null)
 {
