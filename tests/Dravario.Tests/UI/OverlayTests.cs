@@ -5,6 +5,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
+using Dravario.UI.Controls;
 using Dravario.UI.Plot;
 using Dravario.UI.PlotInteraction;
 using Xunit;
@@ -20,16 +21,22 @@ public class OverlayTests
         int commits = 0;
         marker.Committed += _ => commits++;
         var canvas = new PlotOverlayCanvas { XRange = new PlotViewRange(0, 10), Overlays = [marker] };
-        var window = new Window { Width = 400, Height = 200, Content = canvas };
+        // As a plot's scene, over the plot's own pan and zoom.
+        var plot = new ResidualPlot { XRange = new PlotViewRange(0, 10), PlotItems = [], ResidualItems = [], Scene = canvas };
+        var window = new Window { Width = 400, Height = 300, Content = plot };
         window.Show();
         Dispatcher.UIThread.RunJobs();
+        var origin = canvas.TranslatePoint(new Point(0, 0), window)!.Value;
+        var at = origin + new Point(canvas.Bounds.Width / 2, 50);
+        var to = at + new Point(canvas.Bounds.Width / 10, 0);
 
-        window.MouseDown(new Point(203, 100), MouseButton.Left);
-        window.MouseMove(new Point(243, 100));
-        window.MouseUp(new Point(243, 100), MouseButton.Left);
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseMove(to);
+        window.MouseUp(to, MouseButton.Left);
 
-        Assert.Equal(6, marker.X, 9);
+        Assert.Equal(6, marker.X, 6);
         Assert.Equal(1, commits);
+        Assert.Equal(new PlotViewRange(0, 10), plot.XRange);
     }
 
     [AvaloniaFact]
