@@ -17,7 +17,7 @@ public sealed class FlimType : DocumentType<FlimAnalysis>
     public override IReadOnlyList<string> Opens { get; } = [".photons"];
 
     /// <summary>The most photons a recording's first frame holds (<see cref="FlimFrame.First"/>).</summary>
-    public long Budget { get; init; } = FlimFrame.Budget;
+    public long Budget { get; } = FlimFrame.Budget;
 
     public override FlimAnalysis New() => new(null);
 
