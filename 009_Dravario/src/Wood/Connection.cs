@@ -29,7 +29,6 @@ public sealed class Connection : IDisposable
     private readonly Hello _own;
     private readonly Lock _write = new();
     private Hello _peer;
-    private int _disposed;
 
 
     private Connection(Stream stream, Hello own)
@@ -198,9 +197,5 @@ public sealed class Connection : IDisposable
 
 
     /// <summary>Closes the stream, which ends a waiting Read. Idempotent.</summary>
-    public void Dispose()
-    {
-        if (Interlocked.Exchange(ref _disposed, 1) == 0)
-            _stream.Dispose();
-    }
+    public void Dispose() => _stream.Dispose();
 }

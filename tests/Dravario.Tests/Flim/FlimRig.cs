@@ -16,11 +16,11 @@ sealed class Sample
     /// Entry m is the photons before ms m.
     public readonly ulong[] Ms = new ulong[Milliseconds];
 
-    public Sample(int seed = 7)
+    public Sample(int seed = 7, Func<int, int> photonsInMs = null)
     {
         var random = new Random(seed);
-        // Each ms holds a different count, so every frame has its own.
-        var perMs = Enumerable.Range(0, Milliseconds).Select(m => 1500 + 10 * m).ToArray();
+        // Unless given, each ms holds a different count, so every frame has its own.
+        var perMs = Enumerable.Range(0, Milliseconds).Select(photonsInMs ?? (m => 1500 + 10 * m)).ToArray();
         int count = perMs.Sum();
         X = new ushort[count]; Y = new ushort[count]; Dt = new ushort[count];
         for (int m = 0, at = 0; m < Milliseconds; at += perMs[m], m++)

@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using Dravario.D7;
 using Dravario.One.Flim;
 using Dravario.One.Flim.Remote;
 using Dravario.One.Kernel;
@@ -37,35 +36,8 @@ sealed class FlimServer : IDisposable
         Id = Call(OneMethod.Open, new OpenRequest { Path = Recording() }, DocumentInfo.Parser).Id;
     }
 
-    /// 64 positions a side, 256 channels of 50 ps, 100 ms: a 2 ns decay rising at channel 40 over 2 % background.
-    string Recording()
-    {
-        const int perMs = 400, ms = 100, count = perMs * ms;
-        var random = new Random(3);
-        ushort[] x = new ushort[count], y = new ushort[count], dt = new ushort[count];
-        for (var i = 0; i < count; i++)
-        {
-            x[i] = (ushort)random.Next(64);
-            y[i] = (ushort)random.Next(64);
-            dt[i] = (ushort)(random.NextDouble() < 0.02 ? random.Next(256)
-                : Math.Min(255, 40 - 40 * Math.Log(1 - random.NextDouble())));
-        }
-        var path = _temp.File("cells.photons");
-        using var w = new D7FileWriter(path);
-        w.CreateDataset<ushort>("/photons/x");
-        w.CreateDataset<ushort>("/photons/y");
-        w.CreateDataset<ushort>("/photons/dt");
-        w.CreateDataset<ulong>("/photons/ms");
-        w["/photons/TacChannel"] = "50";
-        w["/photons/TacBits"] = "8";
-        w["/photons/PositionBits"] = "6";
-        w["FileGuid"] = "0b8f3a51-77c2-4d0e-a1f4-2e9c6d5b7a10";
-        w.Append(x, "/photons/x");
-        w.Append(y, "/photons/y");
-        w.Append(dt, "/photons/dt");
-        w.Append(Enumerable.Range(0, ms).Select(m => (ulong)(m * perMs)).ToArray(), "/photons/ms");
-        return path;
-    }
+    /// The FLIM tests' sample with 400 photons every ms.
+    string Recording() => new Flim.Sample(3, _ => 400).Write(_temp.File("cells.photons"));
 
     public T Call<T>(Enum method, IMessage request, MessageParser<T> parser) where T : IMessage<T> =>
         parser.ParseFrom(_dispatcher.Dispatch(Convert.ToUInt32(method), request.ToByteArray(),

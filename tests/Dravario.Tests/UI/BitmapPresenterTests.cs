@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
 using Dravario.UI.Controls;
 using Dravario.UI.Imaging;
 using Xunit;
@@ -11,14 +10,6 @@ namespace Dravario.Tests.UI;
 
 public class BitmapPresenterTests
 {
-    static Window Shown(Control content, double width, double height)
-    {
-        var window = new Window { Width = width, Height = height, Content = content };
-        window.Show();
-        Dispatcher.UIThread.RunJobs();
-        return window;
-    }
-
     [AvaloniaFact]
     public void TheEyedropperReadsTheMeanAroundThePixelUnderThePointer()
     {
@@ -35,7 +26,7 @@ public class BitmapPresenterTests
             EnableEyeDropper = true,
             EyeDropperEnv = 3,
         };
-        var window = Shown(presenter, 300, 300);
+        var window = HeadlessApp.Shown(presenter, 300, 300);
         var image = presenter.FindControl<Image>("MainImage")!;
         Assert.Same(presenter.DataBitmap, image.Source);
         Assert.True(image.Bounds.Width > 200);
@@ -58,7 +49,7 @@ public class BitmapPresenterTests
     public void AWideBitmapZoomsAndItsEdgeBarsFrameIt()
     {
         var presenter = new BitmapPresenter { DataBitmap = new int[2, 16].ToWritableBitmap(), ShowBoundaries = true };
-        var window = Shown(presenter, 400, 300);
+        var window = HeadlessApp.Shown(presenter);
         double width = presenter.InlaySizeX;
 
         window.MouseWheel(new Point(200, 150), new Vector(0, 1));

@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Themes.Fluent;
 
@@ -14,4 +15,13 @@ public sealed class HeadlessApp : Application
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<HeadlessApp>()
         .UseSkia()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+
+    /// The content in a window of its own, shown and laid out.
+    internal static Window Shown(Control content, double width = 400, double height = 300)
+    {
+        var window = new Window { Width = width, Height = height, Content = content };
+        window.Show();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        return window;
+    }
 }

@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using Avalonia.Threading;
 using Dravario.UI.Controls;
 using Dravario.UI.Plot;
 using Dravario.UI.PlotInteraction;
@@ -23,9 +22,7 @@ public class OverlayTests
         var canvas = new PlotOverlayCanvas { XRange = new PlotViewRange(0, 10), Overlays = [marker] };
         // As a plot's scene, over the plot's own pan and zoom.
         var plot = new ResidualPlot { XRange = new PlotViewRange(0, 10), PlotItems = [], ResidualItems = [], Scene = canvas };
-        var window = new Window { Width = 400, Height = 300, Content = plot };
-        window.Show();
-        Dispatcher.UIThread.RunJobs();
+        var window = HeadlessApp.Shown(plot);
         var origin = canvas.TranslatePoint(new Point(0, 0), window)!.Value;
         var at = origin + new Point(canvas.Bounds.Width / 2, 50);
         var to = at + new Point(canvas.Bounds.Width / 10, 0);

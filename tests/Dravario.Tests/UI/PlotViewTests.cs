@@ -5,7 +5,6 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media.Imaging;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Dravario.Runtime.Colors;
 using Dravario.UI.Controls;
@@ -18,14 +17,6 @@ public class PlotViewTests
 {
     static List<PlotItem> Peak() =>
         [new PlotItem { Points = [new(0, 0), new(5, 4), new(10, 1)], Color = (ArgbColor)"#FF0000", StrokeWidth = 3, Label = "decay" }];
-
-    static Window Shown(Control content)
-    {
-        var window = new Window { Width = 400, Height = 300, Content = content };
-        window.Show();
-        Dispatcher.UIThread.RunJobs();
-        return window;
-    }
 
     /// The red pixels of the window's frame; the frame is drawn on another thread, so a few frames
     /// are tried before an older one counts.
@@ -62,7 +53,7 @@ public class PlotViewTests
     {
         var items = Peak();
         var plot = new ResidualPlot { XRange = new PlotViewRange(0, 10), YRange = new PlotViewRange(0, 5), PlotItems = items, ResidualItems = [] };
-        var window = Shown(plot);
+        var window = HeadlessApp.Shown(plot);
         Assert.Same(items, plot.PlotItems);
 
         Assert.True(RedPixels(window) > 100);
@@ -120,7 +111,7 @@ public class PlotViewTests
             PlotItems = items,
             Scene = new PlotItemsView { PlotItems = items, XRange = new PlotViewRange(0, 10), YRange = new PlotViewRange(0, 5) },
         };
-        var window = Shown(area);
+        var window = HeadlessApp.Shown(area);
 
         Assert.True(RedPixels(window) > 100);
         var axes = area.GetVisualDescendants().OfType<Axis>().ToList();
@@ -140,7 +131,7 @@ public class PlotViewTests
     {
         var items = new List<PlotItem> { new() { Points = [new(0, 0), new(10, 5), new(5, 5)], Style = PlotItemStyle.Lines, Color = (ArgbColor)"#FF0000", StrokeWidth = 3 } };
         var view = new PlotItemsView { PlotItems = items, XRange = new PlotViewRange(0, 10), YRange = new PlotViewRange(0, 5) };
-        var window = Shown(view);
+        var window = HeadlessApp.Shown(view);
 
         Assert.True(RedPixels(window) > 100);
     }

@@ -48,9 +48,7 @@ public class WorkspaceLayoutTests
         var panels = "ABCD".Select(c => new Border { Name = c.ToString() }).ToArray();
         var host = new WorkspaceHost { Layout = Layout(true) };
         host.Panels.AddRange(panels);
-        var window = new Window { Width = 800, Height = 600, Content = host };
-        window.Show();
-        Dispatcher.UIThread.RunJobs();
+        var window = HeadlessApp.Shown(host, 800, 600);
 
         Assert.Same(window, TopLevel.GetTopLevel(panels[0]));
         Assert.Null(TopLevel.GetTopLevel(panels[3]));

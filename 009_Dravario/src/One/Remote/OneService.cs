@@ -46,7 +46,7 @@ public sealed class OneService(IServiceProvider kernel)
         {
             Product = assembly?.GetName().Name ?? "",
             Version = assembly is null ? "" : BuildStamp.Version(assembly),
-            BuildHash = assembly is null ? "" : BuildStamp.Metadata(assembly, "BuildHash") ?? ""
+            BuildHash = assembly is null ? "" : BuildStamp.Metadata(assembly, "BuildHash")
         };
     }
 
