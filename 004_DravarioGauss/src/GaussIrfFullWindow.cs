@@ -322,8 +322,9 @@ internal sealed class GaussIrfFullWindow
                 lower[all[2]] = 1e-3;
                 upper[all[2]] = Math.Max(_tails, 1e-3);
 
-                // A placed box holds the position inside it and caps the spread.
-                if (_pieces is { } box)
+                // A placed box holds a later piece's position inside it and caps its spread; the first
+                // piece, whose box it is, stays free, so a box from a noisy peak cannot cage the response.
+                if (i > 0 && _pieces is { } box)
                 {
                     (lower[all[0]], upper[all[0]]) = (box.First, box.Last);
                     upper[all[1]] = box.Widest;

@@ -79,6 +79,25 @@ public class DecayFitTests
     }
 
     [Fact]
+    public void FitIrfFreesAResponseSeededFromANoisyPeak()
+    {
+        // Fine channels and few counts: nothing can be read off, the single-peak seed sits on a
+        // noise spike, and its narrow box must not hold the response there.
+        var irf = new GaussIrf([240, 30, 1]);
+        double[] truth = [0.5, 15000, 0, 800];
+        var model = new double[3800];
+        GaussIrfDecayFit.Model(irf, truth, model);
+        var counts = Draw.Poisson(model, 1);
+        var tail = ExpTailFit.Fit(counts.AsSpan(0, 100), counts.AsSpan(400), [500], new Bounds([10], [5000]));
+
+        var fit = GaussIrfDecayFit.FitIrf(counts, [tail.Background, tail.Amplitude(0), tail.Lifetime(0)], 400,
+            new Bounds([10], [5000]), pieces: 3, tails: 33);
+
+        Draw.Near(800, fit.Lifetime(0), fit.LifetimeError(0), "lifetime");
+        Assert.InRange(fit.Irf.Mu(0), 210, 270);
+    }
+
+    [Fact]
     public void MeasuredIrfFitRecoversLifetimeAndShift()
     {
         var response = new double[200];
