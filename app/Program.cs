@@ -1,5 +1,6 @@
 using Dravario.One.Flim;
 using Dravario.One.Flim.Remote;
+using Dravario.One.Flim.UI;
 using Dravario.One.Kernel;
 using Dravario.One.Remote;
 using Dravario.One.UI;
@@ -10,7 +11,7 @@ namespace Dravario.One;
 static class Program
 {
     /// <summary>The features this build composes, in order.</summary>
-    static IReadOnlyList<IFeatureModule> Modules => [new FlimModule(), new RemoteModule(), new FlimRemoteModule()];
+    static IReadOnlyList<IFeatureModule> Modules => [new FlimModule(), new FlimUIModule(), new RemoteModule(), new FlimRemoteModule()];
 
     [STAThread]
     static int Main(string[] args)

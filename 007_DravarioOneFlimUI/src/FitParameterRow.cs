@@ -110,3 +110,6 @@ public sealed partial class FitParameterRow : ObservableObject
         }
     }
 }
+
+/// <summary>Which part of a <see cref="FitParameterRow"/> the user changed.</summary>
+public enum ParameterEdit { Guess, Limits, Hold }

@@ -226,7 +226,7 @@ public sealed partial class FlimLevelsViewModel : ObservableObject
     {
         var tabs = _root.PickedView;
         var mode = _shown?.Display.Mode ?? default;
-        var noLifetime = mode is FlimMode.Intensity or FlimMode.Counts;
+        var noLifetime = mode is FlimMode.Intensity;
         if(_lifetime)
         {
             // Intensity and counts modes have no lifetime, so the lifetimes dialog hides in them.

@@ -11,6 +11,8 @@ using Avalonia.Threading;
 using Dravario.One.UI;
 
 namespace Dravario.One.Flim.UI;
+
+using Orientation = Avalonia.Layout.Orientation;
 #pragma warning disable AVLN3001
 
 public partial class FlimView: UserControl, ITabMenus
@@ -22,7 +24,7 @@ public partial class FlimView: UserControl, ITabMenus
     private static readonly FuncDataTemplate<object> PseudoColorButtonTemplate = new FuncDataTemplate<object>((_, _) => new Button
     {
         Padding = new Thickness(3),
-        [!Button.CommandProperty] = new Binding("DataContext.ExportPhasorCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) } },
+        [!Button.CommandProperty] = new Binding("DataContext.TintCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) } },
         [!Button.CommandParameterProperty] = new Binding("Model"),
         Content = new Border
         {
@@ -50,14 +52,11 @@ public partial class FlimView: UserControl, ITabMenus
         Margin = new Thickness(12, 0, 0, 0),
     });
 
-    public IEnumerable<Control>? TabMenus { get; }
-
-    public FlimView()
-    {
-        AvaloniaXamlLoader.Load(this);
-
-        // TabMenus has no setter, so this list is built once per view and never replaced.
-        TabMenus = [
+    /// <summary>
+    /// One row of the phasor cursors' table: the name or its rename box, the numbers, and the
+    /// pseudo-colour swatches.
+    /// </summary>
+    private static Control CursorRow() =>
             new StackPanel
             {
                 Orientation = Orientation.Horizontal,
@@ -95,7 +94,7 @@ public partial class FlimView: UserControl, ITabMenus
                                         // ItemsControl's data context, while the parameter is the
                                         // item's own Model.
                                         Padding = new Thickness(3),
-                                        [!Button.CommandProperty] = new Binding("DataContext.ExportPhasorCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) } },
+                                        [!Button.CommandProperty] = new Binding("DataContext.TintCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) } },
                                         [!Button.CommandParameterProperty] = new Binding("Model"),
                                         Content = new Border
                                         {
@@ -110,7 +109,5 @@ public partial class FlimView: UserControl, ITabMenus
                             false)
                     },
                 },
-            },
-        ];
-    }
+            };
 }

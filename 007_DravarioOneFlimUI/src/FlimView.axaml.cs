@@ -8,11 +8,11 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.Input;
-using Dravario.One.Flim.Model.Decay;
-using Dravario.One.Flim.Model.Orchestration;
 using Dravario.One.UI;
 
 namespace Dravario.One.Flim.UI;
+
+using Orientation = Avalonia.Layout.Orientation;
 
 /// <summary>
 /// The whole FLIM surface: the image, the decay and its fit, the phasor, the spectrum, the frames and the timeline.
@@ -63,5 +63,51 @@ public partial class FlimView : UserControl, ITabMenus
     /// </summary>
     public FlimView() : this(new FlimWorkspace(null))
     {
+    }
+
+    private readonly FlimWorkspace _workspace;
+
+    /// <summary>The view over <paramref name="workspace"/>'s layout; its data context is a <see cref="FlimViewModel"/>.</summary>
+    public FlimView(FlimWorkspace workspace)
+    {
+        _workspace = workspace;
+        InitializeComponent();
+        // A layout kept swapped comes back swapped, from the top row as Swapped takes it first.
+        _swapped = workspace.Layout is Dravario.UI.Controls.WorkspaceLayout.Split { Orientation: Orientation.Horizontal };
+        _everyFrame = new AsyncRelayCommand(() => Model is { } model ? model.RunJob(model.Fits.FitAll) : Task.CompletedTask);
+        EveryFrameButton.Command = _everyFrame;
+        _export = [Row("_Export…", ExportAll)];
+        Load = [Row("Load _IRF…", LoadIrf)];
+        Menu = Menus();
+        Host.Bind(Dravario.UI.Controls.WorkspaceHost.LayoutProperty, new Avalonia.Data.Binding(nameof(FlimWorkspace.Layout)) { Source = workspace });
+        Pane(LeftToggle, Dravario.UI.Controls.PaneSide.Left, nameof(FlimWorkspace.IsLeftShown));
+        Pane(RightToggle, Dravario.UI.Controls.PaneSide.Right, nameof(FlimWorkspace.IsRightShown));
+        Pane(BottomToggle, Dravario.UI.Controls.PaneSide.Bottom, nameof(FlimWorkspace.IsBottomShown));
+        SwapButton.Click += (_, _) => Swap();
+        ResetButton.Click += (_, _) => Reset();
+        PictureArea.PointerMoved += (_, e) => { Hover(e.GetPosition(Picture)); OnPictureMoved(e); };
+        PictureArea.PointerExited += (_, _) => Hover(null);
+        AddHandler(KeyDownEvent, OnEnter, RoutingStrategies.Tunnel);
+        AddHandler(LostFocusEvent, OnLeft);
+        Edit = [Row("_Undo", () => Model?.History.Undo(), "Ctrl+Z"), Row("_Redo", () => Model?.History.Redo(), "Ctrl+Y")];
+        PictureArea.PointerPressed += OnPicturePressed;
+        PictureArea.PointerReleased += OnPictureReleased;
+        Picture.PropertyChanged += (_, e) =>
+        {
+            if (e.Property == BoundsProperty)
+                ShowPicture();
+        };
+        CursorTable.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => CursorRow());
+        CursorHeads.ItemsPanel = HorizontalItemsPanel;
+        CursorHeads.ItemTemplate = HeadTemplate;
+        CursorHeads.ItemsSource = new[] { new { Name = "Cursor", Width = 118.0 }, new { Name = "Means", Width = 250.0 }, new { Name = "Colour", Width = 150.0 } };
+        PhasorArea.PointerPressed += OnPhasorPressed;
+        PhasorArea.PointerMoved += OnPhasorMoved;
+        PhasorArea.PointerReleased += OnPhasorReleased;
+        PhasorImage.PropertyChanged += (_, e) =>
+        {
+            if (e.Property == BoundsProperty)
+                ShowPhasor();
+        };
     }
 }

@@ -9,6 +9,8 @@ using static Dravario.UI.Controls.WorkspaceLayout;
 
 namespace Dravario.One.Flim.UI;
 
+using Orientation = Avalonia.Layout.Orientation;
+
 /// <summary>
 /// The layout and crosshair of the FLIM view, kept between sessions
 /// </summary>
