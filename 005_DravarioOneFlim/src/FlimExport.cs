@@ -37,25 +37,15 @@ public sealed class FlimExport(Document document, FlimGraph graph) : IFlimExport
             ?? throw new InvalidOperationException(graph.Recording.Problem.Value ?? "no recording");
         var index = graph.Index.Index.Value ?? throw new InvalidOperationException("no recording index");
         var frames = analysis.Frames;
-        var grid = new PixelGrid(recording.Positions, analysis.PixelSize);
         var finished = 0;
         Directory.CreateDirectory(folder);
         done(0, frames.Count);
         Parallel.For(0, frames.Count,
             new ParallelOptions { CancellationToken = ct, MaxDegreeOfParallelism = Math.Max(1, threads) }, f =>
         {
-            var photons = FlimFits.Read(recording, index, analysis, frames[f], null, null);
-            var counts = new int[grid.Side * grid.Side];
-            long total = 0;
-            for (var i = 0; i < photons.Count; i++)
-            {
-                int x = photons.X[i] - grid.First, y = photons.Y[i] - grid.First;
-                if ((uint)x >= (uint)grid.Span || (uint)y >= (uint)grid.Span) continue;
-                counts[y / grid.Size * grid.Side + x / grid.Size]++;
-                total++;
-            }
-            var image = OrientBot.Turn(new PhotonImage(grid.Side, grid.Side, counts, total),
-                analysis.Display.Orientation, ct);
+            using var sorted = SortBot.Sort(FlimFits.Read(recording, index, analysis, frames[f], null, null),
+                analysis.PixelSize, ct);
+            var image = OrientBot.Turn(CountsBot.Count(sorted), analysis.Display.Orientation, ct);
             WriteCounts(Name(folder, $"{f + 1} {frames[f].Name} counts") + ".png", image);
             done(Interlocked.Increment(ref finished), frames.Count);
         });

@@ -11,7 +11,7 @@ namespace Dravario.One.Flim;
 /// </summary>
 public static class FlimFile
 {
-    public const string Format = "one-flim/1";
+    private const string Format = "one-flim/1";
 
     private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web)
     {
@@ -24,7 +24,7 @@ public static class FlimFile
 
     /// <summary>The analysis <see cref="ToJson"/> wrote.</summary>
     /// <exception cref="InvalidDataException">Not an analysis.</exception>
-    public static FlimAnalysis FromJson(string json)
+    private static FlimAnalysis FromJson(string json)
     {
         try
         {

@@ -71,8 +71,7 @@ sealed class Sample
 /// module, the document list opening the .photons file, and the document's own graph and commands.
 sealed class FlimRig : IDisposable
 {
-    readonly TempFolder _temp = new();
-    readonly ServiceProvider _services;
+    readonly FlimDocs.FlimKernel _kernel;
 
     public readonly Sample Sample = new();
     public readonly Document<FlimAnalysis> Document;
@@ -83,12 +82,9 @@ sealed class FlimRig : IDisposable
     /// <param name="licensed">Builds the kernel with every feature granted, as a source copy is.</param>
     public FlimRig(bool licensed = true)
     {
-        var services = new ServiceCollection();
-        services.AddKernel(_temp.File("app"), _temp.File("profiles"), everything: licensed);
-        new FlimModule().ConfigureServices(services);
-        _services = services.BuildServiceProvider();
-        var path = Sample.Write(_temp.File("sample.photons"));
-        Document = (Document<FlimAnalysis>)_services.GetRequiredService<DocumentList>().Open(path, remote: true);
+        _kernel = new FlimDocs.FlimKernel(everything: licensed);
+        var path = Sample.Write(_kernel.Temp.File("sample.photons"));
+        Document = (Document<FlimAnalysis>)_kernel.Documents.Open(path, remote: true);
         Document.Loop.TickCompleted += report =>
         {
             foreach (var (bot, exception) in report.Failures)
@@ -103,10 +99,5 @@ sealed class FlimRig : IDisposable
 
     public Task Settled() => Document.WhenSettled(new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token);
 
-    public void Dispose()
-    {
-        Document.Close();
-        _services.Dispose();
-        _temp.Dispose();
-    }
+    public void Dispose() => _kernel.Dispose();
 }

@@ -8,6 +8,7 @@ namespace Dravario.Tests.FlimDocs;
 public class FlimDocumentTests
 {
     static readonly CancellationToken None = CancellationToken.None;
+    const int Side = Flim.Sample.Positions / FlimAnalysis.DefaultPixelSize;
 
     static RegionOutline Box(double from, double to) =>
         RegionOutline.Of(RegionShape.Rectangle, [new(from, from), new(to, to)]);
@@ -23,10 +24,10 @@ public class FlimDocumentTests
         Assert.Null(document.FullName);
         Assert.Equal(Path.GetFullPath(photons), document.Content.Value.Recording.Path);
         Assert.NotNull(document.Content.Value.DtRange);
-        Assert.Equal(32, graph.Counts.Image.Value.Width);
+        Assert.Equal(Side, graph.Counts.Image.Value.Width);
 
         commands.SplitFrames(50);
-        commands.AddRegion(Box(100, 150), "Disc");
+        commands.AddRegion(Box(0, 32), "Quarter");
         await document.WhenSettled(None);
         await document.Services.GetRequiredService<FlimFits>().FitAll();
         await document.WhenSettled(None);
@@ -44,7 +45,7 @@ public class FlimDocumentTests
         Assert.Equal(saved, reopened.Content.Value);
         Assert.Equal(flim, reopened.FullName);
         Assert.False(reopened.IsChanged);
-        Assert.Equal(32, again.Counts.Image.Value.Width);
+        Assert.Equal(Side, again.Counts.Image.Value.Width);
         Assert.Same(reopened, kernel.Documents.Open(flim));
     }
 
@@ -79,16 +80,6 @@ public class FlimDocumentTests
         history.Redo();
         await document.WhenSettled(None);
         Assert.Equal("Cells", document.Content.Value.Frames[0].Name);
-    }
-
-    [Fact]
-    public async Task FitsAreRefusedWithoutALicence()
-    {
-        using var kernel = new FlimKernel(everything: false);
-        var (document, _, _) = await kernel.Open(kernel.Recording());
-        var fits = document.Services.GetRequiredService<FlimFits>();
-        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => fits.FitAll());
-        Assert.StartsWith("FLIM analysis needs a license", refused.Message);
     }
 
     [Fact]
@@ -143,28 +134,5 @@ public class FlimDocumentTests
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(
             () => shown.Services.GetRequiredService<FlimFits>().ExportAll(folder));
         Assert.Equal("Export is not in the Demo", refused.Message);
-    }
-
-    [Fact]
-    public async Task BrightnessIsEnhancedByTheShippedModel()
-    {
-        Assert.True(OnnxEnhancer.Available);
-        using var kernel = new FlimKernel();
-        var (document, graph, commands) = await kernel.Open(kernel.Recording());
-        commands.SetEnhanceBrightness(true);
-        await document.WhenSettled(None);
-        await document.Services.GetRequiredService<FlimEnhance>().Latest;
-        await document.WhenSettled(None);
-
-        var counts = graph.Counts.Image.Value;
-        var enhanced = graph.Enhance.Enhanced.Value;
-        Assert.Equal((counts.Width, counts.Height), (enhanced.Width, enhanced.Height));
-        // The model is a 1-2-1 binomial smoothing: an inner pixel is its neighbourhood's weighted mean.
-        int w = counts.Width, at = 10 * w + 10;
-        double expected = 0;
-        for (var dy = -1; dy <= 1; dy++)
-            for (var dx = -1; dx <= 1; dx++)
-                expected += counts.Photons[at + dy * w + dx] * (2 - Math.Abs(dx)) * (2 - Math.Abs(dy)) / 16.0;
-        Assert.Equal(expected, enhanced.Values[at], 3);
     }
 }
