@@ -313,6 +313,17 @@ namespace Dravario.UI.PlotInteraction
             };
         }
 
+        /// <summary>
+        /// Controls made before their first layout were placed with no size; once laid out they are
+        /// placed again by the sizes they now have.
+        /// </summary>
+        protected override Size ArrangeOverride(Size finalSize)
+        {
+            var arranged = base.ArrangeOverride(finalSize);
+            RepositionAll();
+            return arranged;
+        }
+
         // ---------- Screen-space positioning (Canvas.Left/Top) ----------
         private void RepositionAll()
         {

@@ -3,7 +3,9 @@ using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Data;
 using Avalonia.Input;
+using Avalonia.Threading;
 using Dravario.UI.Controls;
 using Dravario.UI.Plot;
 using Dravario.UI.PlotInteraction;
@@ -50,5 +52,22 @@ public class OverlayTests
 
         second.Add(new XMarkerOverlay("c", 3));
         Assert.Equal(2, canvas.Children.Count);
+    }
+
+    [AvaloniaFact]
+    public void AHostRebuildingItsLayoutPlacesTheRebuiltMarkersByTheirSize()
+    {
+        // The canvas takes its overlays from the data context, which it loses while the host rebuilds.
+        var canvas = new PlotOverlayCanvas { Name = "P", XRange = new PlotViewRange(0, 10) };
+        canvas.Bind(PlotOverlayCanvas.OverlaysProperty, new Binding());
+        var host = new WorkspaceHost { DataContext = new AvaloniaList<IPlotOverlay> { new XMarkerOverlay("m", 5) } };
+        host.Panels.Add(canvas);
+        host.Layout = new WorkspaceLayout.Group(["P"]);
+        HeadlessApp.Shown(host);
+        // The same layout again (as after hiding a pane elsewhere): the canvas keeps its size.
+        host.Layout = new WorkspaceLayout.Group(["P"]);
+        Dispatcher.UIThread.RunJobs();
+        var marker = canvas.Children.Single();
+        Assert.Equal(canvas.Bounds.Width / 2, Canvas.GetLeft(marker) + marker.Bounds.Width / 2, 3);
     }
 }
