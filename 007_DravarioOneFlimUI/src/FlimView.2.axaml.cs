@@ -188,7 +188,12 @@ public partial class FlimView : UserControl, ITabMenus
     private void Pane(ToggleButton toggle, PaneSide side, string shown)
     {
         toggle.Bind(ToggleButton.IsCheckedProperty, new Binding(shown) { Source = _workspace, Mode = BindingMode.OneWay });
-        toggle.Click += (_, _) => _workspace.ShowPane(side, toggle.IsChecked == true);
+        toggle.Click += (_, _) =>
+        {
+            _workspace.ShowPane(side, toggle.IsChecked == true);
+            // A layout with no pane at the side (a swapped one) refuses, and the toggle goes back.
+            toggle.SetCurrentValue(ToggleButton.IsCheckedProperty, FlimWorkspace.Pane(_workspace.Layout, side) is { Hidden: false });
+        };
     }
 
     private void Swap()

@@ -24,7 +24,6 @@ namespace Dravario.One.Flim.UI;
 public sealed partial class FlimViewModel : ObservableObject, IDisposable
 {
     private readonly FlimWorkspace _workspace;
-    private readonly List<IDisposable> _watches = [];
     private PooledDecay? _decay;
     private FitCurve? _curve;
     private double[]? _irf;
@@ -47,6 +46,7 @@ public sealed partial class FlimViewModel : ObservableObject, IDisposable
         Fits = services.GetRequiredService<FlimFits>();
         History = services.GetRequiredService<FlimHistory>();
         DecayLayers = [_decayLayer, _fitLayer, _irfLayer, _residualLayer];
+        _decayLayer.Follow(true);
         foreach (var layer in DecayLayers)
             layer.Clicked += ShowDecay;
         _workspace.PropertyChanged += (_, e) =>
@@ -81,7 +81,7 @@ public sealed partial class FlimViewModel : ObservableObject, IDisposable
 
     public Document<FlimAnalysis> Document { get; }
     public UiBridge Bridge { get; }
-    public FlimGraph Graph { get; }
+    private FlimGraph Graph { get; }
     public FlimCommands Commands { get; }
     public FlimFits Fits { get; }
     public FlimHistory History { get; }
@@ -91,8 +91,7 @@ public sealed partial class FlimViewModel : ObservableObject, IDisposable
     public FlimLevelsViewModel LifetimeLevels { get; }
 
     /// <summary>The analysis as last shown.</summary>
-    [ObservableProperty]
-    private FlimAnalysis? _analysis;
+    private FlimAnalysis? Analysis { get; set; }
 
     /// <summary>What the last command or job found wrong; null when it went well.</summary>
     [ObservableProperty]
@@ -119,7 +118,7 @@ public sealed partial class FlimViewModel : ObservableObject, IDisposable
 
     private static string Text(double value) => value.ToString("0.###", CultureInfo.CurrentCulture);
 
-    private void Watch<T>(IReadOnlyVar<T> source, Action<T> shown) => _watches.Add(Bridge.Watch(source, shown));
+    private void Watch<T>(IReadOnlyVar<T> source, Action<T> shown) => Bridge.Watch(source, shown);
 
     private void Show(FlimAnalysis analysis)
     {
@@ -140,12 +139,7 @@ public sealed partial class FlimViewModel : ObservableObject, IDisposable
 
     private bool _showing, _showingModel;
 
-    public void Dispose()
-    {
-        foreach (var watch in _watches)
-            watch.Dispose();
-        Bridge.Dispose();
-    }
+    public void Dispose() => Bridge.Dispose();
 
     // ---------- Picture ----------
 
@@ -158,6 +152,12 @@ public sealed partial class FlimViewModel : ObservableObject, IDisposable
     {
         if (!_showing)
             Run(() => Commands.SetMode(value));
+        // The layers follow a change of mode; a toggle of the user's holds until the next one.
+        var fitted = value is not FlimMode.Intensity;
+        _decayLayer.Follow(true);
+        _fitLayer.Follow(fitted);
+        _residualLayer.Follow(fitted);
+        _irfLayer.Follow(fitted);
         ShowLayers();
     }
 
@@ -258,11 +258,6 @@ public sealed partial class FlimViewModel : ObservableObject, IDisposable
         var count = Math.Max(ShownPicture?.Components ?? 0, _model?.Lifetimes.Count ?? 0);
         AmplitudeLayers = [.. Enumerable.Range(0, count).Select(k => new AmplitudeLayer($"A{k + 1}", (mask & 1 << k) != 0,
             new RelayCommand(() => Run(() => Commands.SetAmplitudes(mask ^ 1 << k)))))];
-        var fitted = Mode is not FlimMode.Intensity;
-        _decayLayer.Follow(true);
-        _fitLayer.Follow(fitted);
-        _residualLayer.Follow(fitted);
-        _irfLayer.Follow(fitted);
         ShowDecay();
     }
 
@@ -407,8 +402,8 @@ public sealed partial class FlimViewModel : ObservableObject, IDisposable
             return;
         var frames = analysis.Frames;
         Frames = [.. frames.Select((f, k) => _rows is { } rows && k < rows.Count
-            ? new FrameItem(k, f.Name, rows[k].Start, rows[k].Stop, rows[k].Photons)
-            : new FrameItem(k, f.Name, f.Start, f.Stop ?? f.Start, 0))];
+            ? new FrameItem(f.Name, rows[k].Start, rows[k].Stop, rows[k].Photons)
+            : new FrameItem(f.Name, f.Start, f.Stop ?? f.Start, 0))];
         var picked = Graph.ActiveFrame.Value;
         // The list is rebuilt, so the picked row is set again.
         PickedFrame = -1;
@@ -934,7 +929,7 @@ public sealed partial class FlimViewModel : ObservableObject, IDisposable
 }
 
 /// <summary>One frame of the Frames panel: its name, milliseconds and photons.</summary>
-public sealed record FrameItem(int Index, string Name, long Start, long Stop, long Photons);
+public sealed record FrameItem(string Name, long Start, long Stop, long Photons);
 
 /// <summary>One row of the phasor cursors' table: the cursor, its mean, and the swatches it is painted from.</summary>
 public sealed partial class CursorItem(FlimViewModel owner, int index, PhasorCursor cursor, PhasorCursorMean? mean) : ObservableObject

@@ -13,11 +13,15 @@ sealed class FlimKernel : IDisposable
 
     public DocumentList Documents => _services.GetRequiredService<DocumentList>();
 
-    public FlimKernel(bool everything = true, bool demo = false)
+    public IServiceProvider Services => _services;
+
+    /// <param name="view">A module composed beside the FLIM one, such as the FLIM tab's.</param>
+    public FlimKernel(bool everything = true, bool demo = false, IFeatureModule view = null)
     {
         var services = new ServiceCollection();
         services.AddKernel(Temp.File("app"), Temp.File("profiles"), everything: everything, demo: demo);
         new FlimModule().ConfigureServices(services);
+        view?.ConfigureServices(services);
         _services = services.BuildServiceProvider();
     }
 

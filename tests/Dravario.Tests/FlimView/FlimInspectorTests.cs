@@ -42,8 +42,8 @@ public class FlimInspectorTests
         var picture = tab.Find<Image>(i => i.Name == "Picture");
         FlimTab.Until(() => picture.Source is not null && picture.Bounds.Width > 0);
         tab.Model.Drawing = 1;
-        // From the middle of pixel (1, 1) to the middle of pixel (2, 2) of the 4 × 4 picture.
-        var side = picture.Bounds.Width / 4;
+        // From the middle of pixel (1, 1) to the middle of pixel (2, 2) of the 8 × 8 picture.
+        var side = picture.Bounds.Width / 8;
         Point At(double x, double y) => picture.TranslatePoint(new Point(x * side, y * side), tab.Window)!.Value;
         tab.Window.MouseDown(At(1.5, 1.5), MouseButton.Left);
         tab.Window.MouseMove(At(2.5, 2.5));
@@ -85,5 +85,11 @@ public class FlimInspectorTests
         Assert.InRange(tau, 1.8, 2.2);
         model.Mode = FlimMode.Fitted;
         FlimTab.Until(() => model.DecayItems.Count >= 2 && model.ResidualItems.Count == 1);
+        // A layer the user hides stays hidden through other edits; only a change of mode sets it again.
+        model.DecayLayers[1].IsShown = false;
+        var before = model.ShownPicture;
+        model.TurnLeftCommand.Execute(null);
+        FlimTab.Until(() => model.ShownPicture != before);
+        Assert.False(model.DecayLayers[1].IsShown);
     }
 }

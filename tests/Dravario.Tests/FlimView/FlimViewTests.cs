@@ -7,7 +7,6 @@ using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using Dravario.UI.PlotInteraction;
 using Avalonia.Threading;
-using Dravario.D7;
 using Dravario.One.Flim;
 using Dravario.One.Flim.UI;
 using Dravario.One.Kernel;
@@ -18,15 +17,14 @@ using Xunit;
 
 namespace Dravario.Tests.FlimView;
 
-/// A FLIM document's tab as the program makes it: the kernel, the FLIM modules, a recording the
-/// test writes (32 × 32 positions, 100 ms of 200 photons, a 2 ns decay over 256 channels of 50 ps),
-/// opened, and the view the registered DocumentView makes of it, shown in a window.
+/// A FLIM document's tab as the program makes it: the kernel, the FLIM modules, the sample recording
+/// (Flim.Sample) at 200 photons a millisecond, opened, and the view the registered DocumentView
+/// makes of it, shown in a window.
 sealed class FlimTab : IDisposable
 {
-    public const int Positions = 32, Milliseconds = 100, PerMs = 200;
-    readonly TempFolder _temp = new();
+    public const int PerMs = 200;
+    readonly FlimDocs.FlimKernel _kernel;
     readonly DravarioTheme _theme = new();
-    readonly ServiceProvider _services;
     public readonly Document<FlimAnalysis> Document;
     public readonly Dravario.One.Flim.UI.FlimView View;
     public readonly Window Window;
@@ -36,45 +34,15 @@ sealed class FlimTab : IDisposable
         // The program's application carries the theme the view's toggles are styled from; the tab
         // lends it to the test application while it lives.
         Application.Current!.Styles.Add(_theme);
-        var services = new ServiceCollection();
-        services.AddKernel(_temp.File("app"), _temp.File("profiles"), everything: licensed);
-        new FlimModule().ConfigureServices(services);
-        new FlimUIModule().ConfigureServices(services);
-        _services = services.BuildServiceProvider();
-        Document = (Document<FlimAnalysis>)_services.GetRequiredService<DocumentList>().Open(Write(_temp.File("cells.photons")), remote: true);
-        var make = _services.GetServices<DocumentView>().Single(v => v.Of.IsInstanceOfType(Document.Type)).Make;
+        _kernel = new FlimDocs.FlimKernel(everything: licensed, view: new FlimUIModule());
+        var path = new Flim.Sample(photonsInMs: _ => PerMs).Write(_kernel.Temp.File("cells.photons"));
+        Document = (Document<FlimAnalysis>)_kernel.Documents.Open(path, remote: true);
+        var make = _kernel.Services.GetServices<DocumentView>().Single(v => v.Of.IsInstanceOfType(Document.Type)).Make;
         View = Assert.IsType<Dravario.One.Flim.UI.FlimView>(make(Document));
-        Window = new Window { Width = 1400, Height = 900, Content = View };
-        Window.Show();
+        Window = UI.HeadlessApp.Shown(View, 1400, 900);
     }
 
     public FlimViewModel Model => (FlimViewModel)View.DataContext!;
-
-    static string Write(string path)
-    {
-        var random = new Random(5);
-        int count = Milliseconds * PerMs;
-        ushort[] x = new ushort[count], y = new ushort[count], dt = new ushort[count];
-        for (int i = 0; i < count; i++)
-        {
-            (x[i], y[i]) = ((ushort)random.Next(Positions), (ushort)random.Next(Positions));
-            dt[i] = (ushort)Math.Min(255, 40 + (int)(-2.0 * Math.Log(1 - random.NextDouble()) * 20));
-        }
-        using var w = new D7FileWriter(path);
-        foreach (var name in new[] { "x", "y", "dt" })
-            w.CreateDataset<ushort>("/photons/" + name);
-        w.CreateDataset<ulong>("/photons/ms");
-        w["/photons/TacChannel"] = "50";
-        w["/photons/TacBits"] = "8";
-        w["/photons/PositionBits"] = "5";
-        w["FileGuid"] = "0b9e6a52-62f1-4d3c-8d55-3e7f1e0c9a11";
-        w["SystemSerialNumber"] = "SN-7";
-        w.Append(x, "/photons/x");
-        w.Append(y, "/photons/y");
-        w.Append(dt, "/photons/dt");
-        w.Append(Enumerable.Range(0, Milliseconds).Select(m => (ulong)(m * PerMs)).ToArray(), "/photons/ms");
-        return path;
-    }
 
     /// Runs what the loop posted to the UI thread until the condition holds (twenty seconds at most).
     public static void Until(Func<bool> condition)
@@ -94,9 +62,7 @@ sealed class FlimTab : IDisposable
     {
         Window.Close();
         Model.Dispose();
-        Document.Close();
-        _services.Dispose();
-        _temp.Dispose();
+        _kernel.Dispose();
         Application.Current!.Styles.Remove(_theme);
     }
 }
@@ -109,20 +75,20 @@ public class FlimViewTests
         using var tab = new FlimTab();
         var picture = tab.Find<Image>(i => i.Name == "Picture");
         FlimTab.Until(() => picture.Source is not null);
-        // 32 positions in pixels of 8 make a picture of 4 × 4.
-        var side = FlimTab.Positions / FlimAnalysis.DefaultPixelSize;
+        // 64 positions in pixels of 8 make a picture of 8 × 8.
+        var side = Flim.Sample.Positions / FlimAnalysis.DefaultPixelSize;
         Assert.Equal(new Size(side, side), picture.Source!.Size);
         Assert.Equal((side, side), (tab.Model.ShownPicture!.Image.Width, tab.Model.ShownPicture.Image.Height));
         // The decay and the timeline show it too: one step per channel, one per millisecond.
         FlimTab.Until(() => tab.Model.DecayItems.Count > 0 && tab.Model.TimelineItems.Count > 0);
-        Assert.Equal(FlimTab.Milliseconds + 1, tab.Model.TimelineItems[0].Points.Count);
+        Assert.Equal(Flim.Sample.Milliseconds + 1, tab.Model.TimelineItems[0].Points.Count);
     }
 
     [AvaloniaFact]
     public void AFrameSplitFromTheFramesPanelReachesTheAnalysisAndAPickedRowTheGraph()
     {
         using var tab = new FlimTab();
-        FlimTab.Until(() => tab.Model.Frames.Count == 1 && tab.Model.Frames[0].Stop == FlimTab.Milliseconds);
+        FlimTab.Until(() => tab.Model.Frames.Count == 1 && tab.Model.Frames[0].Stop == Flim.Sample.Milliseconds);
         tab.Find<TextBox>(b => b.Watermark == "every, ms").Text = "25";
         var split = tab.Find<Button>(b => b.Content is "Split");
         split.Command!.Execute(split.CommandParameter);
