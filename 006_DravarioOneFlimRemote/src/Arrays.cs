@@ -39,7 +39,7 @@ internal static class Arrays
         "phasor_labels" => From(graph.OrientPhasor.Turned.Value, name, f =>
             new WireArray("uint8", [f.Height, f.Width], f.Labels)),
         // Data: the plots' values, never marked.
-        "decay" => From(graph.Decay.Decay.Value, name, d => Data("int32", d.Photons)),
+        "decay" => From(graph.Root.Decay.Value, name, d => Data("int32", d.Photons)),
         "timeline" => From(graph.Timeline.Timeline.Value, name, t => Data("int64", t.Counts)),
         "fit" => From(graph.Curve.Curve.Value, name, c => Data("float64", c.Expected)),
         "residuals" => From(graph.Curve.Curve.Value, name, c => Data("float64", c.Residuals)),

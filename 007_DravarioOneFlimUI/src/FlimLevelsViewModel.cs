@@ -374,7 +374,7 @@ public sealed partial class FlimLevelsViewModel : ObservableObject
         }
         // This expects at least one bin: an empty Counts array has no last element to index.
         points[^1] = new(histogram.To, bins[^1]);
-        return [new PlotItem { Points = points, Color = (ArgbColor)"#808080", Style = PlotItemStyle.Steps }];
+        return [new PlotItem { Points = points, Color = (ArgbColor)"#808080", Style = PlotItemStyle.Stairs }];
     }
 
     /// <summary>The drag goes on: the ends show as they're dragged, and the window is committed as it moves.</summary>

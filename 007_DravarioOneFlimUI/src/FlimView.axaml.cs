@@ -88,6 +88,8 @@ public partial class FlimView : UserControl, ITabMenus
         PictureArea.PointerMoved += (_, e) => { Hover(e.GetPosition(Picture)); OnPictureMoved(e); };
         PictureArea.PointerExited += (_, _) => Hover(null);
         AddHandler(KeyDownEvent, OnEnter, RoutingStrategies.Tunnel);
+        // The flyout's content lives in a popup outside the view's tree, so it takes the same handler.
+        LevelsPanel.AddHandler(KeyDownEvent, OnEnter, RoutingStrategies.Tunnel);
         AddHandler(LostFocusEvent, OnLeft);
         Edit = [Row("_Undo", () => Model?.History.Undo(), "Ctrl+Z"), Row("_Redo", () => Model?.History.Redo(), "Ctrl+Y")];
         PictureArea.PointerPressed += OnPicturePressed;

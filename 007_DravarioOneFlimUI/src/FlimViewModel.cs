@@ -308,7 +308,7 @@ public sealed partial class FlimViewModel : ObservableObject, IDisposable
         List<PlotItem> items = [];
         if (_decayLayer.IsDrawn)
             items.Add(Line(decay.Photons.Select((n, i) => new PlotPoint(i * ns, n)).Append(new(decay.Photons.Length * ns, decay.Photons[^1])),
-                "#606060", PlotItemStyle.Steps));
+                "#606060", PlotItemStyle.Stairs));
         if (_fitLayer.IsDrawn && _curve is { } curve)
             items.Add(Line(Curve(curve.Expected, ns), "#D0213A"));
         if (_irfLayer.IsDrawn && _irf is { } irf)
@@ -371,7 +371,7 @@ public sealed partial class FlimViewModel : ObservableObject, IDisposable
 
     partial void OnPickedFrameChanged(int value)
     {
-        if (value >= 0 && value != Graph.ActiveFrame.Value)
+        if (!_showing && value >= 0 && value != Graph.ActiveFrame.Value)
             Run(() => Commands.SelectFrame(value));
         if (value >= 0 && value < Frames.Count)
         {
@@ -401,13 +401,15 @@ public sealed partial class FlimViewModel : ObservableObject, IDisposable
         if (Analysis is not { } analysis)
             return;
         var frames = analysis.Frames;
+        // The list is rebuilt to follow the graph: neither it nor the picked row set again sends a command.
+        _showing = true;
         Frames = [.. frames.Select((f, k) => _rows is { } rows && k < rows.Count
             ? new FrameItem(f.Name, rows[k].Start, rows[k].Stop, rows[k].Photons)
             : new FrameItem(f.Name, f.Start, f.Stop ?? f.Start, 0))];
         var picked = Graph.ActiveFrame.Value;
-        // The list is rebuilt, so the picked row is set again.
         PickedFrame = -1;
         PickedFrame = Math.Clamp(picked, 0, Math.Max(0, frames.Count - 1));
+        _showing = false;
     }
 
     [RelayCommand]
@@ -464,7 +466,7 @@ public sealed partial class FlimViewModel : ObservableObject, IDisposable
         }
         var bin = timeline.BinSeconds;
         TimelineItems = [Line(timeline.Counts.Select((n, k) => new PlotPoint(k * bin, n))
-            .Append(new(timeline.Counts.Length * bin, timeline.Counts[^1])), "#606060", PlotItemStyle.Steps)];
+            .Append(new(timeline.Counts.Length * bin, timeline.Counts[^1])), "#606060", PlotItemStyle.Stairs)];
         TimeRange = new(0, timeline.Counts.Length * bin);
         PhotonsRange = new(0, 1.1 * Math.Max(1, timeline.Counts.Max()));
         if (_dragging || PickedFrame < 0 || PickedFrame >= Frames.Count)
@@ -778,7 +780,7 @@ public sealed partial class FlimViewModel : ObservableObject, IDisposable
 
     partial void OnPickedRegionChanged(int value)
     {
-        if (value >= 0 && value - 1 != Graph.SelectedRegion.Value)
+        if (!_showing && value >= 0 && value - 1 != Graph.SelectedRegion.Value)
             Run(() => Commands.SelectRegion(value - 1));
         RegionName = value > 0 && value < Regions.Count ? Regions[value] : "";
     }
@@ -800,9 +802,11 @@ public sealed partial class FlimViewModel : ObservableObject, IDisposable
     private void ShowRegions()
     {
         var names = Analysis is { } a && PickedFrame >= 0 && PickedFrame < a.Frames.Count ? a.Frames[PickedFrame].Regions.Select(r => r.Name) : [];
+        _showing = true;
         Regions = ["Whole frame", .. names];
         PickedRegion = -1;
-        PickedRegion = Math.Clamp(_region + 1, 0, Regions.Count - 1);
+        PickedRegion = Math.Clamp(Graph.SelectedRegion.Value + 1, 0, Regions.Count - 1);
+        _showing = false;
         OnPropertyChanged(nameof(Outlines));
     }
 

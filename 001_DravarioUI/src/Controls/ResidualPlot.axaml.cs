@@ -182,7 +182,7 @@ public partial class ResidualPlot : UserControl
 				Color = new ArgbColor(170, (byte)Random.Shared.Next(255), (byte)Random.Shared.Next(255), (byte)Random.Shared.Next(255)),
 				Points = points,
 				StrokeWidth = 2,
-				Style = PlotItemStyle.Steps
+				Style = PlotItemStyle.Stairs
 			};
 			items.Add(item);
 		}

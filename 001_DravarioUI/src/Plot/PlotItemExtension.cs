@@ -43,7 +43,7 @@ namespace Dravario.UI.Plot
                     }
                     break;
 
-                case PlotItemStyle.Steps:
+                case PlotItemStyle.Stairs:
                     {
                         Avalonia.Point prev_pt = ClipPoint(size, xmap.Map(data[0].X), ymap.Map(data[0].Y));
                         Avalonia.Point pt;

@@ -12,6 +12,6 @@ public enum PlotItemStyle
     /// <summary>
     /// The values are connected with staircase lines.
     /// </summary>
-    Steps,
+    Stairs,
     Lines
 }

@@ -143,7 +143,9 @@ public sealed class FlimServiceTests
         Assert.Equal(RefusalKind.Invalid, server.Refused(FlimMethod.GetArray, new ArrayRequest { Id = id, Name = "nothing" }).Kind);
 
         server.Verb(FlimMethod.SplitFrames, new SplitRequest { Id = id, DurationMs = 50 });
-        server.Verb(FlimMethod.AddRegion, new AddRegionRequest { Id = id, Outline = Box(0, 31) });
+        var frame = server.Verb(FlimMethod.AddRegion, new AddRegionRequest { Id = id, Outline = Box(0, 31) }).Frames[0];
+        // The decay is the picked region's, as the plot shows it, not the frame's.
+        Assert.InRange(MemoryMarshal.Cast<byte, int>(server.Array("decay").Data.Span).ToArray().Sum(), 1, frame.Photons - 1);
         Assert.Equal(3, server.Call(FlimMethod.Fit, new FitRequest { Id = id, All = true }, JobState.Parser).Done);
         var rows = server.Call(FlimMethod.Results, new DocumentRequest { Id = id }, ResultsReply.Parser).Csv
             .Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => line.Split(',')).ToArray();

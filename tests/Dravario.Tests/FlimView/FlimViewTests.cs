@@ -106,6 +106,24 @@ public class FlimViewTests
     }
 
     [AvaloniaFact]
+    public void APickMadeThroughTheCommandsStaysTheGraphsOnceTheViewHasSettled()
+    {
+        using var tab = new FlimTab();
+        var graph = tab.Document.Services.GetRequiredService<FlimGraph>();
+        FlimTab.Until(() => tab.Model.Frames.Count == 1);
+        tab.Model.Commands.SplitFrames(50);
+        tab.Model.Commands.SelectFrame(1);
+        tab.Model.Commands.AddRegion(RegionOutline.Of(RegionShape.Rectangle, [new(0, 0), new(32, 32)]));
+        // The loop applies the picks before the view has seen any of them.
+        Assert.True(SpinWait.SpinUntil(() => graph.SelectedRegion.Value == 0, TimeSpan.FromSeconds(20)));
+        // The lists follow the graph: the second frame and its new region are picked, and stay so.
+        FlimTab.Until(() => tab.Model.Regions.Count == 2 && tab.Model.PickedFrame == 1);
+        var settled = DateTime.UtcNow.AddMilliseconds(500);
+        FlimTab.Until(() => DateTime.UtcNow > settled);
+        Assert.Equal((1, 0, 1), (graph.ActiveFrame.Value, graph.SelectedRegion.Value, tab.Model.PickedRegion));
+    }
+
+    [AvaloniaFact]
     public void ATailMarkerDraggedOnTheDecayBecomesTheModelsTail()
     {
         using var tab = new FlimTab();
