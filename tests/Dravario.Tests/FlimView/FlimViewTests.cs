@@ -127,7 +127,9 @@ public class FlimViewTests
     public void ATailMarkerDraggedOnTheDecayBecomesTheModelsTail()
     {
         using var tab = new FlimTab();
-        FlimTab.Until(() => tab.Model.DecayOverlays.Count == 2 && tab.Find<Control>(c => c.Name == "DecayPlot").Bounds.Width > 0);
+        // The decay sets the plot's time range, so the marker is placed once it is drawn.
+        FlimTab.Until(() => tab.Model.DecayOverlays.Count == 2 && tab.Model.DecayItems.Count > 0 && tab.Find<Control>(c => c.Name == "DecayPlot").Bounds.Width > 0);
+        Dispatcher.UIThread.RunJobs();
         var tail = (XRoiOverlay)tab.Model.DecayOverlays[1];
         var end = tail.X1.X;
         var canvas = tab.Find<Control>(c => c.Name == "DecayPlot").GetVisualDescendants().OfType<PlotOverlayCanvas>().Single();
