@@ -74,7 +74,7 @@ namespace Dravario.UI.Bots
 			bool log = LogIntensityRef.Source is not null && LogIntensityRef.Value!;
 			double gamma = GammaRef.Source is not null && GammaRef.Value! > 0 ? GammaRef.Value! : 1.0;
 
-			// Window precedence: a non-empty IntensityWindow, else ContrastRef × (Min, Max),
+			// Window precedence: a non-empty IntensityWindow, else ContrastRef over (Min, Max),
 			// where a missing ContrastRef means (0, 1).
 			(double low, double high) = IntensityWindowRef.Source is not null
 				? IntensityWindowRef.Value!
@@ -84,10 +84,11 @@ namespace Dravario.UI.Bots
 				(double contrastLow, double contrastHigh) = ContrastRef.Source is not null
 					? ContrastRef.Value!
 					: (0.0, 1.0);
-				// Each fraction scales its own bound. Contrast (0, 0.5) with Max 1000 gives a
-				// window of 0..500.
-				low = Math.Clamp(contrastLow, 0.0, 1.0) * MinRef.Value;
-				high = Math.Clamp(contrastHigh, 0.0, 1.0) * MaxRef.Value;
+				// Each fraction is interpolated over Min..Max. Contrast (0, 0.5) with Min 0 and
+				// Max 1000 gives a window of 0..500.
+				double range = (double)MaxRef.Value - MinRef.Value;
+				low = MinRef.Value + Math.Clamp(contrastLow, 0.0, 1.0) * range;
+				high = MinRef.Value + Math.Clamp(contrastHigh, 0.0, 1.0) * range;
 			}
 
 			int paletteMax = palette.Length - 1;
