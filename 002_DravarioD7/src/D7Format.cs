@@ -28,6 +28,8 @@ internal sealed class Dataset
         // Dims[0] is the growing item count, so only the dimensions after it make up an item.
         for (var i = 1; i < dims.Length; i++)
         {
+            if (dims[i] < 0 || (ItemElems != 0 && dims[i] > int.MaxValue))
+                throw new InvalidDataException("items of '" + name + "' have a bad dimension");
             ItemElems *= dims[i];
             // This product is checked at each step, so it cannot run past a long on the way.
             if (ItemElems > int.MaxValue)
