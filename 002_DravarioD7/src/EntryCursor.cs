@@ -117,7 +117,7 @@ internal static class Seven
             if (begin >= 0 && start) throw new InvalidDataException($"a fragment begins inside the entry at {begin}");
             if (block + n > Block) throw new InvalidDataException($"a fragment crosses the block at {srcBase + at - 2}");
             block = block + n & BlockMask;
-            if (begin < 0 && !start) { at += Math.Min(srcLen - at, n); continue; } // may begin further
+            if (begin < 0 && !start) { if (srcLen - at < n) { next = srcBase + fragment; return -1; } at += n; continue; } // may begin further
 
             if (begin < 0) begin = srcBase + at - 2;
             if (srcLen - at < n) { next = begin; return -1; } // the payload is cut off
