@@ -255,7 +255,7 @@ public sealed partial class GaussIrfDecayFit
     // filled by estimate.
     theta.AsSpan(d + 1).CopyTo(folded.AsSpan(inner + 1));
     freed.AsSpan(0, inner).CopyTo(freedTheta);
-    freed.AsSpan(inner + d + 1).CopyTo(freedTheta.AsSpan(inner + 1));
+    freed.AsSpan(inner + d).CopyTo(freedTheta.AsSpan(inner));
 
     var irf = new GaussIrf(theta.AsSpan(0, d));
     double deviance = full.Binned ? Deviance(full.Decay, irf, folded) : 2 * free.FinalCost;
