@@ -67,8 +67,8 @@ public sealed class LognormalFit {
 	// ---------------------------------------------------------------------------------------------------------------
 
 	/// <summary>Bounds for a fit over these <paramref name="lifetimes"/>, ready to hand to <see cref="Fit"/>: every
-	/// lifetime between the first and the last of <paramref name="lifetimes"/>, every width between the largest log
-	/// ratio of neighbouring lifetimes and half the log ratio of the last to the first.</summary>
+	/// lifetime between the first and the last of <paramref name="lifetimes"/>, every width between the smaller and the
+	/// larger of the largest log ratio of neighbouring lifetimes and half the log ratio of the last to the first.</summary>
 	/// <exception cref="System.ArgumentException"><paramref name="lifetimes"/> holds fewer than two values.</exception>
 	/// <exception cref="System.ArgumentOutOfRangeException"><paramref name="components"/> is below one.</exception>
 	public static Bounds DefaultBounds(ReadOnlySpan<double> lifetimes, int components) {
@@ -89,8 +89,8 @@ public sealed class LognormalFit {
 			lower[c] = lifetimes[0];
 			upper[c] = lifetimes[^1];
 
-			lower[components + c] = gap;
-			upper[components + c] = range / 2;
+			lower[components + c] = Math.Min(gap, range / 2);
+			upper[components + c] = Math.Max(gap, range / 2);
 		}
 
 		return new Bounds(lower, upper);
