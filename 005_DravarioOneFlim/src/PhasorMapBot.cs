@@ -108,7 +108,7 @@ public sealed class PhasorMapBot : Bot
                 // Every pixel with any photon counts toward sharing the background, even one below
                 // the photon minimum, so the share does not depend on the gate.
                 if (N > 0) photonPixels++;
-                if (N >= minimum) count++;
+                if (N > 0 && N >= minimum) count++;
             }
             rowStart[y + 1] = rowStart[y] + count;
         }
