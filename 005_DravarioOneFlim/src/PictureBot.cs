@@ -113,7 +113,7 @@ public sealed class PictureBot : Bot
         // found; otherwise every row is toned gray.
         var hue = display.Mode is not FlimMode.Intensity
             && display.Mode is not FlimMode.Cursors
-            && lifetimes is { } window
+            && lifetimes is { } window && lifetime.Lifetime.Length == length
             ? (lifetime.Lifetime, window)
             : ((float[], TimeWindow)?)null;
         // Cursor labels are taken only when there is one per pixel, so indexing them by pixel
