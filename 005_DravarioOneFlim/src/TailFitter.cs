@@ -228,7 +228,7 @@ public sealed class TailFitter
     }
 
     /// <summary>A starting lifetime from the median arrival time over [from, to), bounded between
-    /// a tenth of a channel and a hundred times the window. Where the median gives no finite
+    /// a tenth of a channel and a hundred times the window (never below that tenth). Where the median gives no finite
     /// lifetime, the window's length is taken.</summary>
     public static LifetimeGuess Guess(PooledDecay decay, int from, int to)
     {
@@ -256,8 +256,9 @@ public sealed class TailFitter
         }
         // A tenth of a channel (ns / 10), the lower bound on the lifetime.
         var floor = ns / Stands;
+        var top = Math.Max(floor, 100 * peakToPeak);
         var tau = QuickLifetime.FromMedian(width, peakToPeak);
-        return new(Math.Clamp(double.IsFinite(tau) ? tau : peakToPeak, floor, 100 * peakToPeak), floor, 100 * peakToPeak, false);
+        return new(Math.Clamp(double.IsFinite(tau) ? tau : peakToPeak, floor, top), floor, top, false);
     }
 
     private static int Peak(int[] photons)

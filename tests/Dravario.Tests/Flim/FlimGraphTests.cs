@@ -186,6 +186,18 @@ public class FlimGraphTests
     }
 
     [Fact]
+    public void ATailFitOfADecayRisingIntoItsLastChannelEndsInAVerdict()
+    {
+        // The peak is the last channel, so the tail window is empty.
+        var decay = new PooledDecay([.. Enumerable.Range(0, 64).Select(c => 10 * c)], 100);
+
+        var result = new TailFitter().Fit(decay, new FlimModel(), 0, 1, null);
+
+        Assert.Empty(result.Components);
+        Assert.NotEmpty(result.Verdict);
+    }
+
+    [Fact]
     public async Task FittedModeMapsEveryPixelAndTheEnhancementsArrive()
     {
         using var rig = new FlimRig();
