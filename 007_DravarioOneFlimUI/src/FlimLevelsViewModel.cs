@@ -180,6 +180,10 @@ public sealed partial class FlimLevelsViewModel : ObservableObject
         root.PictureShown += () =>
         {
             _picture = root.ShownPicture;
+            if(_kind == Kind.Amplitude)
+            {
+                ShowHistogram();
+            }
             Show(_picture);
         };
         root.PropertyChanged += (_, e) =>
