@@ -98,7 +98,7 @@ public static class BinAxisFactory
     public static IBinAxis Create(double min, double max, int bins)
     {
         // Call ints if everything is an integer
-        if (IsInt(min) && IsInt(max))
+        if (IsInt(min) && IsInt(max) && min >= int.MinValue && min <= int.MaxValue && max >= int.MinValue && max <= int.MaxValue)
         {
             // Integral doubles take the integer path, so they can get a specialised mapping.
             return Create(Convert.ToInt32(min), Convert.ToInt32(max), bins);
