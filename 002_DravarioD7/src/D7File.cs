@@ -299,13 +299,13 @@ public sealed class D7FileReader : D7File
 			for (var i = run.From; i <= run.To; i++)
 			{
 				var (offset, target, page) = work[i];
-				var got1 = Seven.ReadEntry(buf, got, run.Start,
+				var entryLength = Seven.ReadEntry(buf, got, run.Start,
 					offset, ref w.Entry, out var p, out _, out _);
 				// Cut never returns, so a negative length never reaches PageInto.
-				if (got1 < 0)
+				if (entryLength < 0)
 					Cut(targets[target].Ds, page);
 				fixed (byte* entry = w.Entry)
-					PageInto(targets[target], page, p != null ? p : entry, got1,
+					PageInto(targets[target], page, p != null ? p : entry, entryLength,
 						w.Page);
 			}
 		}

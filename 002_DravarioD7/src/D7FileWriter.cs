@@ -10,7 +10,7 @@ public sealed class D7FileWriter : D7File
     /// Values fill a page of this many bytes before it is encoded and framed; a partial page waits
     /// in its column until the next append or until finishing.
     /// </summary>
-    const int PageBytes = 16384;
+    const int PageBytes = Seven.DefaultBytesPerPage;
     /// <summary>
     /// Each time the file's size crosses a multiple of this span, a running index is stored; an
     /// attribute larger than the span is refused.
@@ -20,7 +20,7 @@ public sealed class D7FileWriter : D7File
     /// This key is kept out of user attributes because finishing adds it to the global index's
     /// attributes as its marker.
     /// </summary>
-    const string Marker = "tnVQlJA4HJWz62GElZ20ZVgf6ac";
+    const string Marker = Seven.GlobalIndexAttribute;
 
     readonly string _path;
     readonly SevenLog _log;
@@ -42,7 +42,7 @@ public sealed class D7FileWriter : D7File
     internal long ParallelFrom = 32 * 1024;
 
     /// <summary>The split size handed to the global index when finishing.</summary>
-    internal long SplitAt = 12 * 1024 * 1024;
+    internal long SplitAt = SevenEntries.SplitAt;
 
     /// <summary>Signalled once for a page an ongoing append encoded in parallel.</summary>
     internal Action PageEncoded;

@@ -90,29 +90,29 @@ internal unsafe struct DataView
         if (len < 2 || *p != 0x12)
             throw new InvalidDataException("a page entry holds no data");
         p++;
-        var mend = Seven.Len(ref p, end);
-        return Message(p, mend);
+        var messageEnd = Seven.Len(ref p, end);
+        return Message(p, messageEnd);
     }
 
-    public static DataView Message(byte* p, byte* mend)
+    public static DataView Message(byte* p, byte* messageEnd)
     {
         var d = default(DataView);
-        while (p < mend)
+        while (p < messageEnd)
         {
-            var tag = Seven.Varint(ref p, mend);
+            var tag = Seven.Varint(ref p, messageEnd);
             // This format's field map; 1 id, 3 seed, 4..7 packed, 8 raw.
             switch (tag)
             {
                 case 1 << 3:
-                    d.Id = (uint)Seven.Varint(ref p, mend); break;
+                    d.Id = (uint)Seven.Varint(ref p, messageEnd); break;
                 case 3 << 3:
-                    d.Seed = Seven.ZigZag(Seven.Varint(ref p, mend)); break;
-                case (4 << 3) | 2: Packed(ref p, mend, ref d.Ints, ref d.IntsEnd); break;
-                case (5 << 3) | 2: Packed(ref p, mend, ref d.Longs, ref d.LongsEnd); break;
-                case (6 << 3) | 2: Packed(ref p, mend, ref d.Floats, ref d.FloatsEnd); break;
-                case (7 << 3) | 2: Packed(ref p, mend, ref d.Doubles, ref d.DoublesEnd); break;
+                    d.Seed = Seven.ZigZag(Seven.Varint(ref p, messageEnd)); break;
+                case (4 << 3) | 2: Packed(ref p, messageEnd, ref d.Ints, ref d.IntsEnd); break;
+                case (5 << 3) | 2: Packed(ref p, messageEnd, ref d.Longs, ref d.LongsEnd); break;
+                case (6 << 3) | 2: Packed(ref p, messageEnd, ref d.Floats, ref d.FloatsEnd); break;
+                case (7 << 3) | 2: Packed(ref p, messageEnd, ref d.Doubles, ref d.DoublesEnd); break;
                 case (8 << 3) | 2:
-                    d.RawEnd = Seven.Len(ref p, mend);
+                    d.RawEnd = Seven.Len(ref p, messageEnd);
                     d.Raw = p;
                     p = d.RawEnd;
                     break;
@@ -123,7 +123,7 @@ internal unsafe struct DataView
                     if (field is 1 or (>= 3 and <= 8))
                         throw new InvalidDataException(
                             $"data field {field} in wire type {tag & 7}");
-                    Seven.Skip(ref p, mend, tag);
+                    Seven.Skip(ref p, messageEnd, tag);
                     break;
             }
         }
@@ -169,7 +169,7 @@ internal static unsafe class Decode
 
     static int Copy(byte* p, byte* end, int size, byte* dst, int capacity)
     {
-        var bytes = (long)(end - p);
+        var bytes = end - p;
         if (bytes % size != 0)
             throw new InvalidDataException($"{bytes} bytes of {size}-byte values");
         // Capacity is counted in values, not bytes.

@@ -12,7 +12,7 @@ sealed partial class SevenIndex {
    public Dataset[] ById = [];
    public readonly Dictionary<string, string> Attributes = new(StringComparer.Ordinal);
    /// How many bytes a page decodes to.
-   public int BytesPerPage = 1 << 14;
+   public int BytesPerPage = DefaultBytesPerPage;
    /// <summary>
    /// Blocks between block indexes; zero or less means the file has none to walk in recovery.
    /// </summary>
@@ -59,7 +59,7 @@ sealed partial class SevenIndex {
          ulong prefix = Varint(ref p, end);
          switch (prefix) {
             case 10:
-               isSeven = Str(ref p, end) == "D7 Photons Data";
+               isSeven = Str(ref p, end) == HeaderSignature;
                break;
             case 16:
                // The major version is read as a uint, so a value past 32 bits that wraps to 0 or 1
@@ -136,7 +136,7 @@ sealed partial class SevenIndex {
       try {
          // The last block start at or below the length; a file of 40000 bytes is looked at from
          // 32768.
-         long last = length / 16384 * 16384;
+         long last = length / Block * Block;
          if (!cursor.Read(last, out ReadOnlySpan<byte> message, out _))
             return false;
          long offset;
@@ -150,20 +150,20 @@ sealed partial class SevenIndex {
 
          List<(uint Dataset, long Offset)> found = [];
          Dictionary<string, string> attributes = new(StringComparer.Ordinal);
-         bool hadSelf = false;
+         bool hadMarker = false;
          for (long at = offset; ; ) {
             if (!cursor.Read(at, out message, out long next)) return false;
             fixed (byte* start = message) {
                Kind kind = Payload(start, message.Length, out byte* q, out byte* entryEnd);
                if (kind == Kind.Epilogue) break;
                if (kind != Kind.Index) return false;
-               hadSelf |= ParseIndex(q, entryEnd, found, attributes);
+               hadMarker |= ParseIndex(q, entryEnd, found, attributes);
             }
             at = next;
          }
          // Index entries without the global index's mark are strided ones, so this is no
          // epilogue's index.
-         if (!hadSelf) return false;
+         if (!hadMarker) return false;
 
          Check(found, length);
          List<long>[] pages = Group(found);
@@ -195,7 +195,7 @@ sealed partial class SevenIndex {
       while (p < end) {
          ulong prefix = Varint(ref p, end);
          if (prefix == 8) offset = (long)Math.Min(Varint(ref p, end), long.MaxValue);
-         else if (prefix == 18) hasLabel = Str(ref p, end) == "End of D7 Photons Data File";
+         else if (prefix == 18) hasLabel = Str(ref p, end) == EpilogueSignature;
          else Skip(ref p, end, prefix);
       }
       return hasLabel ? offset : -1;
@@ -212,30 +212,30 @@ sealed partial class SevenIndex {
       Array.Fill(last, -1L);
       Dictionary<string, string> attributes = new(StringComparer.Ordinal);
       List<(uint Dataset, long Offset)> found = [];
-      Dictionary<string, string> noting = [];
+      Dictionary<string, string> indexAttributes = [];
       long streamEnd = 0;
       // Only whole blocks count; a partly written last block is left to the entry scan.
-      long indexed = IndexStep > 0 ? length / 16384 : 0;
+      long indexed = IndexStep > 0 ? length / Block : 0;
       for (long block = IndexStep; block < indexed; block += IndexStep) {
          // An index entry may have started in the block before and spilled over, so the block
          // after the stride is tried too.
-         if (!TryEntry(cursor, block * 16384, out Kind kind, out ReadOnlySpan<byte> message, out long after) ||
+         if (!TryEntry(cursor, block * Block, out Kind kind, out ReadOnlySpan<byte> message, out long after) ||
              (kind != Kind.Index &&
-              (!TryEntry(cursor, (block + 1) * 16384, out kind, out message, out after) ||
+              (!TryEntry(cursor, (block + 1) * Block, out kind, out message, out after) ||
                kind != Kind.Index)))
             break;
          found.Clear();
-         noting.Clear();
+         indexAttributes.Clear();
          // Any error stops the walk: the pages already taken stay, and the scan goes on from the
          // last trusted index.
-         if (!TryParseIndex(message, found, noting)) break;
+         if (!TryParseIndex(message, found, indexAttributes)) break;
          try { Check(found, length); } catch (InvalidDataException) { break; }
-         if (!Running(found, last)) break;
+         if (!Ascends(found, last)) break;
          foreach ((uint id, long offset) in found) {
             pages[id].Add(offset);
             last[id] = offset;
          }
-         foreach ((string name, string value) in noting) attributes[name] = value;
+         foreach ((string name, string value) in indexAttributes) attributes[name] = value;
          streamEnd = after;
       }
       // Only data entries move the end, so trailing index entries or a damaged tail stay outside
@@ -252,13 +252,13 @@ sealed partial class SevenIndex {
             found.Clear();
             // Index entries met in the scan are parsed only to check they decode; their pages are
             // already found by the scan itself.
-            if (!TryParseIndex(message, found, noting)) break;
+            if (!TryParseIndex(message, found, indexAttributes)) break;
          }
       }
       Commit(pages, attributes, beginning);
    }
 
-   private static bool Running(List<(uint Dataset, long Offset)> found, long[] last) {
+   private static bool Ascends(List<(uint Dataset, long Offset)> found, long[] last) {
       // Each dataset's pages have to climb past the last ones already taken.
       if (found.Count == 0) return false;
       // Works on a copy so a rejected index leaves last as it was.
@@ -304,7 +304,7 @@ sealed partial class SevenIndex {
    /// it carries the mark of the global index.
    internal static unsafe bool ParseIndex(byte* p, byte* end, List<(uint Dataset, long Offset)> found,
                                           Dictionary<string, string> attributes) {
-      bool self = false;
+      bool isGlobal = false;
       while (p < end) {
          ulong prefix = Varint(ref p, end);
          if (prefix == 10) {
@@ -330,11 +330,11 @@ sealed partial class SevenIndex {
                else Skip(ref p, attr, tag);
             }
             // This attribute marks the global index and is kept out of the file's attributes.
-            if (name == "tnVQlJA4HJWz62GElZ20ZVgf6ac") self = true;
+            if (name == GlobalIndexAttribute) isGlobal = true;
             else attributes[name] = value;
          } else Skip(ref p, end, prefix);
       }
-      return self;
+      return isGlobal;
    }
 
    // Every page named has to be of a listed dataset and lie inside the file.
@@ -377,8 +377,8 @@ sealed partial class SevenIndex {
          if (!cursor.Read(ds.Pages[^1], out ReadOnlySpan<byte> message, out _))
             throw new InvalidDataException("the last page of " + ds.Name + " is cut");
          fixed (byte* p = message)
-         fixed (byte* count = scratch) {
-            int last = Decode.Page(ds, p, message.Length, count, ds.PerPage);
+         fixed (byte* scratchBytes = scratch) {
+            int last = Decode.Page(ds, p, message.Length, scratchBytes, ds.PerPage);
             // For example 3 pages of 2048 values and a last that decodes to 100 give 4196.
             ds.Elems = (long)(ds.Pages.Length - 1) * ds.PerPage + last;
          }

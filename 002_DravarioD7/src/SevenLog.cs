@@ -44,7 +44,7 @@ sealed class SevenLog : IDisposable {
       Span<byte> prologue = stackalloc byte[2];
       bool first = true;
       do {
-         int room = 16384 - _inBlock;
+         int room = Seven.Block - _inBlock;
          // At most one byte is left; it is zeroed and the entry starts the next block.
          if (room < sizeof(ushort)) {  // The trailer does not fit a prologue either.
             prologue.Clear();
@@ -53,16 +53,16 @@ sealed class SevenLog : IDisposable {
          }
          // A piece's size stays below 16384, so it fits the prologue's low 14 bits next to the two
          // flags.
-         int size = Math.Min(entry.Length, 16384 - _inBlock - sizeof(ushort));
+         int size = Math.Min(entry.Length, Seven.Block - _inBlock - sizeof(ushort));
          bool last = size == entry.Length;
-         int flags = size | (first ? 0x8000 : 0) | (last ? 0x4000 : 0);
+         int flags = size | (first ? Seven.FragmentBegin : 0) | (last ? Seven.FragmentEnd : 0);
          prologue[0] = (byte)flags;
          prologue[1] = (byte)(flags >> 8);
          Put(prologue);
          Put(entry[..size]);
          entry = entry[size..];
          // For example 16380 + 2 + 2 wraps to 0: the piece filled its block.
-         _inBlock = (_inBlock + sizeof(ushort) + size) & (16384 - 1);
+         _inBlock = (_inBlock + sizeof(ushort) + size) & Seven.BlockMask;
          first = false;
       } while (!entry.IsEmpty);
    }
@@ -72,9 +72,9 @@ sealed class SevenLog : IDisposable {
       Span<byte> zeros = stackalloc byte[256];
       zeros.Clear();
       while (_inBlock != 0) {
-         int run = Math.Min(zeros.Length, 16384 - _inBlock);
+         int run = Math.Min(zeros.Length, Seven.Block - _inBlock);
          Put(zeros[..run]);
-         _inBlock = (_inBlock + run) & (16384 - 1);
+         _inBlock = (_inBlock + run) & Seven.BlockMask;
       }
    }
 
