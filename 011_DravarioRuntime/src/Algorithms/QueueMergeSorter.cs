@@ -90,11 +90,11 @@ public class QueueMergeSorter<T> where T : IComparable<T>
         {
             // After the loop at most one queue still holds values, and its remainder is appended
             // with its origin.
-            var from = sizeA > 0;
-            var queue = from ? queueA : queueB;
+            var fromA = sizeA > 0;
+            var queue = fromA ? queueA : queueB;
             while (queue.Count > 0)
             {
-                outputQueue.Enqueue((queue.Dequeue(), from));
+                outputQueue.Enqueue((queue.Dequeue(), fromA));
             }
         }
 

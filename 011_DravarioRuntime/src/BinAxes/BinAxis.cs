@@ -10,7 +10,7 @@ public readonly struct BinAxis : IBinAxis
     private readonly IBinAxis _impl;
     private readonly double _min;
     private readonly double _max;
-    private readonly int _bitCount;
+    private readonly int _binCount;
 
     /// <summary>
     /// Creates a new instance of <see cref="BinAxis"/> with the specified
@@ -26,7 +26,7 @@ public readonly struct BinAxis : IBinAxis
         _impl = BinAxisFactory.Create(min, max, bins);
         _min = min;
         _max = max;
-        _bitCount = bins;
+        _binCount = bins;
     }
 
     /// <summary>
@@ -42,7 +42,7 @@ public readonly struct BinAxis : IBinAxis
     /// <summary>
     /// Gets the number of bins.
     /// </summary>
-    public int BinCount => _bitCount;
+    public int BinCount => _binCount;
 
     /// <summary>
     /// Null when the chosen mapping has no affine form, such as the inverted and generic mappings.

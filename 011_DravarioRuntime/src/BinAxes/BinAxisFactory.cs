@@ -116,8 +116,8 @@ public static class BinAxisFactory
     internal static (bool, int) IsBitShiftable(int min, int max, int bins)
     {
         // Get span
-        var leftShift = max < min;
-        if (leftShift)
+        var descending = max < min;
+        if (descending)
         {
             (min, max) = (max, min);
         }
@@ -139,8 +139,7 @@ public static class BinAxisFactory
             while (count < 32)
             {
                 // An odd span cannot be halved exactly, so no shift exists.
-                var bitSum = span & 1;
-                if (bitSum == 1)
+                if ((span & 1) == 1)
                 {
                     break;
                 }

@@ -90,7 +90,7 @@ internal static partial class Sorted2DFill
             // The counts are summed in part order into each chunk's first position within each
             // part; the largest part sizes the local sort's scratch, and the chunks' key ranges
             // give the key's bit width.
-            int total = 0, depth = 0;
+            int total = 0, largestPart = 0;
             uint keyMin = uint.MaxValue, keyMax = 0;
             // Part-major, chunk-minor order makes every chunk's run inside a part contiguous and
             // ordered by chunk, so the scatter keeps input order within a part.
@@ -107,7 +107,7 @@ internal static partial class Sorted2DFill
                 }
                 // The largest part's size is the scratch each worker rents for the local radix
                 // sort.
-                depth = Math.Max(depth, total - starts[p]);   // the local sort's scratch
+                largestPart = Math.Max(largestPart, total - starts[p]);   // the local sort's scratch
             }
             starts[parts] = total;
             for (var k = 0; k < chunks; k++)
@@ -134,7 +134,7 @@ internal static partial class Sorted2DFill
             {
             nint O2 = (nint)original;
 
-            Each<W>(parts, depth, options, (p, scratch) =>
+            Each<W>(parts, largestPart, options, (p, scratch) =>
             {
                 int* cells = (int*)H + chunks * chunkStride + p;
                 // Part p spans keys [first, last) and starts at bin p << partShift; the last part
@@ -343,18 +343,18 @@ internal static partial class Sorted2DFill
         int width = Math.Clamp(BitOperations.Log2((uint)(m | 1)), 8, 12);
         int passes = (keyBits + width - 1) / width;
         // E.g. 20 key bits at width 12 need 2 passes of 10 bits each rather than 12 and 8.
-        int rebitted = passes == 0 ? 0 : (keyBits + passes - 1) / passes;   // the key bits spread evenly over the passes
-        int radix = 1 << rebitted;
+        int digitBits = passes == 0 ? 0 : (keyBits + passes - 1) / passes;   // the key bits spread evenly over the passes
+        int radix = 1 << digitBits;
 
         // One spare int past the tables stays uncleared.
         var table = stackalloc int[passes * radix + 1];
         new Span<int>(table, passes * radix).Clear();
-        Count<TKey, W>(words, m, offsets, table, passes, rebitted, keyMin);
+        Count<TKey, W>(words, m, offsets, table, passes, digitBits, keyMin);
         // Must come after Count has filled per-bin counts and before Place, which uses the end
         // offsets.
         EndOffsets(offsets, bins, first);
         for (int pass = 0; pass < passes; pass++)
-            if (Pass<TKey, W>(words, spare, m, table + pass * radix, radix, pass * rebitted, keyMin))
+            if (Pass<TKey, W>(words, spare, m, table + pass * radix, radix, pass * digitBits, keyMin))
             { W* swap = words; words = spare; spare = swap; }
         Place<TKey, W>(words, m, offsets, values);
     }

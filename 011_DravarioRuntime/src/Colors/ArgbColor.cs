@@ -34,7 +34,7 @@ public readonly struct ArgbColor : IEquatable<ArgbColor>
 	/// <summary>
 	/// Converts this color to RGB format (0-1 values); alpha is dropped.
 	/// </summary>
-	public RgbColorF ToColorFRgb() => new(Red / 255.0, Green / 255.0, Blue / 255.0);
+	public RgbColorF ToRgbColorF() => new(Red / 255.0, Green / 255.0, Blue / 255.0);
 
 	/// <summary>
 	/// Parses "#RGB", "#ARGB", "#RRGGBB" or "#AARRGGBB"; the forms without alpha are opaque.

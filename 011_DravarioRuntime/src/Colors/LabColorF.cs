@@ -59,27 +59,27 @@ public readonly struct LabColorF
 		var fx = A / 500.0 + fy;
 		var fz = fy - B / 200.0;
 
-		var y1 = fInv(fx);
-		var x1 = fInv(fy);
-		var z1 = fInv(fz);
+		var xr = fInv(fx);
+		var yr = fInv(fy);
+		var zr = fInv(fz);
 
 		// White points with perfect luminance (Y=1)
 		if (whitePoint == WhitePoint.D65)
 		{
 			// Multiplying by the white point's tristimulus values turns relative values back into
 			// absolute XYZ. Any white point other than D65 or D50 leaves them unscaled.
-			y1 *= 0.95047;
-			x1 *= 1.00000;
-			z1 *= 1.08883;
+			xr *= 0.95047;
+			yr *= 1.00000;
+			zr *= 1.08883;
 		}
 		else if (whitePoint == WhitePoint.D50)
 		{
-			y1 *= 0.96420289;
-			x1 *= 1.00000;
-			z1 *= 0.8249054;
+			xr *= 0.96420289;
+			yr *= 1.00000;
+			zr *= 0.8249054;
 		}
 
-		return new XyzColorF(y1, x1, z1);
+		return new XyzColorF(xr, yr, zr);
 	}
 
 	/// <summary>
@@ -101,7 +101,7 @@ public readonly struct LabColorF
 	/// <param name="wA">Green-red weight.</param>
 	/// <param name="wB">Blue-yellow weight.</param>
 	/// <returns>The color distance.</returns>
-	public double DistanceToCIE78(LabColorF other, double wL = 1, double wA = 1, double wB = 1)
+	public double DistanceToCIE76(LabColorF other, double wL = 1, double wA = 1, double wB = 1)
 	{
 		var dL = this.L - other.L;
 		var da = this.A - other.A;
@@ -120,7 +120,7 @@ public readonly struct LabColorF
 	/// <returns>The color distance.</returns>
 	public double DistanceTo(LabColorF other, (double, double, double) weights)
 	{
-		return DistanceToCIE78(other, weights.Item1, weights.Item2, weights.Item3);
+		return DistanceToCIE76(other, weights.Item1, weights.Item2, weights.Item3);
 	}
 
 	/// <summary>
@@ -134,24 +134,24 @@ public readonly struct LabColorF
 	public double DistanceToCIEDE2000(LabColorF other, double kL = 1, double kC = 1, double kH = 1)
 	{
 		// https://en.wikipedia.org/wiki/Color_difference
-		double dL = this.L, da = this.A, db = this.B;
+		double L1 = this.L, a1 = this.A, b1 = this.B;
 		// These are the chromas before the a-axis stretch, and only their mean feeds G.
-		var stdC = Math.Sqrt(db * db + da * da);
+		var stdC = Math.Sqrt(b1 * b1 + a1 * a1);
 		double L2 = other.L, a2 = other.A, b2 = other.B;
 		var stdC2 = Math.Sqrt(b2 * b2 + a2 * a2);
 		var meanC = (stdC + stdC2) / 2.0;
 		// G is near 0.5 for near-neutral colors and falls toward 0 as the mean chroma grows well
 		// past 25.
 		var G = 0.5 * (1 - Math.Sqrt(Math.Pow(meanC, 7) / (Math.Pow(meanC, 7) + Math.Pow(25, 7))));
-		var ps1 = (1 + G) * da;
+		var ps1 = (1 + G) * a1;
 		var ps2 = (1 + G) * a2;
 		var C1d = Math.Sqrt(ps2 * ps2 + b2 * b2);
-		var C0d = Math.Sqrt(ps1 * ps1 + db * db);
+		var C0d = Math.Sqrt(ps1 * ps1 + b1 * b1);
 		var prodC = C1d * C0d;
 		// A zero product means at least one color has no chroma. Its hue is then meaningless, so
 		// the hue terms are special-cased below.
 		var zeroC = prodC == 0;
-		var h1d = Math.Atan2(db, ps1);
+		var h1d = Math.Atan2(b1, ps1);
 
 		// Atan2 returns (-pi, pi], so this shifts the hue into [0, 2pi).
 		if (h1d < 0)
@@ -160,7 +160,7 @@ public readonly struct LabColorF
 		}
 
 		// When a' and b' are both zero the hue is undefined and is fixed at 0.
-		if ((Math.Abs(ps1) + Math.Abs(db)) == 0)
+		if ((Math.Abs(ps1) + Math.Abs(b1)) == 0)
 		{
 			h1d = 0;
 		}
@@ -177,7 +177,7 @@ public readonly struct LabColorF
 			h2d = 0;
 		}
 
-		var dLd = L2 - dL;
+		var dLd = L2 - L1;
 		var dCd = C1d - C0d;
 		var dhd = h2d - h1d;
 
@@ -202,7 +202,7 @@ public readonly struct LabColorF
 		// when either chroma is zero.
 		var dHd = 2 * Math.Sqrt(prodC) * Math.Sin((dhd) / 2.0);
 		//Finally calculate functions
-		var Ldp = (L2 + dL) / 2.0;
+		var Ldp = (L2 + L1) / 2.0;
 		var Cdp = (C0d + C1d) / 2.0;
 		var hdp = (h1d + h2d) / 2.0;
 
@@ -269,7 +269,7 @@ public readonly struct LabColorF
 	{
 		// In the simple form the tuple acts as axis weights. Otherwise it is read as kL, kC, kH.
 		return simple
-			? c1.DistanceToCIE78(c2, weightsOrFactors.Item1, weightsOrFactors.Item2, weightsOrFactors.Item3)
+			? c1.DistanceToCIE76(c2, weightsOrFactors.Item1, weightsOrFactors.Item2, weightsOrFactors.Item3)
 			: c1.DistanceToCIEDE2000(c2, weightsOrFactors.Item1, weightsOrFactors.Item2, weightsOrFactors.Item3);
 	}
 

@@ -173,5 +173,5 @@ public readonly struct RgbColorF
 	/// </summary>
 	/// <param name="v">The ARGB color to convert.</param>
 	/// <returns>An RGB color equivalent of the input ARGB color.</returns>
-	public static implicit operator RgbColorF(ArgbColor v) => v.ToColorFRgb();
+	public static implicit operator RgbColorF(ArgbColor v) => v.ToRgbColorF();
 }

@@ -454,10 +454,10 @@ public sealed class BitMask : IEquatable<BitMask>
                 var dst = packed.AsSpan((row - top) * stride, stride);
                 for (int word = 0, s = srcWord; word < stride; word++, s++)
                 {
-                    var high = (ulong)(s < _stride ? src[s] >> shift : 0);
+                    var high = s < _stride ? src[s] >> shift : 0;
                     // A shift of 0 is excluded because shifting a ulong by 64 is masked to a shift
                     // of 0 and would copy the word rather than clear it.
-                    var low = (ulong)(shift != 0 && s + 1 < _stride ? src[s + 1] << (64 - shift) : 0);
+                    var low = shift != 0 && s + 1 < _stride ? src[s + 1] << (64 - shift) : 0;
                     dst[word] = high | low;
                 }
             }

@@ -24,16 +24,16 @@ public class Interpolators
         }
 
         // Sort by x
-        var indices = (double[])x.Clone();
+        var sortedX = (double[])x.Clone();
         var values = (double[])y.Clone();
-        Array.Sort(indices, values);
+        Array.Sort(sortedX, values);
 
         // Check for duplicate x values (after sorting, adjacent duplicates would cause issues)
-        for (var i = 1; i < indices.Length; i++)
+        for (var i = 1; i < sortedX.Length; i++)
         {
             // Points closer than 1e-10 count as duplicates, which would make delta zero or near
             // zero in the division below.
-            if (Math.Abs(indices[i] - indices[i - 1]) < 1e-10)
+            if (Math.Abs(sortedX[i] - sortedX[i - 1]) < 1e-10)
                 throw new ArgumentException("x must be strictly increasing");
         }
 
@@ -51,27 +51,27 @@ public class Interpolators
 
             // Queries outside the range use the end segments, so frac falls below 0 or above 1 and
             // the end segment is extrapolated.
-            if (qx <= indices[0])
+            if (qx <= sortedX[0])
             {
                 i = 0;
-                delta = indices[1] - indices[0];
+                delta = sortedX[1] - sortedX[0];
             }
-            else if (qx >= indices[^1])
+            else if (qx >= sortedX[^1])
             {
-                i = indices.Length - 2;
-                delta = indices[^1] - indices[^2];
+                i = sortedX.Length - 2;
+                delta = sortedX[^1] - sortedX[^2];
             }
             else
             {
-                i = Array.BinarySearch(indices, qx);
+                i = Array.BinarySearch(sortedX, qx);
                 // A miss gives the complement of the insertion index; one less is the segment
                 // start. Example: x = [0, 2, 5], qx = 3: insertion index 2, i = 1, frac = (3 - 2)
                 // / 3.
                 if (i < 0) i = ~i - 1;
-                delta = indices[i + 1] - indices[i];
+                delta = sortedX[i + 1] - sortedX[i];
             }
 
-            var frac = (qx - indices[i]) / delta;
+            var frac = (qx - sortedX[i]) / delta;
             return spline.Evaluate(i, frac, localCoordinates: true);
         };
     }

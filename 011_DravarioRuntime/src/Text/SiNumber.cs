@@ -18,8 +18,8 @@ public static partial class SiNumber
     {
         // Whitespace removal never lengthens the text, so a buffer of the same length always
         // suffices; up to 256 chars it lives on the stack.
-        var unsigned = text.Length <= 256 ? stackalloc char[text.Length] : new char[text.Length];
-        return Mantissa(WithoutWhitespace(text, unsigned));
+        var buffer = text.Length <= 256 ? stackalloc char[text.Length] : new char[text.Length];
+        return Mantissa(WithoutWhitespace(text, buffer));
     }
 
     /// <param name="decimals">The non-negative number of decimals written.</param>

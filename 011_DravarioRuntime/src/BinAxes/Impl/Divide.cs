@@ -2,12 +2,12 @@ namespace Dravario.Runtime.BinAxes.Impl;
 
 internal sealed class Divide : IBinAxis, IAffineBinAxis
 {
-    private readonly int _width;
+    private readonly int _min;
 
     public Divide(int min, int width, int bins)
     {
-        _width = min;
-        Map = AffineBinMap.Divided(_width, width, bins);
+        _min = min;
+        Map = AffineBinMap.Divided(_min, width, bins);
     }
 
     public AffineBinMap Map { get; }
@@ -19,7 +19,7 @@ internal sealed class Divide : IBinAxis, IAffineBinAxis
         var bin = Map.FindBin(x);
         if (bin < 0)
         {
-            if (x >= _width)
+            if (x >= _min)
             {
                 return -2;
             }
