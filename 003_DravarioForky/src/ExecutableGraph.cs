@@ -188,8 +188,7 @@ public sealed class ExecutableGraph
                             }
                             else
                             {
-                                var offloaded = successor;
-                                _ = Task.Run(() => RunFrom(offloaded));
+                                _ = Task.Run(() => RunFrom(successor));
                             }
                         }
                     }

@@ -112,7 +112,7 @@ public sealed class FlimService
             // The settle wait passes None on purpose. The fits have already ended or been stopped
             // by this point, and a cancelled caller should still leave the document quiet before
             // the job state is built.
-            Wait(() => ((Document)analysis.Document).WhenSettled(CancellationToken.None));
+            Wait(() => analysis.Document.WhenSettled(CancellationToken.None));
             return Wire.Of(job);
         }
     }
@@ -287,7 +287,7 @@ public sealed class FlimService
         var analysis = Find(r.Id);
         // GetArray waits for the latest enhancement, then for the document to settle, before it reads.
         Wait(() => analysis.Enhance.Latest);
-        Wait(() => ((Document)analysis.Document).WhenSettled(ct));
+        Wait(() => analysis.Document.WhenSettled(ct));
         var array = Guard(() => Arrays.Of(
             analysis.Graph, analysis.Document.Content.Value, r.Name, ct));
         // In the demo edition image arrays carry the watermark; data arrays never do.

@@ -89,9 +89,9 @@ public sealed class AgentFiles
     /// </summary>
     public static string Text(string wheel, string folder, ServiceFile service, string product, string version)
     {
-        using Stream Stream = (typeof(AgentFiles).Assembly.GetManifestResourceStream("AgentReadme.md"))!;
+        using Stream stream = typeof(AgentFiles).Assembly.GetManifestResourceStream("AgentReadme.md")!;
 
-        using var reader = new StreamReader(Stream);
+        using var reader = new StreamReader(stream);
         string endpoint = OperatingSystem.IsWindows()
             ? $"the named pipe `{service.Local}`"
             : $"the Unix socket `{service.Local}`";

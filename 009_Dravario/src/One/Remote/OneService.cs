@@ -123,7 +123,7 @@ public sealed class OneService(IServiceProvider kernel)
         {
             Theme = Of(_settings.Theme),
             RemoteAccess = Of(_settings.RemoteAccess),
-            HeldGigabytes = _settings.HeldBytes / 1073741824.0
+            HeldGigabytes = _settings.HeldBytes / (double)Settings.Gigabyte
         };
 
     /// <summary>Sets the held-memory budget in gigabytes, or clears it where it is not given.</summary>

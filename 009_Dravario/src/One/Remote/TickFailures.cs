@@ -41,7 +41,7 @@ public sealed class TickFailures : IDisposable
     {
         // Built in full before the assignment, so readers never see a partial list; a tick without
         // failures leaves it empty.
-        _failed = [.. report.Failures.Select(f => f.Item1.Name + ": " + f.Item2.Message)];
+        _failed = [.. report.Failures.Select(f => f.Bot.Name + ": " + f.Exception.Message)];
     }
 
 
