@@ -10,7 +10,7 @@ namespace Dravario.Gauss;
 public sealed class AmplitudeSolver
 {
     /// <summary>
-    /// Row-major by shape, so Basis[k, j] is shape k at bin j; unlike the batch's copy.
+    /// Column-major by bin, so Basis[k, j] is shape k at bin j; unlike the batch's copy.
     /// </summary>
     private double[] _basis = Array.Empty<double>(); // Shapes × Bins, one per row
     /// <summary>
@@ -211,7 +211,7 @@ public sealed class AmplitudeSolver
         initial = Cost(a, g);
         // While true, f does not match the current strengths and must be recomputed before it is
         // compared.
-        bool scoring = false; // f is stale after a whole Newton step
+        bool stale = false; // f is stale after a whole Newton step
         int iterations = 0;
         Termination termination;
         while (true)
@@ -227,29 +227,29 @@ public sealed class AmplitudeSolver
             if (Rescue(a, g, gradient))
             {
                 f = Objective(a, g);
-                scoring = false;
+                stale = false;
                 continue;
             }
             Hessian(g, curvature);
-            bool direction = Direction(Newton, curvature, gradient, a);
+            bool newtonOk = Direction(Newton, curvature, gradient, a);
             // Walk returning false means no clip took effect, so the step is exactly Newton's and
             // its short length can be trusted.
-            if (direction && Decrement(Newton, gradient) < WholeStep && !Walk(Newton, a, 1))
+            if (newtonOk && Decrement(Newton, gradient) < WholeStep && !Walk(Newton, a, 1))
             {
                 // A short unclipped Newton step, taken whole: the model at its foot, the objective left for later.
                 Model(_trial[Newton].AsSpan(0, m), _gTrial[Newton].AsSpan(0, k));
-                scoring = true;
+                stale = true;
                 Accept(Newton, a, g);
                 continue;
             }
             // The line search below compares against f, so a stale value from a whole step must be
             // refreshed first.
-            if (scoring) { f = Objective(a, g); scoring = false; }
+            if (stale) { f = Objective(a, g); stale = false; }
             Fisher(a, curvature);
             bool scoringOk = Direction(Scoring, curvature, gradient, a);
-            double fNewton = direction ? Cost(Newton, a, 1, k) : double.PositiveInfinity;
+            double fNewton = newtonOk ? Cost(Newton, a, 1, k) : double.PositiveInfinity;
             double fScoring = scoringOk ? Cost(Scoring, a, 1, k) : double.PositiveInfinity;
-            if (!direction && !scoringOk) { termination = Termination.Failure; break; }
+            if (!newtonOk && !scoringOk) { termination = Termination.Failure; break; }
             // Newton wins ties and whenever the scoring direction failed.
             int pick = scoringOk && fScoring < fNewton ? Scoring : Newton;
             double t = 1, ft = pick == Newton ? fNewton : fScoring;
@@ -295,16 +295,16 @@ public sealed class AmplitudeSolver
             Fisher(a, curvature);
             for (int j = 0; j < shapes; j++) curvature[j, j] *= 1 + lambda;
             // Style 1 is Scoring, so this overwrites the scoring direction and trial point.
-            if (Direction(1, curvature, gradient, a))
+            if (Direction(Scoring, curvature, gradient, a))
             {
-                double ft = Cost(1, a, 1, m);
-                var trial = _trial[1];
+                double ft = Cost(Scoring, a, 1, m);
+                var trial = _trial[Scoring];
                 double slope = 0;
                 for (int j = 0; j < shapes; j++) slope += gradient[j] * (trial[j] - a[j]);
                 if (ft <= f + 1e-4 * Math.Min(slope, 0))
                 {
                     f = ft;
-                    Accept(1, a, g);
+                    Accept(Scoring, a, g);
                     return true;
                 }
             }
@@ -512,7 +512,7 @@ public sealed class AmplitudeSolver
         for (int j = 0; j < g.Length; j++)
         {
             f -= g[j];
-            double r = PoissonDeviance.Residual((int)_n[j], g[j]).Item1;
+            double r = PoissonDeviance.Residual((int)_n[j], g[j]).Residual;
             chi2 += 0.5 * r * r;
         }
         return Math.Max(0, f) + chi2;

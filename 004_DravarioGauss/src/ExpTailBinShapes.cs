@@ -12,7 +12,7 @@ public sealed class ExpTailBinShapes : ISeparableModel
     /// Maps lifetime k to shape k, or k + 1 when the background occupies shape 0, as in
     /// ExpTailShapes.
     /// </summary>
-    private readonly (int Parameter, int Component)[] _pairs;
+    private readonly (int Shape, int Term)[] _pairs;
 
     /// <param name="before">The baseline bins before the first doubling bin.</param>
     /// <param name="tail">The doubling bins from the first one, in increasing time.</param>

@@ -13,13 +13,10 @@ internal readonly struct ExpTailBinY
 
     public ExpTailBinY(double tau, double w)
     {
-        var tmp = -1 / tau;
+        x1 = -1 / tau;
         var one = Math.Exp(-1 * w / tau);
         var two = -1 * one;
-        var tmp2 = 1 + two;
-
-        x1 = tmp;
-        x2 = tmp2;
+        x2 = 1 + two;
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]

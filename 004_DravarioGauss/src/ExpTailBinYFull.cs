@@ -13,18 +13,13 @@ internal readonly struct ExpTailBinYFull
 
     public ExpTailBinYFull(double tau, double w)
     {
-        var tmp = -1 / tau;
+        x1 = -1 / tau;
         var twoA = -1 * w;
         var one = Math.Exp(twoA / tau);
         var two = -1 * one;
-        var tmp2 = 1 + two;
-        var fiveA = twoA * one;
-        var tmp4 = 1 / (tau * tau);
-
-        x1 = tmp;
-        x2 = tmp2;
-        x3 = fiveA;
-        x4 = tmp4;
+        x2 = 1 + two;
+        x3 = twoA * one;
+        x4 = 1 / (tau * tau);
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -138,7 +138,7 @@ public sealed partial class ExpTailFit
             throw new ArgumentOutOfRangeException(nameof(channels), channels, "must be > 0");
         DecayComponents.CheckDistinct(lifetimes);
 
-        // Row-major: component c's bases occupy entries c·channels to (c + 1)·channels − 1.
+        // Column-major: component c at channel i occupies entry i·components + c.
         var result = (new double[components * channels]).AsSpan().AsSpan2D(components, channels);
         Span<double> row = stackalloc double[1];
         for (var component = 0; component < components; ++component)

@@ -115,12 +115,12 @@ public static class ExpTailJointFit
 
         // The lifetimes and errors are returned in lifetime order, and the map is built in τ
         // order.
-        var (lifetimeOrder, tauOrder) = JointRun.Sorted(theta, 0, parameters, batch.Background);
+        var (lifetimeOrder, shapeOrder) = JointRun.Sorted(theta, 0, parameters, batch.Background);
         return new(
             outcome,
             lifetimeOrder.Select(k => theta[k]).ToArray(),
             lifetimeOrder.Select(k => errors[k]).ToArray(),
-            engine.Map(tauOrder),
+            engine.Map(shapeOrder),
             engine.Skipped,
             engine.Excluded,
             engine.Visits);

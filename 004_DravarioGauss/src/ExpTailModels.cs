@@ -13,14 +13,11 @@ internal readonly struct ExpTailY
 
     public ExpTailY(double tau)
     {
-        var tmp = -1 / tau;
+        x1 = -1 / tau;
         // For τ = 2 this is e^0.5 ≈ 1.6487, so x2 ≈ 0.6487 and bin 0 gets e^(-0.5)·0.6487 ≈ 0.3935
         // = 1 − e^(-0.5).
         var one = Math.Exp(1 / tau);
-        var tmp2 = -1 + one;
-
-        x1 = tmp;
-        x2 = tmp2;
+        x2 = -1 + one;
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -43,14 +40,10 @@ internal readonly struct ExpTailYFull
 
     public ExpTailYFull(double tau)
     {
-        var tmp = -1 / tau;
+        x1 = -1 / tau;
         var one = Math.Exp(1 / tau);
-        var tmp2 = -1 + one;
-        var tmp3 = 1 / (tau * tau);
-
-        x1 = tmp;
-        x2 = tmp2;
-        x3 = tmp3;
+        x2 = -1 + one;
+        x3 = 1 / (tau * tau);
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]

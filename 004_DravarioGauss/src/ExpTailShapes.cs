@@ -23,7 +23,7 @@ public sealed class ExpTailShapes(int before, int tail, int components, bool bac
     /// Lifetime k sits at parameter k, and the shape index is shifted by one when the flat
     /// background takes shape 0.
     /// </summary>
-    private readonly (int Parameter, int Component)[] _pairs = [.. Enumerable.Range(0, components)
+    private readonly (int Shape, int Term)[] _pairs = [.. Enumerable.Range(0, components)
         .Select(k => ((background ? 1 : 0) + k, k))];
 
     /// <inheritdoc/>

@@ -62,7 +62,7 @@ public sealed partial class GaussIrfDecayFit
     // the reused state as it was.
     int k = Check(decay, irf, guess, bounds, shift);
     DecayComponents.CheckShiftBounds(shift, shiftBounds);
-    var (free, coerce) = DecayComponents.CheckBeta(beta);
+    var (offset, boxed) = DecayComponents.CheckBeta(beta);
     int pieces = irf.Pieces;
     int d = GaussIrf.ParameterCount(pieces);
     // The observations are the bins when a layout is given, and there must be at least as many as
@@ -70,11 +70,11 @@ public sealed partial class GaussIrfDecayFit
     int obs = Check(bins, decay.Length, 2 + 2 * k);
     // The shape frame holds a background row only when the background is fitted. Under a fixed
     // offset the row is left out, so the inner count drops by one.
-    var shapes = Shapes(decay.Length, bins, pieces, k, !free);
+    var shapes = Shapes(decay.Length, bins, pieces, k, !offset);
     // For example, with 3 pieces the IRF takes ParameterCount(3) values. Those are followed by the
     // shift and then K lifetimes, so q = d + 1 + K.
     int q = d + 1 + k;               // the IRF, its shift, then the lifetimes
-    int inner = (free ? 0 : 1) + k;  // the amplitudes, with the background unless it is an offset
+    int inner = (offset ? 0 : 1) + k;  // the amplitudes, with the background unless it is an offset
     int m = inner + q;
     Buffers.Grow(ref _counts, obs);
     Buffers.Grow(ref _theta, q);
@@ -111,8 +111,8 @@ public sealed partial class GaussIrfDecayFit
 
     var outcome = _fit.RunPoisson(
       shapes, counts, theta, folded.AsSpan(0, inner), full, box, default(ReadOnlySpan<bool>), Over(bins, options), ct,
-      free ? DecayComponents.Offset(beta!.Lower[0], obs, bins) : null,
-      coerce ? DecayComponents.AmplitudeBox(beta!, inner) : null);
+      offset ? DecayComponents.Offset(beta!.Lower[0], obs, bins) : null,
+      boxed ? DecayComponents.AmplitudeBox(beta!, inner) : null);
 
     // Copying from d onward skips the pinned IRF values and keeps the shift and the lifetimes.
     theta.Slice(d).CopyTo(folded.AsSpan(inner));
@@ -125,12 +125,9 @@ public sealed partial class GaussIrfDecayFit
 
     // Under a fixed offset, the β slot is put back into the results at the given value. The layout
     // then matches the fitted-background case.
-    if (free)
+    if (offset)
     {
-      var (foldedBeta, freedBeta, coveredBeta) = DecayComponents.WithBeta(beta!.Lower[0], folded, freedTheta, covariance);
-      folded = foldedBeta;
-      freedTheta = freedBeta;
-      covariance = coveredBeta;
+      (folded, freedTheta, covariance) = DecayComponents.WithBeta(beta!.Lower[0], folded, freedTheta, covariance);
     }
 
     // Unbinned, the final cost is half the deviance. Binned, the cost is over bins, so the
@@ -244,7 +241,7 @@ public sealed partial class GaussIrfDecayFit
     // layout.
     int pieces = (theta.Length - k) / 4;
     int d = GaussIrf.ParameterCount(pieces);
-    var free = full.Fit(pieces, theta, true, true);
+    var outcome = full.Fit(pieces, theta, true, true);
     var (estimate, freed, covariance) = full.Solve(pieces, theta);
 
     int inner = 1 + k;
@@ -258,8 +255,8 @@ public sealed partial class GaussIrfDecayFit
     freed.AsSpan(inner + d).CopyTo(freedTheta.AsSpan(inner));
 
     var irf = new GaussIrf(theta.AsSpan(0, d));
-    double deviance = full.Binned ? Deviance(full.Decay, irf, folded) : 2 * free.FinalCost;
-    return Sorted(free, irf, folded, freedTheta, covariance, d, deviance);
+    double deviance = full.Binned ? Deviance(full.Decay, irf, folded) : 2 * outcome.FinalCost;
+    return Sorted(outcome, irf, folded, freedTheta, covariance, d, deviance);
   }
 
   /// <summary>
@@ -271,13 +268,13 @@ public sealed partial class GaussIrfDecayFit
     ArgumentNullException.ThrowIfNull(irf);
     if (!double.IsFinite(shift)) throw new ArgumentException("the shift is not finite", nameof(shift));
 
-    int widest = 0;
+    int heaviest = 0;
     // On a tie in weight, the earliest piece is kept.
     for (int piece = 1; piece < irf.Pieces; piece++)
-      if (irf.Weight(piece) > irf.Weight(widest)) widest = piece;
+      if (irf.Weight(piece) > irf.Weight(heaviest)) heaviest = piece;
 
     // For example, a breadth of 0.2 gives a reach of 1.0, so the box is the shift ± 1.0.
-    double reach = ShiftReach * irf.Sigma(widest);
+    double reach = ShiftReach * irf.Sigma(heaviest);
     double lower = shift - reach, upper = shift + reach;
     return new Bounds(new ReadOnlySpan<double>(in lower), new ReadOnlySpan<double>(in upper));
   }

@@ -18,20 +18,13 @@ internal readonly struct GaussIrfDecayLeft
   public GaussIrfDecayLeft(double mu, double sigma, double tau)
   {
     // The stored sign-flipped products let Eval use only one add and one multiply per term.
-    double muSigmaReciprocal = -mu;
-    double muSigmaReciprocalDoubled = -0.7071067811865476 / sigma;
+    x1 = -mu;
+    x2 = -0.7071067811865476 / sigma;
     var sigmaSquare = sigma * sigma;
-    double exponentSquareReciprocal = -0.5 / sigmaSquare;
-    double exponentReciprocal = -1 / sigma;
-    double sigmaTauRatio = sigma / tau;
-    double expErfcReciprocal = 0.7071067811865476 / sigma;
-    x1 = muSigmaReciprocal;
-    x2 = muSigmaReciprocalDoubled;
-    x3 = exponentSquareReciprocal;
-    x4 = exponentReciprocal;
-    x5 = sigmaTauRatio;
-    x6 = expErfcReciprocal;
-
+    x3 = -0.5 / sigmaSquare;
+    x4 = -1 / sigma;
+    x5 = sigma / tau;
+    x6 = 0.7071067811865476 / sigma;
   }
 
   public void Eval(Span<double> result, double t)

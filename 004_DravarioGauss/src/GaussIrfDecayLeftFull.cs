@@ -22,34 +22,21 @@ internal readonly struct GaussIrfDecayLeftFull
 
   public GaussIrfDecayLeftFull(double mu, double sigma, double tau)
   {
-    double muSigmaReciprocal = -mu;
-    double muSigmaReciprocalDoubled = -0.7071067811865476 / sigma;
+    x1 = -mu;
+    x2 = -0.7071067811865476 / sigma;
     var sigmaSquare = sigma * sigma;
-    double exponentSquareReciprocal = -0.5 / sigmaSquare;
-    double exponentReciprocal = -1 / sigma;
-    double sigmaTauRatio = sigma / tau;
-    double expErfcReciprocal = 0.7071067811865476 / sigma;
-    double expTau2 = -0.5 / tau;
-    double expDrv = -0.5 * sigma / tau;
-    double drvPart21 = 1 / tau;
-    var drv11 = 1 / sigma;
+    x3 = -0.5 / sigmaSquare;
+    x4 = -1 / sigma;
+    x5 = sigma / tau;
+    x6 = 0.7071067811865476 / sigma;
+    x7 = -0.5 / tau;
+    x8 = -0.5 * sigma / tau;
+    x9 = 1 / tau;
+    x10 = 1 / sigma;
     var drvSigma = -1 * sigma;
-    var drv12 = drvSigma / tau;
+    x11 = drvSigma / tau;
     var drvSigma12 = (tau*tau);
-    var drv12o = drvSigma / drvSigma12;
-
-    x1 = muSigmaReciprocal;
-    x2 = muSigmaReciprocalDoubled;
-    x3 = exponentSquareReciprocal;
-    x4 = exponentReciprocal;
-    x5 = sigmaTauRatio;
-    x6 = expErfcReciprocal;
-    x7 = expTau2;
-    x8 = expDrv;
-    x9 = drvPart21;
-    x10 = drv11;
-    x11 = drv12;
-    x12 = drv12o;
+    x12 = drvSigma / drvSigma12;
   }
 
   public void Eval(Span<double> result, double t)

@@ -28,47 +28,29 @@ internal readonly struct GaussIrfDecayLeftSecond
 
   public GaussIrfDecayLeftSecond(double mu, double sigma, double tau)
   {
-    double muSigmaReciprocal = -mu;
-    double muSigmaReciprocalDoubled = -0.7071067811865476 / sigma;
+    x1 = -mu;
+    x2 = -0.7071067811865476 / sigma;
     var sigmaSquare = sigma * sigma;
-    double exponentSquareReciprocal = -0.5 / sigmaSquare;
-    double exponentReciprocal = -1 / sigma;
-    double sigmaTauRatio = sigma / tau;
-    double expErfcReciprocal = 0.7071067811865476 / sigma;
-    double expTau2 = -0.5 / tau;
-    double expDrv = -0.5 * sigma / tau;
-    double drvPart21 = 1 / tau;
-    var drv11 = 1 / sigma;
+    x3 = -0.5 / sigmaSquare;
+    x4 = -1 / sigma;
+    x5 = sigma / tau;
+    x6 = 0.7071067811865476 / sigma;
+    x7 = -0.5 / tau;
+    x8 = -0.5 * sigma / tau;
+    x9 = 1 / tau;
+    x10 = 1 / sigma;
     var drvSigma = -1 * sigma;
-    var drv12 = drvSigma / tau;
+    x11 = drvSigma / tau;
     var drvSigma12 = (tau*tau);
-    var drv12o = drvSigma / drvSigma12;
-    var drv12Dv2 = 0.5 / drvSigma12;
+    x12 = drvSigma / drvSigma12;
+    x13 = 0.5 / drvSigma12;
     var drv12DvTau = drvSigma12 * tau;
-    var drv13o = drvSigma / drv12DvTau;
+    x14 = drvSigma / drv12DvTau;
     var drv2 = -1 * sigmaSquare;
     var drv22 = drvSigma12 * drvSigma12;
-    var drv22DevTau = drv2 / drv22;
-    var drvTau2 = 1 / (tau*tau);
-    var drv23o = (2 * sigma) / drv12DvTau;
-
-    x1 = muSigmaReciprocal;
-    x2 = muSigmaReciprocalDoubled;
-    x3 = exponentSquareReciprocal;
-    x4 = exponentReciprocal;
-    x5 = sigmaTauRatio;
-    x6 = expErfcReciprocal;
-    x7 = expTau2;
-    x8 = expDrv;
-    x9 = drvPart21;
-    x10 = drv11;
-    x11 = drv12;
-    x12 = drv12o;
-    x13 = drv12Dv2;
-    x14 = drv13o;
-    x15 = drv22DevTau;
-    x16 = drvTau2;
-    x17 = drv23o;
+    x15 = drv2 / drv22;
+    x16 = 1 / (tau*tau);
+    x17 = (2 * sigma) / drv12DvTau;
   }
 
   public void Eval(Span<double> result, double t)

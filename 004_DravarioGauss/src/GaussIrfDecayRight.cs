@@ -22,22 +22,14 @@ internal readonly struct GaussIrfDecayRight
 
   public GaussIrfDecayRight(double mu, double sigma, double tau)
   {
-    double muSigmaReciprocal = -mu;
-    double muSigmaReciprocalDoubled = -0.7071067811865476 / sigma;
-    double tauReciprocal = -1 / tau;
+    x1 = -mu;
+    x2 = -0.7071067811865476 / sigma;
+    x3 = -1 / tau;
     var sigmaSquare = sigma * sigma;
-    double halfSigmaSquareTauSquareRatio = 0.5 * sigmaSquare / (tau * tau);
-    double expErfcReciprocal = -1 / sigma;
-    double sigmaTauRatio = sigma / tau;
-    double expErfcDoubled = 0.7071067811865476 / sigma;
-    x1 = muSigmaReciprocal;
-    x2 = muSigmaReciprocalDoubled;
-    x3 = tauReciprocal;
-    x4 = halfSigmaSquareTauSquareRatio;
-    x5 = expErfcReciprocal;
-    x6 = sigmaTauRatio;
-    x7 = expErfcDoubled;
-
+    x4 = 0.5 * sigmaSquare / (tau * tau);
+    x5 = -1 / sigma;
+    x6 = sigma / tau;
+    x7 = 0.7071067811865476 / sigma;
   }
 
   public void Eval(Span<double> result, double t)

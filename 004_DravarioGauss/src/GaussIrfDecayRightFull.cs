@@ -25,39 +25,22 @@ internal readonly struct GaussIrfDecayRightFull
 
   public GaussIrfDecayRightFull(double mu, double sigma, double tau)
   {
-    double muSigmaReciprocal = -mu;
-    double muSigmaReciprocalDoubled = -0.7071067811865476 / sigma;
-    double tauReciprocal = -1 / tau;
+    x1 = -mu;
+    x2 = -0.7071067811865476 / sigma;
+    x3 = -1 / tau;
     var sigmaSquare = sigma * sigma;
-    double halfSigmaSquareTauSquareRatio = 0.5 * sigmaSquare / (tau * tau);
-    double expErfcReciprocal = -1 / sigma;
-    double sigmaTauRatio = sigma / tau;
-    double expErfcDoubled = 0.7071067811865476 / sigma;
-    double expTau2 = -0.5 / tau;
-    double sigmaExp = -0.5 / sigmaSquare;
-    double expDrv = -0.5 * sigma / tau;
-    double drvPart21 = 1 / tau;
-    var drv11 = 1 / sigma;
+    x4 = 0.5 * sigmaSquare / (tau * tau);
+    x5 = -1 / sigma;
+    x6 = sigma / tau;
+    x7 = 0.7071067811865476 / sigma;
+    x8 = -0.5 / tau;
+    x9 = -0.5 / sigmaSquare;
+    x10 = -0.5 * sigma / tau;
+    x11 = 1 / tau;
+    x12 = 1 / sigma;
     var drvSigma = -1 * sigma;
-    var drv12 = drvSigma / tau;
-    var drv12o = drvSigma / (tau*tau);
-    
-    
-    x1 = muSigmaReciprocal;
-    x2 = muSigmaReciprocalDoubled;
-    x3 = tauReciprocal;
-    x4 = halfSigmaSquareTauSquareRatio;
-    x5 = expErfcReciprocal;
-    x6 = sigmaTauRatio;
-    x7 = expErfcDoubled;
-    x8 = expTau2;
-    x9 = sigmaExp;
-    x10 = expDrv;
-    x11 = drvPart21;
-    x12 = drv11;
-    x13 = drv12;
-    x14 = drv12o;
-
+    x13 = drvSigma / tau;
+    x14 = drvSigma / (tau*tau);
   }
 
   public void Eval(Span<double> result, double t)

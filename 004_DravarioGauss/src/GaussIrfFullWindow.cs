@@ -149,39 +149,39 @@ internal sealed class GaussIrfFullWindow
             }
         }
 
-        var seen = new List<double>();
-        var summed = new List<double>();
+        var lifetimes = new List<double>();
+        var amplitudes = new List<double>();
         for (var k = 0; k < M; k++)
         {
-            var value = tail[1 + k];
-            var beta = tail[1 + M + k];
+            var amplitude = tail[1 + k];
+            var lifetime = tail[1 + M + k];
             // Components with no positive amplitude carry no mass and are dropped before merging.
-            if (value <= 0)
+            if (amplitude <= 0)
             {
                 continue;
             }
 
             // Lifetimes that compare exactly equal are merged by summing their amplitudes, so each
             // lifetime enters the read-off once.
-            var at = seen.IndexOf(beta);
+            var at = lifetimes.IndexOf(lifetime);
             if (at < 0)
             {
-                seen.Add(beta);
-                summed.Add(value);
+                lifetimes.Add(lifetime);
+                amplitudes.Add(amplitude);
                 continue;
             }
 
-            summed[at] += value;
+            amplitudes[at] += amplitude;
         }
 
-        if (seen.Count == 0)
+        if (lifetimes.Count == 0)
         {
             return null;
         }
 
         // Two passes: the first normalizes at the decay's peak channel, the second by the
         // moments of the first read.
-        var masses = new double[seen.Count];
+        var masses = new double[lifetimes.Count];
         var curve = new double[channels - 1];
         var where = new double[channels - 1];
 
@@ -194,8 +194,8 @@ internal sealed class GaussIrfFullWindow
                 // the peak channel's centre. For example, with the peak at 10, the tail at 30 and
                 // a lifetime of 5, the factor is exp(-3.9). Later passes use the previous read's
                 // moment instead.
-                var factor = read?.Moment(seen[i], tailStart) ?? Math.Exp((earliest + 0.5 - tailStart) / seen[i]);
-                masses[i] = summed[i] / factor;
+                var factor = read?.Moment(lifetimes[i], tailStart) ?? Math.Exp((earliest + 0.5 - tailStart) / lifetimes[i]);
+                masses[i] = amplitudes[i] / factor;
                 // A zero, negative, NaN or infinite mass makes the read-off fail as a whole.
                 if (!(masses[i] > 0) || double.IsInfinity(masses[i]))
                 {
@@ -203,7 +203,7 @@ internal sealed class GaussIrfFullWindow
                 }
             }
 
-            IrfReadOff.FromDecay(_decay, tail[0], masses, seen.ToArray(), curve, where);
+            IrfReadOff.FromDecay(_decay, tail[0], masses, lifetimes.ToArray(), curve, where);
 
             // The first pass places one piece; the second places all of them and reports
             // through the seam.
@@ -228,14 +228,14 @@ internal sealed class GaussIrfFullWindow
     /// scanned for its best box inside the pieces' clearance. Returns null when no box is
     /// worth a piece.
     /// </summary>
-    private double[]? Next(int was, double[] theta)
+    private double[]? Next(int pieces, double[] theta)
     {
         var channels = _decay.Length;
         var M = _components;
-        var has = GaussIrf.ParameterCount(was);
+        var has = GaussIrf.ParameterCount(pieces);
 
         var curve = new double[channels];
-        Expected(was, theta, curve);
+        Expected(pieces, theta, curve);
 
         var loss = new double[channels];
         for (var i = 0; i < channels; i++)
@@ -248,25 +248,25 @@ internal sealed class GaussIrfFullWindow
 
         // Boxes whose score falls below 5 are not worth a piece, and the walk stops. The scan
         // width is twice the widest allowed spread, capped at 512 channels.
-        if (BoxScan.Best(loss, curve, box.First - 0.5, box.Last - 0.5, (int)Math.Min(512.0, 2.0 * box.Widest),
-                out var mu0, out var width, out var amplitude) < 5.0)
+        if (BoxScan.Best(loss, curve, box.First - 0.5, box.Last - 0.5, (int)Math.Min(BoxScan.Widest, 2.0 * box.Widest),
+                out var mu0, out var width, out var amplitude) < IrfCurveSeed.Significant)
         {
             return null;
         }
 
-        var IsA = new GaussIrf(theta.AsSpan(0, has));
-        var lifetimes = was + 1;
-        var TheirA = new double[GaussIrf.ParameterCount(lifetimes) + 1 + M];
+        var irf = new GaussIrf(theta.AsSpan(0, has));
+        var grown = pieces + 1;
+        var next = new double[GaussIrf.ParameterCount(grown) + 1 + M];
 
         // The previous pieces keep their values.
-        for (var i = 0; i < was; i++)
+        for (var i = 0; i < pieces; i++)
         {
-            TheirA[GaussIrf.MuAt(lifetimes, i)] = IsA.Mu(i);
-            TheirA[GaussIrf.SigmaAt(lifetimes, i)] = IsA.Sigma(i);
-            TheirA[GaussIrf.TauAt(lifetimes, i)] = IsA.Tau(i);
+            next[GaussIrf.MuAt(grown, i)] = irf.Mu(i);
+            next[GaussIrf.SigmaAt(grown, i)] = irf.Sigma(i);
+            next[GaussIrf.TauAt(grown, i)] = irf.Tau(i);
             if (i > 0)
             {
-                TheirA[GaussIrf.WeightAt(lifetimes, i)] = IsA.Weight(i);
+                next[GaussIrf.WeightAt(grown, i)] = irf.Weight(i);
             }
         }
 
@@ -276,19 +276,19 @@ internal sealed class GaussIrfFullWindow
 
         // Centring the Gaussian in the box puts mu at the box start plus half the width minus half
         // sigma. For example, a box from 20 of width 6 gives sigma 3 and mu 21.5.
-        TheirA[GaussIrf.MuAt(lifetimes, was)] = mu0 + 0.5 * width - 0.5 * sigma;
-        TheirA[GaussIrf.SigmaAt(lifetimes, was)] = sigma;
+        next[GaussIrf.MuAt(grown, pieces)] = mu0 + 0.5 * width - 0.5 * sigma;
+        next[GaussIrf.SigmaAt(grown, pieces)] = sigma;
 
         // Its lifetime is no longer than its spread or half the tails; its weight follows
         // the box's amplitude relative to the current fit's.
-        TheirA[GaussIrf.TauAt(lifetimes, was)] = Math.Min(sigma, 0.5 * _tails);
+        next[GaussIrf.TauAt(grown, pieces)] = Math.Min(sigma, 0.5 * _tails);
         // The weight is scaled against the current fit's summed amplitudes beyond the first and
         // floored at 1e-4, so the new piece never starts at zero weight.
-        TheirA[GaussIrf.WeightAt(lifetimes, was)] = Math.Max(1e-4, amplitude * IsA.TotalWeight / Amplitude(was, theta));
+        next[GaussIrf.WeightAt(grown, pieces)] = Math.Max(1e-4, amplitude * irf.TotalWeight / Amplitude(pieces, theta));
 
         // The shift and lifetimes follow the grown instrument block unchanged.
-        theta.AsSpan(has).CopyTo(TheirA.AsSpan(GaussIrf.ParameterCount(lifetimes)));
-        return TheirA;
+        theta.AsSpan(has).CopyTo(next.AsSpan(GaussIrf.ParameterCount(grown)));
+        return next;
     }
 
     public FitOutcome Fit(int pieces, Span<double> theta, bool free, bool taus)
@@ -341,8 +341,8 @@ internal sealed class GaussIrfFullWindow
         }
 
         var model = Projection(pieces);
-        var box_ = new Bounds(lower, upper);
-        return LevenbergMarquardt.Minimize(model, theta, box_, GaussIrfDecayFit.Over(_bins, _options), _ct);
+        var bounds = new Bounds(lower, upper);
+        return LevenbergMarquardt.Minimize(model, theta, bounds, GaussIrfDecayFit.Over(_bins, _options), _ct);
     }
 
     public void Expected(int pieces, double[] theta, Span<double> g)
@@ -363,7 +363,7 @@ internal sealed class GaussIrfFullWindow
         return amplitudes[1..].ToArray().Sum();
     }
 
-    public (double[] beta, double[] error, double[] correlation) Solve(int pieces, double[] theta)
+    public (double[] amplitudes, double[] error, double[] covariance) Solve(int pieces, double[] theta)
     {
         var vp = Projection(pieces);
         vp.Evaluate(theta, new double[vp.Residuals]);
@@ -378,18 +378,18 @@ internal sealed class GaussIrfFullWindow
 
         // The shift's coordinate: after the background, the amplitudes and the
         // instrument's parameters.
-        var free = new bool[N];
-        // Only the shift is marked free, so the errors and correlations are worked out for the
-        // shift alone.
-        free[1 + M + has] = true;
+        var held = new bool[N];
+        // Only the shift is marked held, as the fit holds it, so its error and covariances are
+        // left out as NaN.
+        held[1 + M + has] = true;
 
-        // The errors and correlations follow from the information matrix.
+        // The errors and covariance follow from the information matrix.
         var error = new double[N];
-        Covariance.ErrorsFromInformation(fisher, free, error, epsilon);
+        Covariance.ErrorsFromInformation(fisher, held, error, epsilon);
 
-        var correlation = new double[N * N];
-        Covariance.FromInformation(fisher, free, correlation.AsSpan().AsSpan2D(N, N), epsilon);
-        return (vp.Amplitudes.ToArray(), error, correlation);
+        var covariance = new double[N * N];
+        Covariance.FromInformation(fisher, held, covariance.AsSpan().AsSpan2D(N, N), epsilon);
+        return (vp.Amplitudes.ToArray(), error, covariance);
     }
 
     // With a bin set the counts are rebinned onto it and the shapes built for its windows.

@@ -145,7 +145,7 @@ public static class GaussIrfJointFit
         // The seed follows the window layout: the instrument's parameters, the shift, then the
         // exponential terms.
         var seed = new double[has + 1 + terms];
-        ((ReadOnlySpan<double>)irf.Parameters).CopyTo(seed);
+        irf.Parameters.CopyTo(seed);
         seed[has] = shift;
         guess.CopyTo(seed.AsSpan(has + 1));
         var frozen = new bool[has + 1 + terms];

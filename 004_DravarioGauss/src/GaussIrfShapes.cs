@@ -250,7 +250,7 @@ public sealed class GaussIrfShapes : ISeparableModel
     /// and its derivatives to the component's rows: the difference of the two
     /// decays where the lifetime and the tail are apart, its expansion within Near.
     /// </summary>
-    private void Component(int k, int l, double alpha, double total, double tau,
+    private void Component(int k, int l, double alpha, double total, double lifetime,
                            double mu, double sigma, double tail, ReadOnlySpan<double> r,
                            ReadOnlySpan2D<double> dr, Span<double> phi, Span<double> rows)
     {
@@ -258,11 +258,11 @@ public sealed class GaussIrfShapes : ISeparableModel
         bool adjoint = !rows.IsEmpty;
         // A relative gap of 0 would divide by zero below; within Near the difference quotient is
         // replaced by its expansion around the mean of the two decays.
-        double delta = tau - tail, gap = Math.Abs(delta) / Math.Max(tau, tail);
+        double delta = lifetime - tail, gap = Math.Abs(delta) / Math.Max(lifetime, tail);
         bool near = gap <= Near, inner = gap <= Inner;
         var l0 = MemoryExtensions.AsSpan(_l, 0, bins);
         var dl = Rows(_dl, Tier(adjoint, gap), bins);
-        Sweep(new GaussIrfDecay(mu, sigma, tau), l0, dl);
+        Sweep(new GaussIrfDecay(mu, sigma, lifetime), l0, dl);
         var ph = phi.Slice(l * bins, bins);
         Span<double> dmu = default, dsigma = default, dtau = default, dshift = default, dlifetime = default, dw = default;
         if (adjoint)
@@ -278,14 +278,14 @@ public sealed class GaussIrfShapes : ISeparableModel
         for (int b = 0; b < bins; b++)
         {
             double gm = l0[b], rj = r[b];
-            double value, darea = 0, dsm = 0, dst = 0, dlf = 0;
+            double value, dtail = 0, dsm = 0, dst = 0, dlf = 0;
             if (near)
             {
                 // These add each decay's derivative against its own time constant, times that
                 // constant, to the decay.
-                double g2  = gm + tau  * dl[E2, b];
+                double g2  = gm + lifetime * dl[E2, b];
                 double t2  = rj + tail * dr[E2, b];
-                double d2  = 2 * dl[E2, b] + tau  * dl[E5, b];
+                double d2  = 2 * dl[E2, b] + lifetime * dl[E5, b];
                 double d2t = 2 * dr[E2, b] + tail * dr[E5, b];
                 // The second-order term is centred between the two decays, so the value stays
                 // symmetric in the lifetime and the tail.
@@ -297,24 +297,24 @@ public sealed class GaussIrfShapes : ISeparableModel
                     // derivatives stands in for the quotient.
                     double e = inner ? 0.25 * (d2 + d2t) : 0.5 * (g2 - t2) / delta;
                     dlf = e + dd;
-                    darea = e - dd;
+                    dtail = e - dd;
                     if (inner)
                     {
-                        dsm = 0.5 * (dl[E0, b] + tau  * dl[E3, b] + dr[E0, b] + tail * dr[E3, b]);
-                        dst = 0.5 * (dl[E1, b] + tau  * dl[E4, b] + dr[E1, b] + tail * dr[E4, b]);
+                        dsm = 0.5 * (dl[E0, b] + lifetime * dl[E3, b] + dr[E0, b] + tail * dr[E3, b]);
+                        dst = 0.5 * (dl[E1, b] + lifetime * dl[E4, b] + dr[E1, b] + tail * dr[E4, b]);
                     }
-                    else { dsm = (tau * dl[E0, b] - tail * dr[E0, b]) / delta; dst = (tau * dl[E1, b] - tail * dr[E1, b]) / delta; }
+                    else { dsm = (lifetime * dl[E0, b] - tail * dr[E0, b]) / delta; dst = (lifetime * dl[E1, b] - tail * dr[E1, b]) / delta; }
                 }
             }
             else
             {
-                value = (tau * gm - tail * rj) / delta;
+                value = (lifetime * gm - tail * rj) / delta;
                 if (adjoint)
                 {
-                    dsm = (tau * dl[E0, b] - tail * dr[E0, b]) / delta;
-                    dst = (tau * dl[E1, b] - tail * dr[E1, b]) / delta;
-                    dlf = (gm + tau  * dl[E2, b] - value) / delta;
-                    darea = (value - rj - tail * dr[E2, b]) / delta;
+                    dsm = (lifetime * dl[E0, b] - tail * dr[E0, b]) / delta;
+                    dst = (lifetime * dl[E1, b] - tail * dr[E1, b]) / delta;
+                    dlf = (gm + lifetime * dl[E2, b] - value) / delta;
+                    dtail = (value - rj - tail * dr[E2, b]) / delta;
                 }
             }
             // Values below zero from rounding are cut off, and the weight rows use the same cut
@@ -326,7 +326,7 @@ public sealed class GaussIrfShapes : ISeparableModel
                 // shift, lifetime and weight rows add over pieces.
                 dmu[b]    = alpha * dsm;
                 dsigma[b] = alpha * dst;
-                dtau[b]   = alpha * darea;
+                dtau[b]   = alpha * dtail;
                 dshift[b] += alpha * dsm;
                 dlifetime[b] += alpha * dlf;
                 if (k > 0) dw[b] += Math.Max(0, value) / total;

@@ -56,13 +56,13 @@ public sealed class GaussianModel : IModel {
 /// <summary><c>(Erf((x3 − i)·x2) − Erf((x1 − i)·x2))·x4</c> for bin <c>i</c>.</summary>
 internal readonly struct GaussianY {
     private readonly double x1, x2, x3, x4;
-    public GaussianY(double mu, double sigma, double n, double hh) {
+    public GaussianY(double mu, double sigma, double n, double total) {
         // 0.7071067811865476 is 1/√2, so Erf((x − μ)/(σ√2)) is the Gaussian's cumulative form; a =
         // μ − 1 shifts the lower bin edge by one unit.
         double a = -1 * 1 + mu, b = 0.7071067811865476 / sigma, c = MathX.Erf(0.7071067811865476 * mu / sigma), d = -1 * n;
         // h scales the erf difference over [0, n) to the total; if that difference is zero, as
         // with μ far outside the range, h is infinite or NaN.
-        double e = mu + d, f = MathX.Erf(0.7071067811865476 * e / sigma), g = -1 * f + c, h = hh / g;
+        double e = mu + d, f = MathX.Erf(0.7071067811865476 * e / sigma), g = -1 * f + c, h = total / g;
         x1 = a;
         x2 = b;
         x3 = mu;
@@ -79,13 +79,13 @@ internal readonly struct GaussianY {
 /// <summary><see cref="GaussianY"/> with its <c>d/dμ</c> and <c>d/dσ</c>.</summary>
 internal readonly struct GaussianYFull {
     private readonly double x1, x2, x3, x4, x5, x6, x7, x8, x9, x10, x11;
-    public GaussianYFull(double mu, double sigma, double n, double hh) {
+    public GaussianYFull(double mu, double sigma, double n, double total) {
         double a = -1 * 1 + mu, b = 0.7071067811865476 / sigma, c = MathX.Erf(0.7071067811865476 * mu / sigma), d = -1 * n;
-        double e = mu + d, f = MathX.Erf(0.7071067811865476 * e / sigma), g = -1 * f + c, h = hh / g, i = mu * mu;
+        double e = mu + d, f = MathX.Erf(0.7071067811865476 * e / sigma), g = -1 * f + c, h = total / g, i = mu * mu;
         // 0.7978845608028654 is √(2/π), the factor of the erf derivative, 2/√π, taken together
         // with the 1/√2 of the argument.
         double aj = -0.5 * i, j = sigma * sigma, k = Math.Exp(aj / j), ar = 0.7978845608028654 * k / sigma, l = e * e;
-        double m = Math.Exp(-0.5 * l / j), o = -0.7978845608028654 * m / sigma, @as = ar + o, p = -1 * hh;
+        double m = Math.Exp(-0.5 * l / j), o = -0.7978845608028654 * m / sigma, @as = ar + o, p = -1 * total;
         // r is the derivative of the normalization h = total/g with respect to μ, that is
         // −total·g′/g².
         double at = @as * p, q = g * g, r = at / q, s = -0.5 / j, t = -0.7978845608028654 / sigma;
@@ -146,7 +146,7 @@ public sealed partial class GaussianFit {
         if (!(total >= 0)) throw new ArgumentOutOfRangeException(nameof(total), total, "must be >= 0");
         var model = new GaussianModel(output.Length, total);
         Span<double> p = stackalloc double[] { mu, sigma };
-        ((IModel)model).Evaluate(p, output);
+        model.Evaluate(p, output);
     }
 
     /// <summary>

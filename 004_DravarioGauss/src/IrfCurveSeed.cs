@@ -59,7 +59,7 @@ internal static class IrfCurveSeed
         else
         {
             if (!(BoxScan.Best(window, variance.AsSpan(lo, length), 0, length - 1,
-                               512, out int best, out int gap, out double value) > 0)) return null;
+                               BoxScan.Widest, out int best, out int gap, out double value) > 0)) return null;
             // A box from best spanning gap bins is centred at best + 0.5 + gap / 2, with half its
             // span as width.
             first = [Math.Max(area, value), best + 0.5 + 0.5 * gap, Math.Max(0.5, 0.5 * gap), Tail];
@@ -73,9 +73,9 @@ internal static class IrfCurveSeed
         for (int x = 1; ; x++)
         {
             // later pieces are held inside the first piece's box
-            var npcs = new IModel[x];
-            for (int k = 0; k < x; k++) npcs[k] = new GaussIrfDecayTerm(length + 1);
-            var pa = new EdgeMeanModel(new SumModel(npcs));
+            var terms = new IModel[x];
+            for (int k = 0; k < x; k++) terms[k] = new GaussIrfDecayTerm(length + 1);
+            var mixture = new EdgeMeanModel(new SumModel(terms));
             var lower = new double[4 * x];
             var upper = new double[4 * x];
             for (int k = 0; k < x; k++)
@@ -89,7 +89,7 @@ internal static class IrfCurveSeed
 
             // A copy of the parameters from before the fit, since the fit overwrites first.
             var square = (double[])first.Clone();
-            var fit = model.RunLeastSquares(pa, window, first, new double[4 * x], windowSigma,
+            var fit = model.RunLeastSquares(mixture, window, first, new double[4 * x], windowSigma,
                 new Bounds(lower, upper), options, ct);
             if (fit.Outcome.Termination == Termination.Failure)
             {
@@ -105,7 +105,7 @@ internal static class IrfCurveSeed
             if (x == 1) hull = new PieceBox(first[1], Math.Max(first[2], LeastSigma));
             placed?.Invoke(x, fit.Outcome);
             if (x == pieces) break;
-            pa.Evaluate(first, fitted);
+            mixture.Evaluate(first, fitted);
             for (int k = 0; k < length; k++) residual[k] = window[k] - fitted[k];
 
             // the next piece, from the strongest box of the residual, if it stands out

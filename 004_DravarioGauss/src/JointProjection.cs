@@ -251,7 +251,7 @@ public sealed class JointProjection : IReducedFunction
             w.Take(this);
             int from = chunk * Chunk, to = Math.Min(n, from + Chunk);
             var information = w.Information.AsSpan(0, s * s).AsSpan2D(s, s);
-            var errors_ = w.Errors.AsSpan(0, s);
+            var modelErrors = w.Errors.AsSpan(0, s);
 
             for (int i = from; i < to; i++)
             {
@@ -259,22 +259,22 @@ public sealed class JointProjection : IReducedFunction
 
                 var map = _a.AsSpan(i * s, s);
                 var ordered = amplitudes.AsSpan(i * s, s);
-                var spot = errors.AsSpan(i * s, s);
+                var orderedErrors = errors.AsSpan(i * s, s);
 
                 for (int j = 0; j < s; j++)
                     ordered[j] = map[permutation[j]];
 
                 // Skipped and excluded histograms keep their copied amplitudes but get NaN errors,
                 // since no information is built for them.
-                if (_state[i] != Live) { spot.Fill(double.NaN); continue; }
+                if (_state[i] != Live) { orderedErrors.Fill(double.NaN); continue; }
 
                 w.Solver.Fisher(map, information);
                 // Errors are computed in the model's shape order and only then permuted, so the
                 // Fisher matrix lines up with the solver's shapes.
-                Covariance.ErrorsFromInformation(information, default, errors_);
+                Covariance.ErrorsFromInformation(information, default, modelErrors);
 
                 for (int j = 0; j < s; j++)
-                    spot[j] = errors_[permutation[j]];
+                    orderedErrors[j] = modelErrors[permutation[j]];
             }
         });
 
@@ -479,20 +479,20 @@ public sealed class JointProjection : IReducedFunction
             cross.Clear();
             gram.Clear();
 
-            bool caught = true;
+            bool finite = true;
             for (int m = 0; m < bins; m++)
             {
                 var shape = shapes.Col(m);
-                double reduced = 0;
-                for (int j = 0; j < s; j++) reduced += map[j] * shape[j];
+                double expected = 0;
+                for (int j = 0; j < s; j++) expected += map[j] * shape[j];
 
                 var (value, _, weight) =
-                    ProjectionKernel.Bin(counts[m], reduced, shape, derivatives.Col(m), terms,
+                    ProjectionKernel.Bin(counts[m], expected, shape, derivatives.Col(m), terms,
                         map, freeIndex[..nf], fisher: true,
                         column, free[..nf], gram, cross);
                 // A NaN bin value makes this histogram's contribution unusable, so it is excluded
                 // rather than letting NaN reach the shared curvature.
-                if (double.IsNaN(value)) { caught = false; break; }
+                if (double.IsNaN(value)) { finite = false; break; }
 
                 for (int j = 0; j < k; j++)
                 {
@@ -508,7 +508,7 @@ public sealed class JointProjection : IReducedFunction
 
             // Exclusion here takes effect from the next trial on; the histogram simply adds
             // nothing to this curvature.
-            if (!caught) { Exclude(i, _outcomes[i] with { Termination = Termination.Failure }); continue; }
+            if (!finite) { Exclude(i, _outcomes[i] with { Termination = Termination.Failure }); continue; }
 
             // Project the amplitude subspace out of the curvature: the cross-shape curvature
             // reaches A⁻¹ too, not only the diagonal error.

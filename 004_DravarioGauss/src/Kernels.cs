@@ -54,31 +54,31 @@ internal static class ProjectionKernel
     /// Fold one bin into the normal equations: the bin's deviance residual, its weight, and its
     /// contributions to the free-amplitude block and the cross block.
     /// </summary>
-    public static (double Value, double G, double D) Bin(
+    public static (double Value, double Slope, double Weight) Bin(
         int count, double g, ReadOnlySpan<double> phi, ReadOnlySpan<double> dphi, ReadOnlySpan<(int, int)> pairs,
         ReadOnlySpan<double> a, ReadOnlySpan<int> free, bool fisher, Span<double> column, Span<double> freeColumn,
         Span2D<double> gram, Span2D<double> cross)
     {
-        var (value, reciprocal) = PoissonDeviance.Residual(count, g);
-        // Under the Fisher option each bin is weighted by 1/(g·reciprocal²); with a zero
-        // reciprocal the weight is zero, so that bin adds nothing to either block.
-        var d = fisher ? (reciprocal != 0 ? 1 / (g * reciprocal * reciprocal) : 0) : 1.0;
+        var (value, slope) = PoissonDeviance.Residual(count, g);
+        // Under the Fisher option each bin is weighted by 1/(g·slope²); with a zero
+        // slope the weight is zero, so that bin adds nothing to either block.
+        var d = fisher ? (slope != 0 ? 1 / (g * slope * slope) : 0) : 1.0;
 
         // The column is reused from bin to bin, so it is cleared here; several pairs may add into
         // the same parameter slot.
         column.Clear();
         for (var q = 0; q < pairs.Length; q++)
         {
-            var (l, inv) = pairs[q];
-            column[inv] += a[l] * dphi[q];
+            var (shape, parameter) = pairs[q];
+            column[parameter] += a[shape] * dphi[q];
         }
-        // Derivatives are scaled by the same reciprocal as the residual, matching the Jacobian of
+        // Derivatives are scaled by the residual's slope, matching the Jacobian of
         // the deviance residual.
-        for (var k = 0; k < column.Length; k++) column[k] *= reciprocal;
+        for (var k = 0; k < column.Length; k++) column[k] *= slope;
 
         for (var j = 0; j < free.Length; j++)
         {
-            freeColumn[j] = reciprocal * phi[free[j]];
+            freeColumn[j] = slope * phi[free[j]];
             var dj = d * freeColumn[j];
             // Only the lower triangle (i ≤ j) of the free-amplitude block is accumulated; the
             // upper triangle is left untouched.
@@ -91,7 +91,7 @@ internal static class ProjectionKernel
             for (var j = 0; j < free.Length; j++) cross[k, j] += dk * freeColumn[j];
         }
 
-        return (value, reciprocal, d);
+        return (value, slope, d);
     }
 }
 

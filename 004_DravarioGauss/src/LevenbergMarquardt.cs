@@ -82,7 +82,7 @@ public sealed class LevenbergMarquardt
         var cur = _x.AsSpan(0, p); var trial = _trial.AsSpan(0, p);
         x.CopyTo(cur); Project(cur, lower, upper);
         var scale = _scale.AsSpan(0, p);
-        var g = _g.AsSpan(0, p); var dflag = _d.AsSpan(0, p);
+        var g = _g.AsSpan(0, p); var diagonal = _d.AsSpan(0, p);
         var step = _step.AsSpan(0, p); var delta = _delta.AsSpan(0, p);
         // Without bounds active stays empty, and the solver receives a default span.
         var active = bounds is null ? default : _active.AsSpan(0, p);
@@ -95,7 +95,7 @@ public sealed class LevenbergMarquardt
         // The scaling reads the first Jacobian or curvature before Accept scales it in place, so
         // this order is required.
         Scaling(o.JacobiScaling, scale);
-        Accept(scale, g, dflag, solver, parallel);
+        Accept(scale, g, diagonal, solver, parallel);
 
         Activate(cur, g, lower, upper, active);
         double damping = o.InitialDamping, rise = 2;
@@ -112,7 +112,7 @@ public sealed class LevenbergMarquardt
             double decrease = 0, gain = 0, distance = 0;
             bool accepted = false;
 
-            if (solver.Solve(dflag, damping, g, active, step))
+            if (solver.Solve(diagonal, damping, g, active, step))
             {
                 // Map the scaled step back to parameters and clamp at the bound
                 for (int i = 0; i < p; i++) { delta[i] = scale[i] * step[i]; trial[i] = cur[i] + delta[i]; }
@@ -138,7 +138,7 @@ public sealed class LevenbergMarquardt
                     predicted = 0;
                     // For an unclamped step, (D·lambda + H)·step = -g gives the model decrease
                     // 0.5·step·(lambda·D·step - g) without applying the curvature again.
-                    for (int i = 0; i < p; i++) predicted += step[i] * (damping * dflag[i] * step[i] - g[i]);
+                    for (int i = 0; i < p; i++) predicted += step[i] * (damping * diagonal[i] * step[i] - g[i]);
                     predicted *= 0.5;
                 }
 
@@ -181,7 +181,7 @@ public sealed class LevenbergMarquardt
                     // Only the derivative buffers are wanted here; the cost at this point is
                     // already fTrial.
                     Differentiate(cur, loss); evaluations++;
-                    Accept(scale, g, dflag, solver, parallel);
+                    Accept(scale, g, diagonal, solver, parallel);
                     Activate(cur, g, lower, upper, active);
                     gradient = GradientNorm(cur, g, scale, lower, upper);
                     if (Math.Abs(decrease) <= o.FunctionTolerance * cost || gradient <= o.GradientTolerance)
@@ -334,7 +334,7 @@ public sealed class LevenbergMarquardt
     {
         if (loss is null) return 0.5 * MathX.Dot(r, r);
         double c = 0;
-        foreach (var v in r) c += loss.Evaluate(v * v).Item1;
+        foreach (var v in r) c += loss.Evaluate(v * v).Value;
         return 0.5 * c;
     }
     /// <summary>Turns linear residuals and Jacobian into those of the loss</summary>

@@ -446,17 +446,17 @@ public sealed class LifetimeSpectrumFit
         var basis = _basis.AsSpan(..(_p * _t)).AsSpan2D(_p, _t);
         // Alone at v: the shape sum plus alpha log(v/m) less sum n·y/(g + (v - at)·y). This is the
         // gradient along component j as if g had been recomputed at v.
-        double entropy = _sums[j] + (alpha * Math.Log(v / _m[j])), delta = v - at;
+        double gradient = _sums[j] + (alpha * Math.Log(v / _m[j])), delta = v - at;
         for (int b = 0; b < _t; b++)
         {
             double y = basis[j, b];
             if (y > 0 && _n[b] > 0)
             {
-                entropy -= _n[b] * y / (g[b] + (delta * y));
+                gradient -= _n[b] * y / (g[b] + (delta * y));
             }
         }
 
-        return entropy;
+        return gradient;
     }
 
     /// <summary>The direction Newton takes on, packing its solution into the steps and paths.</summary>
@@ -606,7 +606,7 @@ public sealed class LifetimeSpectrumFit
         return true;
     }
 
-    /// <summary>One lower-triangle entry of a dense row-major (k, k) Hessian read in either order.</summary>
+    /// <summary>One lower-triangle entry of a dense column-major (k, k) Hessian read in either order.</summary>
     private static double Lower(Span2D<double> h, int r, int c) => r < c ? h[c, r] : h[r, c];
 
     /// <summary>Where the point is when the step is taken to the fraction t.</summary>
@@ -656,7 +656,7 @@ public sealed class LifetimeSpectrumFit
         {
             // Bins with no counts add no curvature. Their Poisson term is linear in g, and the
             // weight n/g² also avoids dividing by a zero g.
-            weights[t] = _n[t] > 0 ? (double)_n[t] / (g[t] * g[t]) : 0;
+            weights[t] = _n[t] > 0 ? _n[t] / (g[t] * g[t]) : 0;
         }
 
         var basis = _basis.AsSpan(..(_p * _t)).AsSpan2D(_p, _t);
@@ -673,10 +673,10 @@ public sealed class LifetimeSpectrumFit
 
         if (_p > _k)
         {
-            double rate = hessian[_k, _k];
+            double curvature = hessian[_k, _k];
             // The flat component is scaled by the inverse root of its curvature, so its scaled
             // diagonal is 1. With no curvature the scale is 1.
-            _scale[_k] = rate > 0 ? 1 / Math.Sqrt(rate) : 1;
+            _scale[_k] = curvature > 0 ? 1 / Math.Sqrt(curvature) : 1;
 
             // A flat component at zero that would not grow stays out of the solve.
             if (x[_k] == 0 && _gradient[_k] >= 0)
@@ -726,17 +726,17 @@ public sealed class LifetimeSpectrumFit
         var g = _g.AsSpan(.._t);
 
         CholeskyInverse(factor, inverse);
-        double skeleton = 0;
+        double trace = 0;
         for (int i = 0; i < _k; i++)
         {
-            skeleton += inverse[i, i];
+            trace += inverse[i, i];
         }
 
-        double weak = 0;
+        double logDeterminant = 0;
         for (int i = 0; i < _q; i++)
         {
             // log det of the scaled Hessian is twice the sum of the log Cholesky diagonals.
-            weak += 2 * Math.Log(factor[i, i]);
+            logDeterminant += 2 * Math.Log(factor[i, i]);
         }
 
         point.Entropy = Entropy(x);
@@ -744,11 +744,11 @@ public sealed class LifetimeSpectrumFit
         point.Deviance = 2 * likelihood;
         // Good measurements are k - alpha·trace of the grid block of the inverse scaled Hessian.
         // Each well-determined component adds close to 1.
-        point.Good = _k - (alpha * skeleton);
+        point.Good = _k - (alpha * trace);
 
         // Log evidence: alpha·S minus the misfit, plus (k/2)log alpha, minus half the log
         // determinant. The flat scale's logarithm converts its scaled determinant entry back.
-        point.Evidence = (alpha * point.Entropy) - likelihood + (0.5 * _k * Math.Log(alpha)) - (0.5 * weak)
+        point.Evidence = (alpha * point.Entropy) - likelihood + (0.5 * _k * Math.Log(alpha)) - (0.5 * logDeterminant)
             + (_q > _k ? Math.Log(_scale[_k]) : 0);
         point.Solved = true;
     }
@@ -846,7 +846,7 @@ public sealed class LifetimeSpectrumFit
                     return double.PositiveInfinity;
                 }
 
-                double deviance = PoissonDeviance.Residual((int)n, g[t]).Item1;
+                double deviance = PoissonDeviance.Residual((int)n, g[t]).Residual;
                 // The misfit is half the squared deviance residual, so twice the misfit is the
                 // Poisson deviance reported as Deviance.
                 misfit += 0.5 * deviance * deviance;
@@ -859,16 +859,16 @@ public sealed class LifetimeSpectrumFit
     /// <summary>The entropy of the grid components against their defaults m; m must be positive.</summary>
     private double Entropy(ReadOnlySpan<double> x)
     {
-        double omega = 0;
+        double entropy = 0;
         for (int i = 0; i < _k; i++)
         {
             double m = _m[i];
             // Skilling entropy: x - m - x log(x/m). It is zero at x = m and negative elsewhere, so
             // m must be positive.
-            omega += x[i] - m - (x[i] * Math.Log(x[i] / m));
+            entropy += x[i] - m - (x[i] * Math.Log(x[i] / m));
         }
 
-        return omega;
+        return entropy;
     }
 
     /// <summary>The total gradient: likelihood plus regularization term.</summary>
@@ -958,11 +958,11 @@ public sealed class LifetimeSpectrumFit
         double mass = 0;
         for (int i = 0; i < k; i++)
         {
-            double length = Math.Log(lifetimes[Math.Max(0, i - 1)]);
+            double lower = Math.Log(lifetimes[Math.Max(0, i - 1)]);
             double upper = Math.Log(lifetimes[Math.Min(k - 1, i + 1)]);
             // The default is the log-lifetime width each grid point covers. For example, three
             // points at log 0, 1, 3 give widths 1, 1.5 and 2 before normalization.
-            _m[i] = k == 1 ? 1 : (i == 0 || i == k - 1 ? upper - length : (upper - length) / 2);
+            _m[i] = k == 1 ? 1 : (i == 0 || i == k - 1 ? upper - lower : (upper - lower) / 2);
             mass += _m[i] * sums[i];
         }
 

@@ -123,9 +123,7 @@ public readonly struct LifetimeSpectrumFitResult {
 	/// <param name="from">The lower lifetime.</param>
 	/// <param name="to">The upper lifetime.</param>
 	public (double, double) Integral ( double from, double to ) {
-		var tie = Range( from, to );
-		int lo = tie.Item1;
-		int hi = tie.Item2;
+		var (lo, hi) = Range( from, to );
 		return IntegralOver( lo, hi );
 	}
 
@@ -136,9 +134,7 @@ public readonly struct LifetimeSpectrumFitResult {
 	/// <param name="from">The lower lifetime.</param>
 	/// <param name="to">The upper lifetime.</param>
 	public (double, double) Fraction ( double from, double to ) {
-		var tie = Range( from, to );
-		int lo = tie.Item1;
-		int hi = tie.Item2;
+		var (lo, hi) = Range( from, to );
 		return FractionOver( lo, hi );
 	}
 
@@ -151,9 +147,7 @@ public readonly struct LifetimeSpectrumFitResult {
 	/// <param name="from">The lower lifetime.</param>
 	/// <param name="to">The upper lifetime.</param>
 	public (double, double) MeanLifetime ( double from, double to ) {
-		var tie = Range( from, to );
-		int lo = tie.Item1;
-		int hi = tie.Item2;
+		var (lo, hi) = Range( from, to );
 		return MeanLifetimeOver( lo, hi );
 	}
 
@@ -166,9 +160,7 @@ public readonly struct LifetimeSpectrumFitResult {
 	/// <param name="from">The lower lifetime.</param>
 	/// <param name="to">The upper lifetime.</param>
 	public double Breadth ( double from, double to ) {
-		var tie = Range( from, to );
-		int lo = tie.Item1;
-		int hi = tie.Item2;
+		var (lo, hi) = Range( from, to );
 		return BreadthOver( lo, hi );
 	}
 

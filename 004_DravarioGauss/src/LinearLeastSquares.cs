@@ -261,8 +261,7 @@ public static class LinearLeastSquares {
 	/// length.</exception>
 	/// <exception cref="System.ArgumentOutOfRangeException"><paramref name="degree"/> is below 1.</exception>
 	public static double[] FitPolynomialRobust(ReadOnlySpan<double> x, ReadOnlySpan<double> y, int degree, PolynomialBasis basis, RobustWeight weight = RobustWeight.Bisquare) {
-		var design = Design(x, y, degree, basis);
-		return SolveRobust(design, y, weight);
+		return SolveRobust(Design(x, y, degree, basis), y, weight);
 	}
 	// ---------------------------------------------------------------------------------------------------------------
 
@@ -277,14 +276,14 @@ public static class LinearLeastSquares {
 		for (int c = 0; c < rank; ++c) {
 			var column  = weighted.Col(c);
 			a.Col(permutation[c]).CopyTo(column);
-			var reflect = qr.Col(c);
+			var rColumn = qr.Col(c);
 			// Subtracting the earlier columns with R's entries above the diagonal and then
 			// dividing by its diagonal solves against R column by column. The columns of weighted
 			// become orthonormal, and their squares per row sum to hᵢᵢ.
 			for (int k = 0; k < c; ++k)
-				MathX.Axpy(-reflect[k], weighted.Col(k), column);
+				MathX.Axpy(-rColumn[k], weighted.Col(k), column);
 			for (int i = 0; i < rows; ++i) {
-				column[i] /= reflect[c];
+				column[i] /= rColumn[c];
 				adjust[i] += column[i] * column[i];
 			}
 		}
@@ -504,7 +503,7 @@ public static class LinearLeastSquares {
 
 			// The trim for Mad starts at the rank of a and afterwards follows the rank of each
 			// weighted factorisation.
-			int points = cols;
+			int rank = cols;
 
 			// Reweighting, at most 50 passes.
 			for (int iter = 0; iter < 50; ++iter) {
@@ -518,7 +517,7 @@ public static class LinearLeastSquares {
 					residual[i] *= _adjust[i];
 
 				// Their robust scale, and the weights on them, in place.
-				double scale = Math.Max(norm, LinearLeastSquares.Mad(residual, points, _sorted));
+				double scale = Math.Max(norm, LinearLeastSquares.Mad(residual, rank, _sorted));
 				// From here on, residual holds square-rooted weights rather than residuals.
 				LinearLeastSquares.Weigh(_weight, scale, residual);
 
@@ -538,9 +537,9 @@ public static class LinearLeastSquares {
 				z.CopyTo(_previous);
 				// The weighted matrix is factored afresh every pass. Rows with zero weight can
 				// lower its rank, and that lower rank cuts the next solve.
-				points = MathX.QR(weighted, _fitTau, _fitPermutation);
+				rank = MathX.QR(weighted, _fitTau, _fitPermutation);
 
-				MathX.QRSolve(weighted, _fitTau, _fitPermutation, points, _rhs, z);
+				MathX.QRSolve(weighted, _fitTau, _fitPermutation, rank, _rhs, z);
 				// If the loop never settles, the fit of the 50th pass is returned.
 				if(LinearLeastSquares.Settled(z, _previous))
 					break;

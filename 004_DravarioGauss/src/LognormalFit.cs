@@ -43,24 +43,21 @@ public sealed class LognormalFit {
 		var err       = new double[1 + components + quantities];
 		// The nonlinear lifetimes and widths sit after the 1 + C linear values. They start from
 		// the guess and are written over by the fit.
-		var forced    = par.AsSpan(1 + components);
-		var component = par.AsSpan(quantityOffset, partial);
-		var variance  = err.AsSpan(quantityOffset, parameters);
+		var theta     = par.AsSpan(1 + components);
+		var amplitudes = par.AsSpan(quantityOffset, partial);
+		var errors    = err.AsSpan(quantityOffset, parameters);
 
-		guess.CopyTo(forced);
-		ModelFitResult result = _fit.RunPoisson(shapes, counts, forced, component, variance, bounds, floored, options, ct, default, null);
+		guess.CopyTo(theta);
+		ModelFitResult result = _fit.RunPoisson(shapes, counts, theta, amplitudes, errors, bounds, floored, options, ct, default, null);
 		// Without a background the fit never writes err[0]. If the errors came back NaN, err[0] is
 		// marked NaN as well, so that it does not read as a zero error.
 		if(quantityOffset == 1 && double.IsNaN(err[1]))
 			err[0] = double.NaN;
 
 		// The components sorted, amplitudes, lifetimes and widths together.
-		Span<double> pr = par;
-		Span<double> dr = err;
-		int cols = components;
 		// The offsets name the lifetime, amplitude and width blocks of par and err. Both arrays
 		// are permuted together, so each error stays with its value.
-		DecayComponents.Sort(pr, dr, cols, stackalloc int[] { 1 + components, 1, 1 + 2 * components });
+		DecayComponents.Sort(par, err, components, stackalloc int[] { 1 + components, 1, 1 + 2 * components });
 
 		return new LognormalFitResult(result.Outcome, par, err);
 	}

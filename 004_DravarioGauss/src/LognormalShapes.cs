@@ -55,7 +55,7 @@ public sealed class LognormalShapes : ISeparableModel {
             Spacing = Math.Max(Spacing, i > 0 ? _u[i] - _u[i - 1] : 0);
         }
 
-        // The shapes are copied row-major, so a column holds one bin across all lifetimes and
+        // The shapes are copied column-major, so a column holds one bin across all lifetimes and
         // Evaluate can slice it by a lifetime window.
         _basis = new double[x * n];
         Span2D<double> flat = _basis.AsSpan().AsSpan2D(x, n);

@@ -107,14 +107,14 @@ internal readonly struct MeasuredIrfDecay {
     }
 
     /// <summary>Runs the recurrence up to the first output channel and returns its index, mass and slope there; beyond the record it decays them in one step.</summary>
-    private (long Index, double Mass, double Slope) Start(ReadOnlySpan<double> delta, ReadOnlySpan<double> d, int n, bool slope) {
+    private (long Index, double Mass, double Slope) Start(ReadOnlySpan<double> masses, ReadOnlySpan<double> d, int n, bool slope) {
         // The recurrence always starts at channel −1 or earlier, the first one that can touch
         // padded data.
         long m = Math.Min(_q, -1);
         double z = 0, s = 0;
         for (long end = Math.Min(_q, n); end > m; m++) {
-            if (slope) s += Slope(delta, d, m, z, s);
-            z += Increment(delta, d, m, z);
+            if (slope) s += Slope(masses, d, m, z, s);
+            z += Increment(masses, d, m, z);
         }
         // When the output starts past the record, the remaining channels are pure decay and are
         // applied at once. For example, 5 channels multiply z by exp(-5·lambda). The slope picks
@@ -130,17 +130,17 @@ internal readonly struct MeasuredIrfDecay {
     }
 
     /// <summary>The recurrence's step from the preceding channel's mass <paramref name="z" />.</summary>
-    private double Increment(ReadOnlySpan<double> delta, ReadOnlySpan<double> d, long k, double z) {
+    private double Increment(ReadOnlySpan<double> masses, ReadOnlySpan<double> d, long k, double z) {
         // The padded index j = k + 1 reads one bin before and after through the zero pads. k must
         // lie in [−1, n).
         int j = (int)k + 1;
-        return _w1 * delta[j] + _w2 * d[j] + _w3 * d[j + 1] + _w4 * delta[j + 1] + _w5 * d[j + 2] - _fall * z;
+        return _w1 * masses[j] + _w2 * d[j] + _w3 * d[j + 1] + _w4 * masses[j + 1] + _w5 * d[j + 2] - _fall * z;
     }
 
     /// <summary>The recurrence's step for the derivative.</summary>
-    private double Slope(ReadOnlySpan<double> delta, ReadOnlySpan<double> d, long k, double z, double g) {
+    private double Slope(ReadOnlySpan<double> masses, ReadOnlySpan<double> d, long k, double z, double g) {
         int j = (int)k + 1;
-        return _v1 * delta[j] + _v2 * d[j] + _v3 * d[j + 1] + _v4 * delta[j + 1] + _v5 * d[j + 2] - _stay * z - _fall * g;
+        return _v1 * masses[j] + _v2 * d[j] + _v3 * d[j + 1] + _v4 * masses[j + 1] + _v5 * d[j + 2] - _stay * z - _fall * g;
     }
 
     /// <summary>The moments over an interval of <paramref name="length" /> that the recurrence's weights are formed from.</summary>

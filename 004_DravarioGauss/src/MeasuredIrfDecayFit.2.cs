@@ -39,8 +39,8 @@ public sealed partial class MeasuredIrfDecayFit
         var lower = _lower.AsSpan(0, q);
         var upper = _upper.AsSpan(0, q);
         var sb = shiftBounds ?? ShiftBounds(irf, shift);
-        (lower[0], upper[0]) = (sb.Lower[0], sb.Upper[0]);
-        (lower[1], upper[1]) = (referenceBounds?.Lower[0] ?? reference, referenceBounds?.Upper[0] ?? reference);
+        (lower[MeasuredIrfShapes.ShiftAt], upper[MeasuredIrfShapes.ShiftAt]) = (sb.Lower[0], sb.Upper[0]);
+        (lower[MeasuredIrfShapes.ReferenceAt], upper[MeasuredIrfShapes.ReferenceAt]) = (referenceBounds?.Lower[0] ?? reference, referenceBounds?.Upper[0] ?? reference);
         bounds.Lower.CopyTo(lower[2..]);
         bounds.Upper.CopyTo(upper[2..]);
 

@@ -128,13 +128,13 @@ public sealed partial class MeasuredIrfDecayFit
         CheckReference(reference, null);
         DecayComponents.CheckDistinct(lifetimes);
         // The IRF is shifted once and the same channels are reused for every lifetime.
-        var columns = new double[channels];
-        irf.Shifted(shift, columns);
+        var shifted = new double[channels];
+        irf.Shifted(shift, shifted);
         var basis = new double[components * channels];
         var response = new double[channels];
         for (var k = 0; k < components; k++)
         {
-            new MeasuredIrfDecay(shift, lifetimes[k], reference).Channels(irf, columns, response);
+            new MeasuredIrfDecay(shift, lifetimes[k], reference).Channels(irf, shifted, response);
             // The layout is channel-major, so entry (c, k) lies at c·K + k; with K = 2, channel
             // 3's second lifetime is at index 7.
             for (var c = 0; c < channels; c++) { basis[(c * components) + k] = response[c]; }

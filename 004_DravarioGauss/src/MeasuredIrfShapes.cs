@@ -128,11 +128,11 @@ public sealed class MeasuredIrfShapes : ISeparableModel
 
         var shift = theta[ShiftAt];
         var reference = theta[ReferenceAt];
-        var columnsAt = _shifted.AsSpan(0, width);
+        var shifted = _shifted.AsSpan(0, width);
         // The density of the shifted IRF is needed only for the derivatives, so it is skipped
         // otherwise.
         var density = takes ? _density.AsSpan(0, width) : default;
-        _irf.Shifted(shift, columnsAt, density);
+        _irf.Shifted(shift, shifted, density);
         for (var k = 0; k < lifetimes; k++)
         {
             var decay = new MeasuredIrfDecay(shift, theta[LifetimeAt(k)], reference);
@@ -141,12 +141,12 @@ public sealed class MeasuredIrfShapes : ISeparableModel
             {
                 // Each lifetime writes three rows per channel into its own block of 3·width
                 // entries in _rows.
-                decay.Channels(_irf, columnsAt, density, phi,
+                decay.Channels(_irf, shifted, density, phi,
                     _rows.AsSpan(3 * k * width, 3 * width).AsSpan2D(3, width));
             }
             else
             {
-                decay.Channels(_irf, columnsAt, phi);
+                decay.Channels(_irf, shifted, phi);
             }
         }
 

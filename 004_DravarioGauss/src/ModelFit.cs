@@ -172,10 +172,10 @@ public sealed class ModelFit
         _projection.Amplitudes.CopyTo(amplitudes);
         // Degrees of freedom are bins less free parameters; the amplitudes stay counted in
         // freeCount because they are fitted too.
-        int observations = model.Bins - freeCount;
+        int degreesOfFreedom = model.Bins - freeCount;
         // With no degree of freedom left, the deviance per degree is NaN rather than a division by
         // zero or a negative count.
-        double perDegree = observations > 0 ? 2 * outcome.FinalCost / observations : double.NaN;
+        double perDegree = degreesOfFreedom > 0 ? 2 * outcome.FinalCost / degreesOfFreedom : double.NaN;
         int rank = 0;
         if (outcome.Termination == Termination.Failure || !_projection.Solved)
             errors.Fill(double.NaN);
@@ -192,7 +192,7 @@ public sealed class ModelFit
             // they are finite.
             _last = q;
         }
-        return new(outcome, observations, perDegree, rank);
+        return new(outcome, degreesOfFreedom, perDegree, rank);
     }
 
     /// <summary>
@@ -270,8 +270,8 @@ public sealed class ModelFit
         _last = 0;
         var outcome = _minimizer.Run(deviance, p, bounds, options, ct);
         // Observations less free parameters; held parameters do not use up a degree of freedom.
-        int observations = deviance.Observations - freeCount;
-        double perDegree = observations > 0 ? 2 * outcome.FinalCost / observations : double.NaN;
+        int degreesOfFreedom = deviance.Observations - freeCount;
+        double perDegree = degreesOfFreedom > 0 ? 2 * outcome.FinalCost / degreesOfFreedom : double.NaN;
         int rank = 0;
         if (outcome.Termination == Termination.Failure)
             errors.Fill(double.NaN);
@@ -294,7 +294,7 @@ public sealed class ModelFit
                     if (held.IsEmpty || !held[j]) errors[j] *= s;
             }
         }
-        return new(outcome, observations, perDegree, rank);
+        return new(outcome, degreesOfFreedom, perDegree, rank);
     }
 
     /// <summary>

@@ -104,7 +104,7 @@ public sealed class MultinomialDeviance : IDeviance
         for (int i = 0; i < g.Length; i++)
         {
             mass += g[i];
-            r[i] = PoissonDeviance.Residual(_counts[i], g[i]).Item1;
+            r[i] = PoissonDeviance.Residual(_counts[i], g[i]).Residual;
         }
         // The extra residual carries the total less the mass of the counted bins; Rest clamps it
         // at zero so a mass past the total cannot take a root of a negative.

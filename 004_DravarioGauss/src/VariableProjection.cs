@@ -207,7 +207,7 @@ public sealed class VariableProjection : IWeightedResidualFunction
         }
 
         for (var k = 0; k < r.Length; k++)
-            r[k] = PoissonDeviance.Residual(_counts[k], _g[k]).Item1;
+            r[k] = PoissonDeviance.Residual(_counts[k], _g[k]).Residual;
     }
 
     /// <inheritdoc />
@@ -261,9 +261,9 @@ public sealed class VariableProjection : IWeightedResidualFunction
         {
             // One pass per bin: the residual, its weight and its Jacobian column, accumulating the free
             // amplitudes' sensitivities, Gram matrix and cross terms.
-            var scale = ProjectionKernel.Bin(_counts[k], _g[k], s.Col(k), d.Col(k), pairs, a, frees, !w.IsEmpty, j.Col(k), ja.Col(k), gram, cross);
-            r[k] = scale.Item1;
-            if (!w.IsEmpty) w[k] = scale.Item3;
+            var bin = ProjectionKernel.Bin(_counts[k], _g[k], s.Col(k), d.Col(k), pairs, a, frees, !w.IsEmpty, j.Col(k), ja.Col(k), gram, cross);
+            r[k] = bin.Value;
+            if (!w.IsEmpty) w[k] = bin.Weight;
         }
 
         // With every amplitude at a bound, nothing is profiled and the Jacobian from the per-bin
