@@ -61,7 +61,7 @@ public static class DtRangeFinder
 			peak <= start ? null
 			: new(start * ns, peak * ns),
 			before <= start ? null : before * ns,
-			(edges.Item2 - edges.Item1) * ns);
+			(edges.End - edges.Start) * ns);
 	}
 
 	/// <summary>
@@ -112,7 +112,7 @@ public static class DtRangeFinder
 			if (counts[i] > counts[peak]) peak = i;
 		var blocks = Dravario.Gauss.BayesianBlocks.Partition(
 			counts, FalseAlarm);
-		const int through = 16;
+		const int inset = 16;
 		var start2 = 0;
 		var end = n;
 		var flat = 0;
@@ -121,11 +121,11 @@ public static class DtRangeFinder
 		for (int k = 0; k < blocks.Count && blocks.Start(k) <= peak; k++)
 			if (Alive(blocks, k))
 			{
-				edges.Item1 = blocks.Start(k) == 0 ? 0 : Math.Max(
+				edges.Start = blocks.Start(k) == 0 ? 0 : Math.Max(
 					first, blocks.Start(k));
 				// A block starting at zero keeps the start at zero, with no inset.
 				start2 = blocks.Start(k) == 0 ? 0 :
-					edges.Item1 + through;
+					edges.Start + inset;
 				flat = blocks.End(k);
 				break;
 			}
@@ -134,9 +134,9 @@ public static class DtRangeFinder
 		for (int k = blocks.Count - 1; k >= 0 && blocks.End(k) > peak; k--)
 			if (Alive(blocks, k))
 			{
-				edges.Item2 = blocks.End(k) == n ? n
+				edges.End = blocks.End(k) == n ? n
 					: Math.Min(last, blocks.End(k));
-				end = blocks.End(k) == n ? n : edges.Item2 - through;
+				end = blocks.End(k) == n ? n : edges.End - inset;
 				break;
 			}
 		// When the insets cross, for a narrow signal, the result is the same as finding no signal.

@@ -60,8 +60,7 @@ public sealed class FitBasis
 		{
 			// the response's counts over the window, less its floor; the
 			// basis starts where they have risen
-			var rise = measured.Decay;
-			var counts = MeasuredIrfFitter.Counts(rise,
+			var counts = MeasuredIrfFitter.Counts(measured.Decay,
 				new(from, from + count),
 				result.Model.ResponseFloor ?? measured.Floor);
 			var offset = GaussIrfFitter.Risen(counts);

@@ -140,11 +140,11 @@ public sealed record FlimAnalysis(
             // through to its frame, so an edit never creates an own model. Only WithOwnModel
             // creates one.
             if (region >= 0 && region < cell.Regions.Count
-                && cell.Regions[region].Model is { } pixel)
+                && cell.Regions[region].Model is { } regionModel)
                 return WithFrame(frame, cell with
                 {
                     Regions = new ValueList<FlimRegion>(cell.Regions.Select((value, position)
-                        => position == region ? value with { Model = change(pixel) } : value)),
+                        => position == region ? value with { Model = change(regionModel) } : value)),
                 });
 
             // This is reached when the region is out of range or carries no model of its own. The
@@ -224,7 +224,7 @@ public sealed record FlimAnalysis(
             Model = f.Model is { } own ? change(own) : null,
             Regions = new ValueList<FlimRegion>(f.Regions.Select(r => r with
             {
-                Model = r.Model is { } pixel ? change(pixel) : null,
+                Model = r.Model is { } regionModel ? change(regionModel) : null,
             })),
         })),
     };

@@ -211,9 +211,9 @@ public sealed class FlimCommands(Document document, FlimGraph graph, FlimType ty
 	// model as it is.
 	public void SetResponse(string path)
 	{
-		Recording reference = Recording.Open(path);
-		reference.Close();
-		RecordingReference recording = reference.Reference;
+		Recording recording = Recording.Open(path);
+		recording.Close();
+		RecordingReference reference = recording.Reference;
 
 		_document.Loop.Commit(tx =>
 		{
@@ -225,13 +225,13 @@ public sealed class FlimCommands(Document document, FlimGraph graph, FlimType ty
 					RecordingReference? previous = was.ModelOf(frame, region).Response;
 
 					// The same path and file identity is a no-op on the model.
-					if (previous?.Path == recording.Path
-						&& previous.FileGuid == recording.FileGuid)
+					if (previous?.Path == reference.Path
+						&& previous.FileGuid == reference.FileGuid)
 					{
 						return was;
 					}
 
-					return was.WithModel(frame, region, m => m with { Response = recording });
+					return was.WithModel(frame, region, m => m with { Response = reference });
 				});
 			// Attempts goes up even when the model is unchanged, so the graph tries the response
 			// again.
@@ -340,7 +340,7 @@ public sealed class FlimCommands(Document document, FlimGraph graph, FlimType ty
 		=> Phasor(settings => settings with { Harmonic = harmonic });
 
 	public void StepPhasorHarmonic(int by)
-		=> Phasor(settings => settings with { Harmonic = Math.Clamp(settings.Harmonic + by, 1, 8) });
+		=> Phasor(settings => settings with { Harmonic = Math.Clamp(settings.Harmonic + by, 1, FlimPhasor.MaxHarmonic) });
 
 	public void SetPhasorPeriod(double? nanoseconds)
 		=> Phasor(settings => settings with { Period = nanoseconds });
@@ -426,10 +426,10 @@ public sealed class FlimCommands(Document document, FlimGraph graph, FlimType ty
 		FlimAnalysis analysis = _document.Content.Value;
 		PhasorMap map = _graph.PhasorMap.Map.Value
 			?? throw new InvalidOperationException("no phasors: the recording has no period, or the model no reference");
-		Recording blocks = _graph.Recording.Recording.Value
+		Recording recording = _graph.Recording.Recording.Value
 			?? throw new InvalidOperationException("no recording read yet");
 
-		PixelGrid cells = new(blocks.Positions, analysis.PixelSize);
+		PixelGrid cells = new(recording.Positions, analysis.PixelSize);
 
 		// One row span per image row of each labelled cell.
 		List<(int Row, int First, int Last)> rows = [];
@@ -511,7 +511,7 @@ public sealed class FlimCommands(Document document, FlimGraph graph, FlimType ty
 		}
 
 		// At most six peaks, the largest, become lifetimes.
-		SpectrumPeak[] peaks = [.. spectrum.Largest(6)];
+		SpectrumPeak[] peaks = [.. spectrum.Largest(FlimModel.MaxLifetimes)];
 
 		if (peaks.Length == 0)
 		{
@@ -635,9 +635,7 @@ public sealed class FlimCommands(Document document, FlimGraph graph, FlimType ty
 
 		Reframe((frames, _) =>
 		{
-			List<FlimFrame> list = frames;
-			
-			return Placed(list, new FlimFrame(name ?? NextName(
+			return Placed(frames, new FlimFrame(name ?? NextName(
 				"Frame",
 				frames.Select(frame => frame.Name)),
 				start,
@@ -977,9 +975,9 @@ public sealed class FlimCommands(Document document, FlimGraph graph, FlimType ty
 		Check(RegionOutline.Fault(outline));
 
 		// Checked here for a clear error; the transaction checks the limit again.
-		if (ActiveRegions().Count >= 64)
+		if (ActiveRegions().Count >= RegionMap.MaxRegions)
 		{
-			throw new ArgumentException("a frame holds 64 regions");
+			throw new ArgumentException($"a frame holds {RegionMap.MaxRegions} regions");
 		}
 
 		_document.Loop.Commit(tx =>
@@ -990,7 +988,7 @@ public sealed class FlimCommands(Document document, FlimGraph graph, FlimType ty
 			{
 				// The limit of 64 is checked again at apply time; a full frame keeps its regions
 				// and selects nothing new.
-				if (regions.Count >= 64) return [.. regions];
+				if (regions.Count >= RegionMap.MaxRegions) return [.. regions];
 
 				added = regions.Count;
 
@@ -1058,7 +1056,7 @@ public sealed class FlimCommands(Document document, FlimGraph graph, FlimType ty
 					{
 						// A frame already holding 64 regions is skipped; the others each get their
 						// own next name.
-						if (frame.Regions.Count >= 64) return frame;
+						if (frame.Regions.Count >= RegionMap.MaxRegions) return frame;
 						// Only the active frame's new region is picked.
 						if (k == active) added = frame.Regions.Count;
 

@@ -99,7 +99,7 @@ public sealed class FlimFits : IDisposable
 	/// Find the lifetimes the pooled decay carries, take them with their 
 	/// IRF into the active region's model and fit it.
 	/// </summary>
-	public Task<FitJob> FindLifetimes() => Start(new(0, 6, true)
+	public Task<FitJob> FindLifetimes() => Start(new(0, FlimModel.MaxLifetimes, true)
 		{ Lifetimes = true }, async ct =>
 	{
 		var said = default(string?);
@@ -122,7 +122,7 @@ public sealed class FlimFits : IDisposable
 			// The progress callback reports each lifetime step out of a fixed six.
 			var found = choice = new GaussIrfFitter().FindLifetimes(decay, model,
 				_graph.RootRow.Row.Value?.Name ?? "the frame", analysis.DtRange, ct,
-				k => Commit(new(k, 6, true) { Lifetimes = true }));
+				k => Commit(new(k, FlimModel.MaxLifetimes, true) { Lifetimes = true }));
 
 			Update(a => a.WithModel(frame, region, m => m with
 			{
@@ -151,7 +151,7 @@ public sealed class FlimFits : IDisposable
 			said = x.Message;
 		}
 
-		var done = new FitJob(choice?.Lifetimes.Count ?? 0, 6, false, said)
+		var done = new FitJob(choice?.Lifetimes.Count ?? 0, FlimModel.MaxLifetimes, false, said)
 			{ Lifetimes = true, Deviances = choice?.Deviances, Stopped = choice?.Stopped };
 		Commit(done);
 		return done;
@@ -481,14 +481,12 @@ public sealed class FlimFits : IDisposable
 							// A held pool is trusted when it is on the same 
 							// laid map and read photons; the lazy map is 
 							// made only when a frame actually has to pool.
-							var map = pooled is { Of: var of, Map.Outlines: var laid } &&
+							regions = pooled is { Of: var of, Map.Outlines: var laid } &&
 								of == photons && laid == outlines ? pooled.Decays :
 							maps.GetOrAdd(outlines, o => new(() =>
 								RegionMap.Build(o, recording.Positions)))
 								.Value
 								.Pool(photons, each);
-
-							regions = map;
 						}
 
 						return regions;
@@ -516,12 +514,12 @@ public sealed class FlimFits : IDisposable
 
 			// Never more workers than frames, and at least one: 8 threads over 3 frames start 3
 			// workers.
-			var fiters = Enumerable.Range(0,
+			var workers = Enumerable.Range(0,
 				Math.Clamp(Threads, 1, Math.Max(1, which.Length))).Select(_ => Task
 				.Factory.StartNew(Scout, ct,
 					TaskCreationOptions.LongRunning, TaskScheduler.Default));
 
-			await Task.WhenAll(fiters);
+			await Task.WhenAll(workers);
 		}
 		catch (OperationCanceledException) when (ct.IsCancellationRequested)
 		{

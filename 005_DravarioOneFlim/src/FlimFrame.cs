@@ -80,7 +80,7 @@ public sealed record FlimFrame(string Name, long Start, long? Stop)
         // Null regions count as a fault, while an empty list passes the checks below.
         if (frame.Regions is not { } regions)
             return "a frame with no regions";
-        if (regions.Count > 64)
+        if (regions.Count > RegionMap.MaxRegions)
             return $"a frame of {regions.Count} regions";
         // The first faulty outline is reported, and a null region hands a null outline to the
         // check.

@@ -182,14 +182,14 @@ public sealed class FlimHistory : IDisposable
                     {
                         // Regions are matched by outline only; a renamed region keeps its results,
                         // and of two with the same outline the first wins.
-                        var tail = since.Regions.FirstOrDefault(r => r.Outline == region.Outline);
-                        return tail is null
+                        var sinceRegion = since.Regions.FirstOrDefault(r => r.Outline == region.Outline);
+                        return sinceRegion is null
                             ? region
                             : region with
                             {
-                                TailResult = tail.TailResult ?? region.TailResult,
-                                GaussIrfResult = tail.GaussIrfResult ?? region.GaussIrfResult,
-                                MeasuredIrfResult = tail.MeasuredIrfResult ?? region.MeasuredIrfResult
+                                TailResult = sinceRegion.TailResult ?? region.TailResult,
+                                GaussIrfResult = sinceRegion.GaussIrfResult ?? region.GaussIrfResult,
+                                MeasuredIrfResult = sinceRegion.MeasuredIrfResult ?? region.MeasuredIrfResult
                             };
                     }))
                 };

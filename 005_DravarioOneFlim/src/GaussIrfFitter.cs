@@ -181,8 +181,8 @@ public sealed class GaussIrfFitter
     trying?.Invoke(1);
     var (irf, fit) = FindAndFit(decay, withIrf, root, dtRange, ct);
     List<double> devs = [fit.DeviancePerDegree];
-    string? give = null;
-    for (int k = 2; k <= 6 && give is null; k++)
+    string? stopped = null;
+    for (int k = 2; k <= FlimModel.MaxLifetimes && stopped is null; k++)
     {
       ct.ThrowIfCancellationRequested();
       trying?.Invoke(k);
@@ -215,18 +215,18 @@ public sealed class GaussIrfFitter
           // Only the first failure's message is kept, to explain a round that found nothing.
           noneFound ??= e.Message;
         }
-      if (bestFit is not { } adding) { give = $"{k} found none: {noneFound}"; break; }
+      if (bestFit is not { } adding) { stopped = $"{k} found none: {noneFound}"; break; }
       double dev = adding.Result.DeviancePerDegree;
       // devs records every tried k, including the one that stopped the search.
       devs.Add(dev);
       string? unsound = Unsound(adding.Result);
       // A new lifetime is kept only if sound and its D/ν is at most 0.9 of the kept fit's. From
       // 2.0, it must reach 1.8 or less. A NaN D/ν fails this check.
-      give = unsound is not null ? $"{k} {unsound}"
+      stopped = unsound is not null ? $"{k} {unsound}"
         : !(dev <= IrfGone * fit.DeviancePerDegree) ? $"{k} lowers D/ν by under {Lowers * 100:0} %"
         : null;
-      // When give is set, the previous IRF and fit stay as the answer.
-      if (give is null) (irf, fit) = adding;
+      // When stopped is set, the previous IRF and fit stay as the answer.
+      if (stopped is null) (irf, fit) = adding;
     }
 
     return new(
@@ -237,7 +237,7 @@ public sealed class GaussIrfFitter
         Guess = Math.Clamp(c.Lifetime, box.Min, box.Max)
       })]),
       new(devs),
-      give);
+      stopped);
   }
 
   /// <summary>A reason a fit's parameters aren't fit to ride with: a verdict other than
@@ -314,7 +314,6 @@ public sealed class GaussIrfFitter
     DtRange? dtRange = null,
     CancellationToken ct = default)
   {
-    const int widthFactor = BinsPerWidth;
     double ns = decay.ChannelPicoseconds / 1000.0;
     (int from, int to) = Window(decay, model, dtRange);
     FlimResult Result(double background, double error, IEnumerable<FitComponent> components,
@@ -360,7 +359,7 @@ public sealed class GaussIrfFitter
       GaussIrfFit.Model(response, 0.0, 1.0, peak);
       fit = _fit.Run(decay.Photons.AsSpan(from, to - from), response,
         guess, new(min, max), shift, ct: ct,
-        bins: new DoublingBins(to - from, widthFactor, Passed(peak)),
+        bins: new DoublingBins(to - from, BinsPerWidth, Passed(peak)),
         shiftBounds: TailFitter.ShiftBox(model, ns,
           GaussIrfDecayFit.ShiftBounds(response, shift)),
         beta: TailFitter.BetaBox(model));
@@ -414,17 +413,17 @@ public sealed class GaussIrfFitter
   {
     // Guesses are sorted so bound j lines up with the jth shortest. When k exceeds the guesses,
     // the longest one's bounds repeat.
-    LifetimeGuess[] spans = [.. (model.Lifetimes.Count > 0
+    LifetimeGuess[] guesses = [.. (model.Lifetimes.Count > 0
       ? model.Lifetimes.ToArray() : [Guessed(decay, model, dtRange)]).OrderBy(g => g.Guess)];
     double[] min = new double[k], max = new double[k];
     for (int j = 0; j < k; j++)
     {
-      LifetimeGuess span = spans[Math.Min(j, spans.Length - 1)];
-      if (span.Held) min[j] = max[j] = span.Guess / ns;
+      LifetimeGuess guess = guesses[Math.Min(j, guesses.Length - 1)];
+      if (guess.Held) min[j] = max[j] = guess.Guess / ns;
       else
       {
-        min[j] = span.Min / ns;
-        max[j] = span.Max / ns;
+        min[j] = guess.Min / ns;
+        max[j] = guess.Max / ns;
       }
     }
     return new(min, max);

@@ -90,17 +90,16 @@ public sealed class IrfCurveBot : Bot
             : 0.0;
 
         double[] curve = new double[decay.Photons.Length];
-        Span<double> fit = curve.AsSpan();
         // Channels outside the window stay NaN; only the window span is filled below.
-        fit.Fill(double.NaN);
-        Span<double> tail = curve.AsSpan(start, stop - start);
+        curve.AsSpan().Fill(double.NaN);
+        Span<double> window = curve.AsSpan(start, stop - start);
 
         switch (model.Kind)
         {
             case ModelKind.GaussIrf when model.Irf is { } gauss:
                 // The response centred at the fitted time zero, clipped by the window.
                 GaussIrfFit.Model(GaussIrfFitter.Irf(gauss, channel, start, shift),
-                    0, 1, tail);
+                    0, 1, window);
                 break;
 
             case ModelKind.MeasuredIrf:
@@ -130,7 +129,7 @@ public sealed class IrfCurveBot : Bot
                     int    index = (int)Math.Floor(at);
                     double frac  = at - index;
 
-                    tail[i] = (1.0 - frac) * Count(index) + frac * Count(index + 1);
+                    window[i] = (1.0 - frac) * Count(index) + frac * Count(index + 1);
                 }
 
                 break;
@@ -143,7 +142,7 @@ public sealed class IrfCurveBot : Bot
         double max  = 0.0;
         double peak = 0.0;
 
-        foreach (double v in tail)
+        foreach (double v in window)
         {
             max = Math.Max(max, v);
         }

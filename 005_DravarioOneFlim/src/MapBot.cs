@@ -163,7 +163,7 @@ public sealed class MapBot : Bot {
 		// The fit may return early when cancelled; this throws before a partial map can be turned
 		// into a result.
 		ct.ThrowIfCancellationRequested();
-		int pixelCount = sorted.XBins * sorted.YBins, components = times.Length, converged = 0, timedOut = 0;
+		int pixelCount = sorted.XBins * sorted.YBins, components = times.Length, converged = 0, failed = 0;
 		// One layer per component for the amplitudes, the errors and the shares, plus the mean lifetime and its error; a picked pixel is written at its place in the frame.
 		var amplitudes = Enumerable.Range(0, components).Select(_ => Blank(pixelCount)).ToArray();
 		var errors = Enumerable.Range(0, components).Select(_ => Blank(pixelCount)).ToArray();
@@ -184,7 +184,7 @@ public sealed class MapBot : Bot {
 			// The converged and the timed-out endings are counted.
 			bool converging = view.Termination is Termination.Converged;
 			converged += converging ? 1 : 0;
-			timedOut += view.Termination is Termination.TooFewCounts or Termination.NoConvergence ? 1 : 0;
+			failed += view.Termination is Termination.TooFewCounts or Termination.NoConvergence ? 1 : 0;
 			// A pixel counts as settled only when the fit converged with positive total amplitude;
 			// otherwise its lifetime, shares, amplitudes and sigma are NaN, while the errors stay
 			// as fitted.
@@ -211,7 +211,7 @@ public sealed class MapBot : Bot {
 			}
 			sigma[pixel] = settled ? (float)Math.Sqrt(sigmaSquared) : float.NaN;
 		}
-		return new FitMap(sorted.XBins, sorted.YBins, root, times, amplitudes, errors, shares, lifetime, sigma, converged, timedOut);
+		return new FitMap(sorted.XBins, sorted.YBins, root, times, amplitudes, errors, shares, lifetime, sigma, converged, failed);
 	}
 
 	/// <summary>

@@ -19,35 +19,35 @@ public sealed class MeasuredIrfFitter
   public static double Floor(ReadOnlySpan<int> response)
   {
     // The peak is searched from the dt range's start, so earlier bins never count.
-    var (before, after, _) = DtRangeFinder.Find(response);
-    int peak = before;
-    for (int j = before; j < response.Length; j++)
+    var (start, end, _) = DtRangeFinder.Find(response);
+    int peak = start;
+    for (int j = start; j < response.Length; j++)
       if (response[j] > response[peak]) peak = j;
     // The averaged span ends at the peak or the range end, whichever comes first, so the rise is
     // left out.
-    int cut = Math.Min(after, peak);
+    int cut = Math.Min(end, peak);
 
     // Needs at least 16 bins before averaging the whole span.
-    if (cut - before >= FloorChannels)
+    if (cut - start >= FloorChannels)
     {
       double dark = 0.0;
-      for (int j = before; j < before + cut - before; j++) dark += response[j];
-      return dark / (cut - before);
+      for (int j = start; j < start + cut - start; j++) dark += response[j];
+      return dark / (cut - start);
     }
 
     // A short span takes the quietest window of up to [FloorChannels] bins
     // before the peak.
-    int width = Math.Min(FloorChannels, peak - before);
+    int width = Math.Min(FloorChannels, peak - start);
     // A peak at the range start leaves nothing before it, so the floor is zero.
     if (width < 1) return 0.0;
     double sum = 0.0, windowed = double.PositiveInfinity;
-    for (int j = before; j < peak; j++)
+    for (int j = start; j < peak; j++)
     {
       sum += response[j];
       // A sliding sum of width bins. Each window's mean is checked once it is full, and the lowest
       // is kept.
-      if (j >= before + width) sum -= response[j - width];
-      if (j >= before + width - 1)
+      if (j >= start + width) sum -= response[j - width];
+      if (j >= start + width - 1)
         windowed = Math.Min(windowed, sum / width);
     }
     return windowed;

@@ -33,11 +33,11 @@ public sealed class OrientMapBot : Bot {
 		// but changes no value.
 		return map with {
 			Width = width, Height = height,
-			Amplitudes = map.Amplitudes.Select(image => OrientBot.Turn(image, map.Width, map.Height, way, ct).Item1).ToArray(),
-			Errors = map.Errors.Select(image => OrientBot.Turn(image, map.Width, map.Height, way, ct).Item1).ToArray(),
-			Shares = map.Shares.Select(image => OrientBot.Turn(image, map.Width, map.Height, way, ct).Item1).ToArray(),
-			Lifetime = OrientBot.Turn(map.Lifetime, map.Width, map.Height, way, ct).Item1,
-			Sigma = OrientBot.Turn(map.Sigma, map.Width, map.Height, way, ct).Item1,
+			Amplitudes = map.Amplitudes.Select(image => OrientBot.Turn(image, map.Width, map.Height, way, ct).Values).ToArray(),
+			Errors = map.Errors.Select(image => OrientBot.Turn(image, map.Width, map.Height, way, ct).Values).ToArray(),
+			Shares = map.Shares.Select(image => OrientBot.Turn(image, map.Width, map.Height, way, ct).Values).ToArray(),
+			Lifetime = OrientBot.Turn(map.Lifetime, map.Width, map.Height, way, ct).Values,
+			Sigma = OrientBot.Turn(map.Sigma, map.Width, map.Height, way, ct).Values,
 		};
 	}
 }

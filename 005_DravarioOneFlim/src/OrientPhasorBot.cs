@@ -40,24 +40,22 @@ public sealed class OrientPhasorBot : Bot
         (int width, int height) = way.Transposed ? (map.Height, map.Width) : (map.Width, map.Height);
         // Every image is turned from the map's original width and height; passing the already
         // swapped width and height would scramble a transposed map.
-        float[] position(float[] coordinate) => OrientBot.Turn(coordinate, map.Width, map.Height, way, ct).Values;
+        float[] TurnImage(float[] coordinate) => OrientBot.Turn(coordinate, map.Width, map.Height, way, ct).Values;
 
         // The cloud keeps its original pixel indices, which now refer to the unturned layout.
-        var oriented = map with
+        return map with
         {
             Width    = width,
             Height   = height,
-            G        = position(map.G),
-            S        = position(map.S),
-            TauPhi   = position(map.TauPhi),
-            TauPhiError = position(map.TauPhiError),
-            TauM     = position(map.TauM),
-            TauMError = position(map.TauMError),
+            G        = TurnImage(map.G),
+            S        = TurnImage(map.S),
+            TauPhi   = TurnImage(map.TauPhi),
+            TauPhiError = TurnImage(map.TauPhiError),
+            TauM     = TurnImage(map.TauM),
+            TauMError = TurnImage(map.TauMError),
             Photons  = OrientBot.Turn(map.Photons, map.Width, map.Height, way, ct).Values,
-            Fractions = map.Fractions?.Select(position).ToArray(),
+            Fractions = map.Fractions?.Select(TurnImage).ToArray(),
             Labels   = OrientBot.Turn(map.Labels, map.Width, map.Height, way, ct).Values
         };
-
-        return oriented;
     }
 }

@@ -67,14 +67,14 @@ public sealed class PhasorCalibrationBot : Bot
         var flat = new double[m.Channels];
         Array.Fill(flat, 1.0);
         var window = Phasors(flat, m, h2);
-        Complex[] beginning;
+        Complex[] factors;
         string word;
         if (model.Kind == ModelKind.Tail)
         {
             var zero = Phasor.TimeZero(decay.Photons);
             // Harmonics count from one, so the n-th phasor turns by n times the time-zero channel
             // times the step.
-            beginning = Enumerable.Range(1, h2)
+            factors = Enumerable.Range(1, h2)
                 .Select(n => Phasor.Calibration(Complex.FromPolarCoordinates(1, n * zero * m.Step), 1))
                 .ToArray();
             word = $"time zero at {zero * channelNs:0.###} ns, the steepest rise";
@@ -87,7 +87,7 @@ public sealed class PhasorCalibrationBot : Bot
             // The IRF is placed from the sweep's first channel, with the shift converted from
             // nanoseconds to channels.
             GaussIrfFit.Model(GaussIrfFitter.Irf(irf, channelNs, m.From, shift / channelNs), 0, 1, counts);
-            beginning = Phasors(counts, m, h2).Select(p => Phasor.Calibration(p, 1)).ToArray();
+            factors = Phasors(counts, m, h2).Select(p => Phasor.Calibration(p, 1)).ToArray();
             word = $"the Gauss IRF from {irf.Root}, {Word(shift)}";
         }
         else
@@ -95,12 +95,11 @@ public sealed class PhasorCalibrationBot : Bot
             // A response of another channel count cannot be matched channel by channel, so there
             // is no calibration.
             if (response is null || response.Decay.Photons.Length != decay.Photons.Length) return null;
-            var companion = response.Decay;
             // The response floor of the model takes precedence over that of the response.
-            var counts = MeasuredIrfFitter.Counts(companion, (m.From, m.From + m.Channels), model.ResponseFloor ?? response.Floor);
+            var counts = MeasuredIrfFitter.Counts(response.Decay, (m.From, m.From + m.Channels), model.ResponseFloor ?? response.Floor);
             var reference = fresh?.ReferenceLifetime ?? model.Reference;
             var shift = fresh?.Shift ?? 0;
-            beginning = Phasors(counts, m, h2).Select((p, i) =>
+            factors = Phasors(counts, m, h2).Select((p, i) =>
             {
                 // The index starts at zero, so the first entry is harmonic one.
                 var omega = (i + 1) * m.Omega;
@@ -111,16 +110,16 @@ public sealed class PhasorCalibrationBot : Bot
             word = $"{response.Name}, τ_ref {1000 * reference:0.#} ps, {Word(shift)}";
         }
         var background = fresh is { } found && double.IsFinite(found.Background)
-            ? found.Background : Stretch(decay, dtRange);
+            ? found.Background : FloorMean(decay, dtRange);
         // A negative background is clamped to zero.
-        return new PhasorCalibration(beginning, Math.Max(0, background), window, word);
+        return new PhasorCalibration(factors, Math.Max(0, background), window, word);
 
         string Word(double shift) =>
             fresh != null ? $"its shift of {1000 * shift:0.##} ps" : "no shift";
     }
 
     /// The mean count over the range's floor window. 0 when there is no floor or no channel.
-    private static double Stretch(PooledDecay decay, DtRange? dtRange)
+    private static double FloorMean(PooledDecay decay, DtRange? dtRange)
     {
         if (dtRange?.Floor is not { } range) return 0;
         var channelNs = decay.ChannelPicoseconds / 1000.0;

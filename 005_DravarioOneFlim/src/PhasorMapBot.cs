@@ -222,7 +222,7 @@ public sealed class PhasorMapBot : Bot
         {
             // Cursor outlines are cast to a path; a cursor with any other outline kind throws
             // here.
-            Point2[] outline = ((RegionOutline.Path) cursors[c].Outline).Flatten(0.0001);
+            Point2[] outline = ((RegionOutline.Path) cursors[c].Outline).Flatten(PhasorCursor.Tolerance);
             for (int i = 0; i < cloud.Length; i++)
                 if (Polyline.Contains(outline, new Point2(cloud[i].G, cloud[i].S)))
                     labels[cloudPixel[i]] = (byte) (c + 1);

@@ -95,7 +95,7 @@ public sealed class QuickPictureBot : Bot
         if (Display.Value is not { Mode: FlimMode.Fitted } display
             || Image.Value is not { } image
             || Turned.Value is not { } shown
-            || Lifetime.Value is not { } frame
+            || Lifetime.Value is not { } lifetimeImage
             || MapHeld())
         {
             Picture.Set(null);
@@ -104,11 +104,11 @@ public sealed class QuickPictureBot : Bot
 
         // The lifetimes are turned the same way the shown image is.
         (float[] lifetime, int width, int height) =
-            OrientBot.Turn(frame.Lifetime, frame.Width, frame.Height, display.Orientation,
+            OrientBot.Turn(lifetimeImage.Lifetime, lifetimeImage.Width, lifetimeImage.Height, display.Orientation,
                 cancellationToken);
         // No map is passed, so the fitted mode draws clear tiles only.
         Picture.Set(PictureBot.Draw(shown, new LifetimeImage(width, height, lifetime),
-            display, Photons.Value, LifetimeHistogramBot.Of(frame, image), map: null,
+            display, Photons.Value, LifetimeHistogramBot.Of(lifetimeImage, image), map: null,
             cancellationToken, components: Components.Value, enhanced: Enhanced.Value));
 
         return Task.CompletedTask;

@@ -31,8 +31,8 @@ public sealed class Recording {
     Recording(string path, D7FileReader reader) {
         Path = path;
         _reader = reader;
-        long left = Column<ushort>(X) ?? throw No("/photons/x of 16 bits");
-        long top = Column<ushort>(Y) ?? throw No("/photons/y of 16 bits");
+        long xLength = Column<ushort>(X) ?? throw No("/photons/x of 16 bits");
+        long yLength = Column<ushort>(Y) ?? throw No("/photons/y of 16 bits");
         // A start or stop column that is absent, of another type or empty counts as 0, and then
         // the file is read as a TAC file.
         long start = Column<ulong>(Start) ?? 0, stop = Column<ulong>(Stop) ?? 0;
@@ -42,21 +42,21 @@ public sealed class Recording {
             ChannelPicoseconds = 1;
             Channels = 65535;
             // The count is the shortest of the columns, so no read runs past any of them.
-            PhotonCount = Math.Min(Math.Min(left, top), Math.Min(start, stop));
+            PhotonCount = Math.Min(Math.Min(xLength, yLength), Math.Min(start, stop));
         }
         else {
-            long difference = Column<ushort>(Dt) ?? throw No("/photons/dt of 16 bits, nor a TDC's /start/time and /stop/time");
+            long dtLength = Column<ushort>(Dt) ?? throw No("/photons/dt of 16 bits, nor a TDC's /start/time and /stop/time");
             // A missing, unparsable, zero or negative channel width rejects the file rather than
             // scaling every lifetime wrongly.
             ChannelPicoseconds = Number("/photons/TacChannel") is double channel && channel > 0
                 ? channel : throw No("/photons/TacChannel, picoseconds a channel");
             // TacBits defaults to 16 when absent, giving 65536 channels; 12 bits would give 4096.
             Channels = 1 << Bits("/photons/TacBits", 16);
-            PhotonCount = Math.Min(Math.Min(left, top), difference);
+            PhotonCount = Math.Min(Math.Min(xLength, yLength), dtLength);
         }
         // PositionBits defaults to 12, which is a 4096 by 4096 frame.
         Positions = 1 << Bits("/photons/PositionBits", 12);
-        Milliseconds = (long)(Column<ulong>(Ms) ?? 0);
+        Milliseconds = Column<ulong>(Ms) ?? 0;
         // A missing or malformed FileGuid leaves the recording without an identity, and Checked
         // then matches it only to a reference with no UUID.
         FileGuid = Guid.TryParse(reader.Attributes.GetValueOrDefault("FileGuid"), out Guid guid) ? guid : null;
@@ -192,7 +192,7 @@ public sealed class Recording {
                 ulong since = (start[index] - stop[index]) / channel;
                 // For example, start 5000, stop 1000 and channel 16 give 250; a gap of 1048560 or
                 // more clamps to 65535.
-                dt[offset + index] = stop[index] <= start[index] && since < 65535 ? (ushort)since : (ushort)65535;
+                dt[offset + index] = stop[index] <= start[index] && since < ushort.MaxValue ? (ushort)since : ushort.MaxValue;
             }
         }
     }

@@ -115,7 +115,7 @@ public sealed class RegionMap {
                 if (!index.TryGetValue(set, out ushort joined)) {
                     // Labels are ushort, so at most 65536 distinct region sets can exist, counting
                     // the empty one.
-                    if (sets.Count > 65535)
+                    if (sets.Count > ushort.MaxValue)
                         throw new ArgumentException("the regions overlap too finely");
                     joined = index[set] = (ushort)sets.Count;
                     sets.Add(set);

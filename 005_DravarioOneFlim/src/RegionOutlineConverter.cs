@@ -25,7 +25,7 @@ namespace Dravario.One.Flim
 				throw new JsonException("an outline is an object");
 			RegionShape?                         shape  = default;
 			List<DetectorPoint>?                 points = null;
-			RegionOutline?                       budge  = null;
+			RegionOutline?                       pathOrMask = null;
 			while(reader.Read() && reader.TokenType != JsonTokenType.EndObject)
 			{
 				// Each property name is read and then stepped past to its value, so every case
@@ -36,7 +36,7 @@ namespace Dravario.One.Flim
 				{
 				case "shape":  shape  = JsonSerializer.Deserialize<RegionShape>(ref reader, options);            break;
 				case "points": points = JsonSerializer.Deserialize<List<DetectorPoint>>(ref reader, options);    break;
-				case "path":   budge = new RegionOutline.Path(new ValueList<PathAnchor>(
+				case "path":   pathOrMask = new RegionOutline.Path(new ValueList<PathAnchor>(
 					               JsonSerializer.Deserialize<List<AnchorForm>>(ref reader, options)!.Select(a =>
 						               new PathAnchor(a.In ?? a.At, a.At, a.Out ?? a.At))));
 					       break;
@@ -46,7 +46,7 @@ namespace Dravario.One.Flim
 					// Each run (start, length) becomes the inclusive span (start, start+length-1)
 					// on row Y+i; a run of 3 at 10 covers 10 to 12. An odd trailing number is
 					// dropped.
-					budge = new RegionOutline.Mask(BitMask.FromRows(
+					pathOrMask = new RegionOutline.Mask(BitMask.FromRows(
 						(form.Rows ?? Array.Empty<int[]>()).SelectMany((row, i) =>
 							Enumerable.Range(0, row.Length / 2).Select(k =>
 								(form.Y + i, row[2*k], row[2*k] + row[2*k + 1] - 1)))));
@@ -58,8 +58,8 @@ namespace Dravario.One.Flim
 			}
 			// A path or mask read anywhere in the object wins over a shape, whichever key came
 			// first.
-			if(budge is not null)
-				return budge;
+			if(pathOrMask is not null)
+				return pathOrMask;
 			if(shape is not RegionShape actual)
 				throw new JsonException("an outline of nothing");
 			try

@@ -50,14 +50,14 @@ public sealed class RootPhasorBot : Bot
         int harmonic  = m.Harmonic;
         int channels  = m.Channels;
 
-        var decays = new double[channels];
-        double total = 0, roots = 0;
+        var counts = new double[channels];
+        double total = 0, framePhotons = 0;
 
         for (int c = 0; c < channels; c++)
         {
-            decays[c] = root.Photons[m.From + c];
-            total    += decays[c];
-            roots    += decay.Photons[m.From + c];
+            counts[c] = root.Photons[m.From + c];
+            total    += counts[c];
+            framePhotons += decay.Photons[m.From + c];
         }
 
         // Written as !(total > 0) so a NaN total returns null along with a zero one.
@@ -65,14 +65,14 @@ public sealed class RootPhasorBot : Bot
 
         // The same operator as a pixel's Sums row: Σ M(c)·E^(n·k·c), n = 1..harmonic.
         var h = new double[2 * 2 * harmonic];
-        Sorted2DPhasors.Sum(decays, m.From, m.Step, 2 * harmonic, h);
+        Sorted2DPhasors.Sum(counts, m.From, m.Step, 2 * harmonic, h);
 
         // Same pair indexing as a pixel: only the highest harmonic's two terms are used.
         int first1 = 2 * (harmonic - 1);
         int first2 = 2 * (2 * harmonic - 1);
-        // The per-pixel background share scaled to this decay: its fraction total/roots of the
+        // The per-pixel background share scaled to this decay: its fraction total/framePhotons of the
         // pooled photons carries the same fraction of the frame's floor.
-        double share = roots > 0 ? cal.Floor * channels * total / roots : 0.0;
+        double share = framePhotons > 0 ? cal.Floor * channels * total / framePhotons : 0.0;
 
         Phasor p = Dravario.Gauss.Phasor.FromSums(total,
                 new System.Numerics.Complex(h[first1], h[first1 + 1]),

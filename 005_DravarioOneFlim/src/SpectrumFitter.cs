@@ -26,15 +26,15 @@ namespace Dravario.One.Flim
 			FitBasis basis = FitBasis.Of(result, tbin, taus, rd);
 			DoublingBins bins = basis.Bins;
 			// The background span, when the model fits one, becomes a leading column of its own width.
-			int fixedTails = 0, background0 = 0;
+			int backgroundTo = 0, backgroundFrom = 0;
 			if(result.Model.Kind == ModelKind.Tail)
 			{
 				(int lo, int hi) = TailFitter.Channels(result.BackgroundSpan, tbin, 0, decay.Photons.Length);
-				fixedTails = hi;
-				background0 = lo;
+				backgroundTo = hi;
+				backgroundFrom = lo;
 			}
 			// An empty or inverted span adds no column, so the fitted bins start at index 0.
-			int prefix = fixedTails > background0? 1: 0;
+			int prefix = backgroundTo > backgroundFrom? 1: 0;
 			int columns = bins.Count + prefix;
 			int[] photons = new int[columns];
 			double[] width = new double[columns];
@@ -42,14 +42,14 @@ namespace Dravario.One.Flim
 			if(prefix > 0)
 			{
 				long background = 0;
-				for(int i = background0; i < fixedTails; i++)
+				for(int i = backgroundFrom; i < backgroundTo; i++)
 					background += decay.Photons[i];
 				// The sum is kept in a long and checked on narrowing, so an overflowing count
 				// throws instead of wrapping.
 				photons[0] = checked((int)background);
 				// The column's width is its channel count, so the fit can weigh it against the
 				// doubling bins.
-				width[0] = fixedTails - background0;
+				width[0] = backgroundTo - backgroundFrom;
 			}
 			bins.Rebin(decay.Photons.AsSpan(basis.From, bins.Channels), photons.AsSpan(prefix));
 			ReadOnlySpan2D<double> shapes = basis.Shapes;
@@ -62,9 +62,9 @@ namespace Dravario.One.Flim
 					table[t, prefix + k] = shapes[t, k];
 			}
 			// The grid back in nanoseconds for the result.
-			double[] bintaus = new double[size];
+			double[] lifetimes = new double[size];
 			for(int t = 0; t < size; t++)
-				bintaus[t] = taus[t]*tbin;
+				lifetimes[t] = taus[t]*tbin;
 			_fit.Threads = Threads;
 			LifetimeSpectrumFitResult fit;
 			try
@@ -79,7 +79,7 @@ namespace Dravario.One.Flim
 				string explanation = name is not null? e.Message.Replace(" (Parameter '" + name + "')", ""): e.Message;
 				double[] none = new double[size];
 				Array.Fill(none, double.NaN);
-				return new FlimSpectrum(new ValueList<double>(bintaus), new ValueList<double>(none), new ValueList<double>(none),
+				return new FlimSpectrum(new ValueList<double>(lifetimes), new ValueList<double>(none), new ValueList<double>(none),
 					double.NaN, double.NaN, double.NaN, double.NaN, double.NaN, double.NaN, double.NaN, explanation,
 					new ValueList<SpectrumPeak>(Array.Empty<SpectrumPeak>()));
 			}
@@ -91,7 +91,7 @@ namespace Dravario.One.Flim
 			}
 			// Deviance per degree of freedom left after the good measurements.
 			double freedom = columns - fit.GoodMeasurements - 1;
-			return new FlimSpectrum(new ValueList<double>(bintaus), new ValueList<double>(weights), new ValueList<double>(errors),
+			return new FlimSpectrum(new ValueList<double>(lifetimes), new ValueList<double>(weights), new ValueList<double>(errors),
 				fit.Alpha, fit.GoodMeasurements, fit.Entropy, fit.LogEvidence, fit.Background, fit.BackgroundError,
 				freedom > 0? fit.Deviance/freedom: double.NaN, fit.Termination.ToString(),
 				new ValueList<SpectrumPeak>(fit.Peaks().Select(p => new SpectrumPeak(

@@ -147,9 +147,9 @@ public sealed class TailFitter
 
         var peak = Peak(p);
         var length = p.Length;
-        var lo = dtRange is { } win ? Channels(win.Range, ns, 0, peak).Item1 : 0;
+        var lo = dtRange is { } win ? Channels(win.Range, ns, 0, peak).From : 0;
         // The tail end never falls before the peak, even when the range ends earlier.
-        var hi = dtRange is { } win2 ? Math.Max(peak, Channels(win2.Range, ns, 0, length).Item2) : length;
+        var hi = dtRange is { } win2 ? Math.Max(peak, Channels(win2.Range, ns, 0, length).To) : length;
 
         // The rise from 0.1 to 0.9 of the peak's height above the floor, read inside the range;
         // the tail starts 1.2 rise widths past the peak.
@@ -179,7 +179,7 @@ public sealed class TailFitter
         }
 
         var peak = Peak(p);
-        var lo = dtRange is { } win ? Channels(win.Range, ns, 0, peak).Item1 : 0;
+        var lo = dtRange is { } win ? Channels(win.Range, ns, 0, peak).From : 0;
         // An explicit floor window in the range wins over the automatic one, but still stays
         // between lo and the tail start.
         if (dtRange?.Floor is { } f)
@@ -220,11 +220,11 @@ public sealed class TailFitter
             return from;
         }
         var back = Back(photons, peak, from, floor + Rise * height);
-        var lo = Back(photons, peak, from, floor + 0.9 * height);
-        var loo = Back(photons, lo, from, floor + 0.1 * height);
+        var upperCrossing = Back(photons, peak, from, floor + 0.9 * height);
+        var lowerCrossing = Back(photons, upperCrossing, from, floor + 0.1 * height);
         // Moving back another 1.2 rise widths keeps the rise's foot out. The result is never below
         // from.
-        return Math.Max(from, back - (int)Math.Ceiling(1.2 * (lo - loo)));
+        return Math.Max(from, back - (int)Math.Ceiling(1.2 * (upperCrossing - lowerCrossing)));
     }
 
     /// <summary>A starting lifetime from the median arrival time over [from, to), bounded between

@@ -266,38 +266,38 @@ public sealed class FitCurveBot : Bot
         {
             if (response is null) return null;
             first = Channel(measured.From); last = Channel(measured.To);
-            var prmtr = new double[3 + 2 * count];
+            var parameters = new double[3 + 2 * count];
             // Layout is background, amplitudes, shift, reference lifetime, then lifetimes, with
             // times in channels.
-            prmtr[0] = result.Background; prmtr[1 + count] = result.Shift / ns; prmtr[2 + count] = result.ReferenceLifetime / ns;
-            for (var i = 0; i < count; i++) { prmtr[1 + i] = result.Components[i].Amplitude; prmtr[3 + count + i] = result.Components[i].Lifetime / ns; }
-            Dravario.Gauss.MeasuredIrfDecayFit.Model(MeasuredIrfFitter.Irf(response, (first, last), result.Model), prmtr, values.AsSpan(first, last - first));
+            parameters[0] = result.Background; parameters[1 + count] = result.Shift / ns; parameters[2 + count] = result.ReferenceLifetime / ns;
+            for (var i = 0; i < count; i++) { parameters[1 + i] = result.Components[i].Amplitude; parameters[3 + count + i] = result.Components[i].Lifetime / ns; }
+            Dravario.Gauss.MeasuredIrfDecayFit.Model(MeasuredIrfFitter.Irf(response, (first, last), result.Model), parameters, values.AsSpan(first, last - first));
         }
         else if (result.Window is { } window && result.Model.Irf is { } irf)
         {
             first = Channel(window.From); last = Channel(window.To);
-            var prmtr = new double[2 + 2 * count];
+            var parameters = new double[2 + 2 * count];
             // Layout is background, amplitudes, shift, then lifetimes, with times in channels.
-            prmtr[0] = result.Background; prmtr[1 + count] = result.Shift / ns;
-            for (var i = 0; i < count; i++) { prmtr[1 + i] = result.Components[i].Amplitude; prmtr[2 + count + i] = result.Components[i].Lifetime / ns; }
-            Dravario.Gauss.GaussIrfDecayFit.Model(GaussIrfFitter.Irf(irf, ns, first, 0d), prmtr, values.AsSpan(first, last - first));
+            parameters[0] = result.Background; parameters[1 + count] = result.Shift / ns;
+            for (var i = 0; i < count; i++) { parameters[1 + i] = result.Components[i].Amplitude; parameters[2 + count + i] = result.Components[i].Lifetime / ns; }
+            Dravario.Gauss.GaussIrfDecayFit.Model(GaussIrfFitter.Irf(irf, ns, first, 0d), parameters, values.AsSpan(first, last - first));
         }
         else
         {
             var r = result.Components;
-            var prmtr = new double[1 + 2 * count];
-            prmtr[0] = result.Background;
-            for (var i = 0; i < count; i++) { prmtr[1 + i] = r[i].Amplitude; prmtr[1 + count + i] = r[i].Lifetime / ns; }
+            var parameters = new double[1 + 2 * count];
+            parameters[0] = result.Background;
+            for (var i = 0; i < count; i++) { parameters[1 + i] = r[i].Amplitude; parameters[1 + count + i] = r[i].Lifetime / ns; }
             // the background span carries the flat background, the tail span the exponential model
-            var bgFirst = Channel(result.BackgroundSpan.To);
+            var backgroundTo = Channel(result.BackgroundSpan.To);
             var tailFirst = Channel(result.TailSpan.From);
-            var bgLast = Channel(result.BackgroundSpan.From);
+            var backgroundFrom = Channel(result.BackgroundSpan.From);
             var tailLast = Channel(result.TailSpan.To);
             // Channels from the end of the background span to the start of the tail keep NaN
             // values, so they get no residual.
-            first = bgLast; last = tailLast;              // one run, the gap between the two spans left unfilled
-            values.AsSpan(first, bgFirst - first).Fill(result.Background);
-            Dravario.Gauss.ExpTailFit.Model(prmtr, values.AsSpan(tailFirst, tailLast - tailFirst));
+            first = backgroundFrom; last = tailLast;              // one run, the gap between the two spans left unfilled
+            values.AsSpan(first, backgroundTo - first).Fill(result.Background);
+            Dravario.Gauss.ExpTailFit.Model(parameters, values.AsSpan(tailFirst, tailLast - tailFirst));
         }
         // Only finite model values get a residual; every other channel stays NaN.
         for (var i = first; i < last; i++)
