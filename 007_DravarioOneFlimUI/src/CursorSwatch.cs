@@ -10,7 +10,7 @@ namespace Dravario.One.Flim.UI;
 /// from the same bytes so the canvas marker, the compact dot, and the grinder all agree.
 /// </summary>
 /// <param name="Hex">
-/// Lower-case "#rrggbb" string. Sourced from <c>IFlimRenderer.CursorColors</c> so palette
+/// Lower-case "#rrggbb" string. Sourced from <see cref="PhasorCursor.Colors"/> so palette
 /// (Tol Contrast/IBM) and the custom-color editor take effect inside the same
 /// reactive pipeline.
 /// </param>

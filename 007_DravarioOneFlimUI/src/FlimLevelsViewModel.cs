@@ -34,7 +34,7 @@ public sealed partial class FlimLevelsViewModel : ObservableObject
     /// <summary>The lifetimes axis is fitted to the histogram once; only a new recording restates it.</summary>
     private bool _axisHeld;
     /// <summary>The histogram span the axis was last fitted to; the axis follows the source only when that span changes.</summary>
-    private (double From, double To)? _ownSource;
+    private (double From, double To)? _fittedSpan;
 
     /// <summary>While dragging the window; the document's window isn't shown then.</summary>
     private bool _windowDragged;
@@ -55,7 +55,7 @@ public sealed partial class FlimLevelsViewModel : ObservableObject
     private int _component = -1;
 
     /// <summary>Photons are counts, and a tenth of one is never the end meant.</summary>
-    private double Fewest => _lifetime ? FewestNanoseconds : 1.0;
+    private double Fewest => _lifetime ? FewestNanoseconds : FewestPhotons;
 
     /// <summary>What the dialog is named after.</summary>
     [ObservableProperty]
@@ -137,7 +137,7 @@ public sealed partial class FlimLevelsViewModel : ObservableObject
         _root = root;
         _lifetime = lifetime;
         var bridge = root.Bridge;
-        bridge.Watch(root.Document.Content, (Action<FlimAnalysis>)(analysis =>
+        bridge.Watch(root.Document.Content, analysis =>
         {
             _shown = analysis;
             if(analysis is null)
@@ -147,26 +147,26 @@ public sealed partial class FlimLevelsViewModel : ObservableObject
             GammaValue = analysis.Display.Gamma;
             ShowContrast();
             Resolve();
-        }));
+        });
         if(lifetime)
         {
-            bridge.Watch(graph.Recording.Recording, (Action<Recording>)(recording =>
+            bridge.Watch(graph.Recording.Recording, recording =>
             {
                 // A recording with a different path lets the lifetimes axis be fitted again; a
                 // repeated one keeps the axis the user panned or zoomed.
                 _axisHeld &= _recording?.Path == recording?.Path;
                 _recording = recording;
-            }));
-            bridge.Watch(graph.LifetimeHistogram.Histogram, (Action<Histogram>)(lifetimes =>
+            });
+            bridge.Watch(graph.LifetimeHistogram.Histogram, lifetimes =>
             {
                 _lifetimes = lifetimes;
                 HoldLifetimesAxis(lifetimes);
                 ShowHistogram();
-            }));
+            });
         }
         else
         {
-            bridge.Watch(graph.PhotonsHistogram.Histogram, (Action<Histogram>)(photons =>
+            bridge.Watch(graph.PhotonsHistogram.Histogram, photons =>
             {
                 _photons = photons;
                 ShowBrightest(photons);
@@ -174,7 +174,7 @@ public sealed partial class FlimLevelsViewModel : ObservableObject
                 {
                     ShowHistogram();
                 }
-            }));
+            });
         }
         // The shown picture carries its own windows.
         root.PictureShown += () =>
@@ -228,7 +228,7 @@ public sealed partial class FlimLevelsViewModel : ObservableObject
     /// <summary>Works out what the dialog is about from the picked view: the lifetime, an amplitude, or the photons.</summary>
     private void Resolve()
     {
-        var tabs = _root.PickedView;
+        var pickedView = _root.PickedView;
         var mode = _shown?.Display.Mode ?? default;
         var noLifetime = mode is FlimMode.Intensity;
         if(_lifetime)
@@ -237,8 +237,8 @@ public sealed partial class FlimLevelsViewModel : ObservableObject
             IsShown = !noLifetime;
         }
         // A picked tab of 0 or more means an amplitude; a negative one means photons.
-        var kind = _lifetime ? Kind.Lifetime : tabs >= 0 ? Kind.Amplitude : Kind.Photons;
-        var component = _lifetime ? -1 : tabs;
+        var kind = _lifetime ? Kind.Lifetime : pickedView >= 0 ? Kind.Amplitude : Kind.Photons;
+        var component = _lifetime ? -1 : pickedView;
         // A switch of kind or of amplitude means the old axis and drag state belong to another
         // histogram, so both are reset below.
         var newSource = kind != _kind || component != _component;
@@ -248,7 +248,7 @@ public sealed partial class FlimLevelsViewModel : ObservableObject
         {
             Kind.Photons => "Photons",
             Kind.Lifetime => "Lifetime, ns",
-            _ => $"A{(char)('₁' + tabs)}",
+            _ => $"A{(char)('₁' + pickedView)}",
         };
         Palette = _lifetime ? LifetimeHues : GreyRamp;
         HasContrast = HasGamma = kind is not Kind.Lifetime;
@@ -257,7 +257,7 @@ public sealed partial class FlimLevelsViewModel : ObservableObject
         if(newSource)
         {
             // Clearing the remembered span makes ShowHistogram refit the axis to the new source.
-            _ownSource = null;
+            _fittedSpan = null;
             _windowDragged = false;
         }
         ShowHistogram();
@@ -276,9 +276,9 @@ public sealed partial class FlimLevelsViewModel : ObservableObject
             return;
         }
         var source = (histogram.From, histogram.To);
-        if(_ownSource != source)
+        if(_fittedSpan != source)
         {
-            _ownSource = source;
+            _fittedSpan = source;
             Axis = new PlotViewRange(histogram.From, histogram.To);
             // The photons and amplitude charts pan between 0 and the histogram's top, zoomed no
             // narrower than one count.
@@ -314,10 +314,8 @@ public sealed partial class FlimLevelsViewModel : ObservableObject
         };
         if(window is {} w)
         {
-            var from = w.From;
-            var to = w.To;
-            From = from;
-            To = to;
+            From = w.From;
+            To = w.To;
             ShowWindow();
         }
     }

@@ -179,7 +179,7 @@ public partial class FlimView : UserControl, ITabMenus
     }
 
     /// <summary>A limit box of a fit parameter left: its limits are taken.</summary>
-    private void OnLeft(object? sender, RoutedEventArgs e)
+    private void OnLimitBoxLeft(object? sender, RoutedEventArgs e)
     {
         if (e.Source is TextBox { DataContext: FitParameterRow row } box && box.Classes.Contains("limit"))
             row.CommitLimits();
@@ -250,14 +250,14 @@ public partial class FlimView : UserControl, ITabMenus
         if (!on)
             return;
         var (px, py) = Model!.HoveredPixel!.Value;
-        var size = Model.ShownPicture!.Image;
+        var image = Model.ShownPicture!.Image;
         var box = Picture.Bounds;
         _across.Width = box.Width;
         Canvas.SetLeft(_across, box.X);
-        Canvas.SetTop(_across, box.Y + (py + 0.5) * box.Height / size.Height);
+        Canvas.SetTop(_across, box.Y + (py + 0.5) * box.Height / image.Height);
         _down.Height = box.Height;
         Canvas.SetTop(_down, box.Y);
-        Canvas.SetLeft(_down, box.X + (px + 0.5) * box.Width / size.Width);
+        Canvas.SetLeft(_down, box.X + (px + 0.5) * box.Width / image.Width);
     }
 
     // ---------- Files ----------

@@ -25,7 +25,7 @@ public partial class FlimView: UserControl, ITabMenus
     {
         Padding = new Thickness(3),
         [!Button.CommandProperty] = new Binding("DataContext.TintCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) } },
-        [!Button.CommandParameterProperty] = new Binding("Model"),
+        [!Button.CommandParameterProperty] = new Binding("Hex"),
         Content = new Border
         {
             Width = 14,
@@ -74,9 +74,9 @@ public partial class FlimView: UserControl, ITabMenus
                             new TextBox { Classes = { "rename" }, [!TextBox.TextProperty] = new Binding("NewName", BindingMode.OneWay), [!IsVisibleProperty] = new Binding("IsRenaming"), MinHeight = 0, Padding = new Thickness(2, 0)},
                         },
                     },
-                    new TextBlock { Classes = { "number" }, [!TextBlock.TextProperty] = new Binding("G12"), },
-                    new TextBlock { Classes = { "number" }, [!TextBlock.TextProperty] = new Binding("S12"), },
-                    new TextBlock { Classes = { "number" }, [!TextBlock.TextProperty] = new Binding("Modulation"), },
+                    new TextBlock { Classes = { "number" }, [!TextBlock.TextProperty] = new Binding("GText"), },
+                    new TextBlock { Classes = { "number" }, [!TextBlock.TextProperty] = new Binding("SText"), },
+                    new TextBlock { Classes = { "number" }, [!TextBlock.TextProperty] = new Binding("LifetimesText"), },
                     new ItemsControl
                     {
                         [!ItemsControl.ItemsSourceProperty] = new Binding("PseudoColors"),
@@ -92,10 +92,10 @@ public partial class FlimView: UserControl, ITabMenus
                                         // Inside the item template the data context is the swatch
                                         // item, so the command is taken from the enclosing
                                         // ItemsControl's data context, while the parameter is the
-                                        // item's own Model.
+                                        // item's own Hex.
                                         Padding = new Thickness(3),
                                         [!Button.CommandProperty] = new Binding("DataContext.TintCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) } },
-                                        [!Button.CommandParameterProperty] = new Binding("Model"),
+                                        [!Button.CommandParameterProperty] = new Binding("Hex"),
                                         Content = new Border
                                         {
                                             Width = 14,

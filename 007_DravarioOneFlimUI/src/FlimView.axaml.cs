@@ -90,7 +90,7 @@ public partial class FlimView : UserControl, ITabMenus
         AddHandler(KeyDownEvent, OnEnter, RoutingStrategies.Tunnel);
         // The flyout's content lives in a popup outside the view's tree, so it takes the same handler.
         LevelsPanel.AddHandler(KeyDownEvent, OnEnter, RoutingStrategies.Tunnel);
-        AddHandler(LostFocusEvent, OnLeft);
+        AddHandler(LostFocusEvent, OnLimitBoxLeft);
         Edit = [Row("_Undo", () => Model?.History.Undo(), "Ctrl+Z"), Row("_Redo", () => Model?.History.Redo(), "Ctrl+Y")];
         PictureArea.PointerPressed += OnPicturePressed;
         PictureArea.PointerReleased += OnPictureReleased;

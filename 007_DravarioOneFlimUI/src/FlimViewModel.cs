@@ -944,9 +944,9 @@ public sealed partial class CursorItem(FlimViewModel owner, int index, PhasorCur
     [ObservableProperty]
     private bool _isRenaming;
 
-    public string G12 => mean is not { Pixels: > 0 } ? "" : $"G {mean.G:0.000}";
-    public string S12 => mean is not { Pixels: > 0 } ? "" : $"S {mean.S:0.000}";
-    public string Modulation => mean is not { Pixels: > 0 } ? "" : $"τφ {mean.TauPhi:0.00} τm {mean.TauM:0.00} ns";
+    public string GText => mean is not { Pixels: > 0 } ? "" : $"G {mean.G:0.000}";
+    public string SText => mean is not { Pixels: > 0 } ? "" : $"S {mean.S:0.000}";
+    public string LifetimesText => mean is not { Pixels: > 0 } ? "" : $"τφ {mean.TauPhi:0.00} τm {mean.TauM:0.00} ns";
 
     /// <summary>A cursor holding no pixel shows faint.</summary>
     public double Opacity => mean is { Pixels: > 0 } ? 1 : 0.5;

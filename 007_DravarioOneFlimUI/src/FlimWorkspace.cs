@@ -184,9 +184,9 @@ public sealed partial class FlimWorkspace : ObservableObject
         }
         // The top row is tried before the bottom one, so a layout whose rows both end in the decay
         // panel swaps the top row.
-        foreach (var (top, flipped) in new (WorkspaceLayout.Part, bool)[] { (above, false), (below, true) })
+        foreach (var (part, flipped) in new (WorkspaceLayout.Part, bool)[] { (above, false), (below, true) })
         {
-            if (top.Layout is WorkspaceLayout.Split
+            if (part.Layout is WorkspaceLayout.Split
               {
                   // A row of one part is skipped, since taking its last part out would leave an
                   // empty row.
@@ -196,14 +196,13 @@ public sealed partial class FlimWorkspace : ObservableObject
               && Holds(row.Parts[^1].Layout, "DecayPanel"))
             {
                 fromBottom = flipped;
-                var size = top.Size;
                 var keep = new List<WorkspaceLayout.Part>();
                 keep.AddRange(row.Parts.Take(row.Parts.Count - 1));
                 // The remaining row keeps the row's own height and hidden state, so swapping back
                 // restores them.
-                var main = new WorkspaceLayout.Part(size, Across(keep))
+                var main = new WorkspaceLayout.Part(part.Size, Across(keep))
                 {
-                    Hidden = top.Hidden,
+                    Hidden = part.Hidden,
                 };
                 var last = row.Parts[^1];
                 // A star width means nothing once the pane stands beside the whole workspace, so
@@ -228,11 +227,11 @@ public sealed partial class FlimWorkspace : ObservableObject
     /// The layout swapped back — the pane at the right side returned to the end of the row it came
     /// from, as <see cref="Swapped"/> reported it
     /// </summary>
-    /// <param name="shown">The swapped layout</param>
+    /// <param name="swapped">The swapped layout</param>
     /// <param name="fromBottom">Whether the row came from the bottom part of the layout</param>
-    public static WorkspaceLayout? Unswapped(WorkspaceLayout shown, bool fromBottom)
+    public static WorkspaceLayout? Unswapped(WorkspaceLayout swapped, bool fromBottom)
     {
-        if (shown is not WorkspaceLayout.Split
+        if (swapped is not WorkspaceLayout.Split
           {
               Orientation: Orientation.Horizontal,
               Parts: [var first, var second],

@@ -3,4 +3,4 @@ using Avalonia.Media;
 namespace Dravario.One.Flim.UI;
 
 /// <summary>One swatch of a phasor cursor's row: what its button exports, and the colour it shows.</summary>
-public sealed record TableCell(object Model, IBrush PseudoColor);
+public sealed record TableCell(object Hex, IBrush PseudoColor);

@@ -59,7 +59,7 @@ public static class FileAssociation
     private static void SweepSiblings(string progId, string extension)
     {
         using RegistryKey? list = Registry.CurrentUser.OpenSubKey(
-            $@"Software\Microsoft\Windows\CurrentVersion\Explorer\FileExts\.{extension}\OpenWithProgids",
+            $@"{FileExts}\.{extension}\OpenWithProgids",
             writable: true);
         if (list == null) return;
         foreach (string name in list.GetValueNames())

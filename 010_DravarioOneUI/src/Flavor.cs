@@ -160,7 +160,7 @@ public sealed class Flavor
         using var stream = AssetLoader.Open(_icon);
 
         // With a width, the image is decoded scaled to it; without one, at full size.
-        return width is { } interest ? Bitmap.DecodeToWidth(stream, interest, BitmapInterpolationMode.HighQuality) : new(stream);
+        return width is { } decodeWidth ? Bitmap.DecodeToWidth(stream, decodeWidth, BitmapInterpolationMode.HighQuality) : new(stream);
     }
 
     /// <summary>The version About shows, from the executable's build stamp.</summary>
@@ -266,7 +266,7 @@ public sealed class Flavor
         {
             _window = window;
             // The same name for every suffix.
-            Name = "Dravario One";
+            Name = Product.Name;
 
             if (OperatingSystem.IsMacOS())
             {

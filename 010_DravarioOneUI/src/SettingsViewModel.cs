@@ -49,7 +49,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable {
     }
 
     /// <summary>Bytes shown as gigabytes of 2^30 bytes, to one decimal.</summary>
-    private static decimal Shown(long bytes) => Math.Round(bytes / 1073741824m, 1);
+    private static decimal Shown(long bytes) => Math.Round(bytes / (decimal)Settings.Gigabyte, 1);
 
     /// <summary>
     /// Shown keeps one decimal and the format drops it, so 17,179,869,184 bytes reads as 16 GB.

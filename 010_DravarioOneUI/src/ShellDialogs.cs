@@ -41,5 +41,5 @@ public sealed class ShellDialogs(Window owner) : IShellDialogs {
     /// <summary>
     /// Each extension gets a leading star, so ".txt" becomes the pattern "*.txt".
     /// </summary>
-    internal static FilePickerFileType File(string name, IEnumerable<string> e) => new(name) { Patterns = [.. e.Select(x => "*" + x)] };
+    internal static FilePickerFileType File(string name, IEnumerable<string> extensions) => new(name) { Patterns = [.. extensions.Select(x => "*" + x)] };
 }

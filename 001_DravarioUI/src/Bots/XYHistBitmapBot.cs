@@ -104,8 +104,7 @@ namespace Dravario.UI.Bots
 			var src = CountsPtr.Value.Span;
 			using var fb = bmp.Lock();
 			{
-				byte* row = (byte*)fb.Address;
-				uint* argb = (uint*)row;
+				uint* argb = (uint*)fb.Address;
 				// Rows may be padded, so each row starts RowBytes after the one before.
 				int stride = fb.RowBytes / 4;
 				if (log)

@@ -25,7 +25,7 @@ public partial class BitmapPresenter : UserControl
         {
             // A 2x2 placeholder gives an aspect ratio for the axis maths before a real bitmap is
             // set.
-            DataBitmap = (new int[2, 2] { { 1, 2 }, { 3, 4 } }).ToWritableBitmap();
+            DataBitmap = (new int[2, 2] { { 1, 2 }, { 3, 4 } }).ToWriteableBitmap();
         }
         
         InitializeComponent();
@@ -352,10 +352,10 @@ public partial class BitmapPresenter : UserControl
             return;
         }
 
-        double pixelSizeX = DataBitmap.Size.Width * (xMax - xMin);
+        double bitmapPixelsInView = DataBitmap.Size.Width * (xMax - xMin);
 
         // This stops zooming in once one bitmap pixel would be more than 500 screen px wide.
-        if (Math.Ceiling(Bounds.Width / pixelSizeX) > 500 && zoomDelta < 1)
+        if (Math.Ceiling(Bounds.Width / bitmapPixelsInView) > 500 && zoomDelta < 1)
         {
             return;
         }
@@ -383,23 +383,22 @@ public partial class BitmapPresenter : UserControl
         }
         
         double totalAxisWidth = xAxis.Item2 - xAxis.Item1;
-        var bitmapWidth = DataBitmap.Size.Width;
-        double totalWidth = totalAxisWidth * bitmapWidth;
+        double totalWidth = totalAxisWidth * DataBitmap.Size.Width;
 
         // ratioX is screen px per bitmap pixel; the same ratio is used for y because the axes
         // share one scale.
         double ratioX = Bounds.Width / totalWidth;
 
-        // add shifts from the centre pixel to the top-left of the neighbourhood; for an env of 3
+        // offset shifts from the centre pixel to the top-left of the neighbourhood; for an env of 3
         // it is 1.
-        int add = (EyeDropperEnv - 1) / 2;
+        int offset = (EyeDropperEnv - 1) / 2;
 
         var xOrigin = xAxis.Item1 * DataBitmap.Size.Width;
-        double x = (currentEyeDropPixel.Width - add - xOrigin) * ratioX;
+        double x = (currentEyeDropPixel.Width - offset - xOrigin) * ratioX;
 
         // Y is scaled by the bitmap width because the y axis is in width units too.
         var yOrigin = yAxis.Item1 * DataBitmap.Size.Width;
-        double y = (currentEyeDropPixel.Height - add - yOrigin) * ratioX;
+        double y = (currentEyeDropPixel.Height - offset - yOrigin) * ratioX;
 
         ratioX *= EyeDropperEnv;
 
@@ -510,15 +509,15 @@ public partial class BitmapPresenter : UserControl
                 {
                     for (int dx = -offset; dx <= offset; dx++)
                     {
-                        int namelessY = centerY + dy;
-                        int namelessX = centerX + dx;
+                        int sampleY = centerY + dy;
+                        int sampleX = centerX + dx;
 
                         // Near edges only in-range pixels count, so the average is over fewer than
                         // env*env values.
-                        if (namelessY >= 0 && namelessY < dataHeight &&
-                            namelessX >= 0 && namelessX < dataWidth)
+                        if (sampleY >= 0 && sampleY < dataHeight &&
+                            sampleX >= 0 && sampleX < dataWidth)
                         {
-                            var pix = dataEntry.GetValue(namelessY, namelessX);
+                            var pix = dataEntry.GetValue(sampleY, sampleX);
                             sum += Convert.ToDouble(pix);
                             count++;
                         }

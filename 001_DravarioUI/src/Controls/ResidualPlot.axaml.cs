@@ -136,7 +136,7 @@ public partial class ResidualPlot : UserControl
 	/// </summary>
 	private void EnforceAutoRange()
 	{
-		(var min, var max) = PlotHelper.GetScopeMinMaxX(PlotItems, XRange.Min, XRange.Max);
+		(var min, var max) = PlotHelper.GetMinMaxYInXScope(PlotItems, XRange.Min, XRange.Max);
 		// Padding scales with the magnitude of each bound, not with the span of the data. With
 		// padding 0.1, a min of -5 becomes -5.5 and a max of 20 becomes 22. A bound of exactly
 		// zero gets no padding, and a min of 3 and max of 3 stay equal.
@@ -145,7 +145,7 @@ public partial class ResidualPlot : UserControl
 		// The main range keeps its current log flag. The residual range below is always forced to
 		// linear, since residuals can be negative.
 		YRange = new PlotViewRange(minPadded, maxPadded, YRange.Log, ClipLogAxis);
-		(min, max) = PlotHelper.GetScopeMinMaxX(ResidualItems, XRange.Min, XRange.Max);
+		(min, max) = PlotHelper.GetMinMaxYInXScope(ResidualItems, XRange.Min, XRange.Max);
 		minPadded = min - AutoRangeYPadding * Math.Abs(min);
 		maxPadded = max + AutoRangeYPadding * Math.Abs(max);
 		YRangeResiduals = new PlotViewRange(minPadded, maxPadded, false, ClipLogAxis);
@@ -158,14 +158,14 @@ public partial class ResidualPlot : UserControl
 	protected override void OnInitialized()
 	{
 		if (Design.IsDesignMode)
-			GenerateCrazyPlot();
+			GenerateDemoPlot();
 	}
 
 	/// <summary>
 	/// Fills both strips with one random stairs curve of 100 points, with x and y in [0, 1), using
 	/// a fixed alpha and random RGB.
 	/// </summary>
-	private void GenerateCrazyPlot()
+	private void GenerateDemoPlot()
 	{
 		List<PlotItem> items = [];
 		// The loop runs once. Raising its bound adds more random curves.
@@ -179,7 +179,7 @@ public partial class ResidualPlot : UserControl
 
 			var item = new PlotItem
 			{
-				Color = new ArgbColor(170, (byte)Random.Shared.Next(255), (byte)Random.Shared.Next(255), (byte)Random.Shared.Next(255)),
+				Color = new ArgbColor(170, Random.Shared.Next(255), Random.Shared.Next(255), Random.Shared.Next(255)),
 				Points = points,
 				StrokeWidth = 2,
 				Style = PlotItemStyle.Stairs

@@ -63,7 +63,7 @@ namespace Dravario.UI.Controls
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.9.0")]
         internal global::Dravario.UI.Controls.Axis verticalAxisResiduals;
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.9.0")]
-        internal global::Dravario.UI.Controls.PlotItemsView plotItemsViewo;
+        internal global::Dravario.UI.Controls.PlotItemsView residualItemsView;
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.9.0")]
         internal global::Dravario.UI.Controls.Axis horizontalAxis;
         [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
@@ -80,7 +80,7 @@ namespace Dravario.UI.Controls
             this.verticalAxis = (global::Dravario.UI.Controls.Axis)nameScope?.Find("verticalAxis");
             this.plotItemsView = (global::Dravario.UI.Controls.PlotItemsView)nameScope?.Find("plotItemsView");
             this.verticalAxisResiduals = (global::Dravario.UI.Controls.Axis)nameScope?.Find("verticalAxisResiduals");
-            this.plotItemsViewo = (global::Dravario.UI.Controls.PlotItemsView)nameScope?.Find("plotItemsViewo");
+            this.residualItemsView = (global::Dravario.UI.Controls.PlotItemsView)nameScope?.Find("residualItemsView");
             this.horizontalAxis = (global::Dravario.UI.Controls.Axis)nameScope?.Find("horizontalAxis");
         }
     }

@@ -11,7 +11,7 @@ public static class BitmapExtensions
     /// Draws values[row, column] as an opaque grey bitmap, the lowest value black and the highest
     /// white.
     /// </summary>
-    public static unsafe WriteableBitmap ToWritableBitmap(this int[,] values)
+    public static unsafe WriteableBitmap ToWriteableBitmap(this int[,] values)
     {
         int height = values.GetLength(0);
         int width = values.GetLength(1);

@@ -49,7 +49,7 @@ namespace Dravario.UI.Parsers
                 .Replace("\u2009", "")
                 .Replace(" ", "");
             
-            string sWithoutThousandSeparatorsWithoutPowerOf10 = sWithoutThousandSeparators
+            string sWithoutAnyThousandSeparators = sWithoutThousandSeparators
                 .Replace(SIPrefixUnitStringToDouble.GetThousandSeparator(), "");
 
             // The regex runs on the copy that still has the group separator, while the number
@@ -66,7 +66,7 @@ namespace Dravario.UI.Parsers
                 }
 
                 double powerOf10 = SIPrefixUnitStringToDouble.PrefixesSI[match.Groups[3].Value];
-                string numberValue = sWithoutThousandSeparatorsWithoutPowerOf10;
+                string numberValue = sWithoutAnyThousandSeparators;
                 if (match.Groups[3].Value != "")
                 {
                     // Replace removes every occurrence of the prefix and unit text, not just the

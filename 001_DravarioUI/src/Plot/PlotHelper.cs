@@ -9,7 +9,7 @@ namespace Dravario.UI.Plot
         /// The lowest and highest Y of the points whose X lies in xMin..xMax, over all items;
         /// (0, 1) when there are none.
         /// </summary>
-        public static (double min, double max) GetScopeMinMaxX(IList<PlotItem>? items, double xMin, double xMax)
+        public static (double min, double max) GetMinMaxYInXScope(IList<PlotItem>? items, double xMin, double xMax)
         {
             double min = double.PositiveInfinity;
             double max = double.NegativeInfinity;

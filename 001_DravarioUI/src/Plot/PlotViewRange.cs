@@ -85,17 +85,17 @@ namespace Dravario.UI.Plot
             {
                 // On a log axis the fractions are mapped through the exponential mapping so zoom
                 // is even in log space.
-                ExpCoordinateMapper clip = new(0, 1, Min, Max);
-                double minValue = clip.Map(normalMin);
-                double maxValue = clip.Map(normalMax);
+                ExpCoordinateMapper toDomain = new(0, 1, Min, Max);
+                double minValue = toDomain.Map(normalMin);
+                double maxValue = toDomain.Map(normalMax);
                 var range = new PlotViewRange(minValue, maxValue, true, 1e-11);
                 return EnforceZoom(range, constraints, at);
             }
             else
             {
-                LinearCoordinateMapper clip = new(0, 1, Min, Max);
-                double minValue = clip.Map(normalMin);
-                double maxValue = clip.Map(normalMax);
+                LinearCoordinateMapper toDomain = new(0, 1, Min, Max);
+                double minValue = toDomain.Map(normalMin);
+                double maxValue = toDomain.Map(normalMax);
                 var range = new PlotViewRange(minValue, maxValue, false, 1e-11);
                 return EnforceZoom(range, constraints, at);
             }
@@ -110,17 +110,17 @@ namespace Dravario.UI.Plot
             if (constraints == null) constraints = new PanZoomConstraints();
             if (Log)
             {
-                ExpCoordinateMapper clip = new(0, 1, Min, Max);
-                double minValue = clip.Map(delta);
-                double maxValue = clip.Map(delta + 1.0);
+                ExpCoordinateMapper toDomain = new(0, 1, Min, Max);
+                double minValue = toDomain.Map(delta);
+                double maxValue = toDomain.Map(delta + 1.0);
                 var range = new PlotViewRange(minValue, maxValue, true, 1e-11);
                 return EnforcePan(range, constraints);
             }
             else
             {
-                LinearCoordinateMapper clip = new(0, 1, Min, Max);
-                double minValue = clip.Map(delta);
-                double maxValue = clip.Map(delta + 1.0);
+                LinearCoordinateMapper toDomain = new(0, 1, Min, Max);
+                double minValue = toDomain.Map(delta);
+                double maxValue = toDomain.Map(delta + 1.0);
                 var range = new PlotViewRange(minValue, maxValue, false, 1e-11);
                 return EnforcePan(range, constraints);
             }

@@ -262,7 +262,7 @@ namespace Dravario.UI.PlotInteraction
             return container;
         }
 
-        private void AttachRoiDrag(Border fill, XRoiOverlay m)
+        private void AttachRoiDrag(Border fill, XRoiOverlay roi)
         {
             var dragging = false;
             double startValue = 0;
@@ -290,7 +290,7 @@ namespace Dravario.UI.PlotInteraction
                 if (Equals(e.Pointer.Captured, fill))
                     e.Pointer.Capture(null);
 
-                m.RaiseCommitted();
+                roi.RaiseCommitted();
                 e.Handled = true;
             };
 
@@ -299,14 +299,14 @@ namespace Dravario.UI.PlotInteraction
                 if (!dragging || !XRange.HasValue) return;
                 var p = e.GetPosition(this);
                 var mapper = XRange.Value.MapToDomain((int)Math.Max(1, Bounds.Width));
-                var x0 = mapper.Map(p.X);
+                var x = mapper.Map(p.X);
 
-                var delta = x0 - startValue;
-                startValue = x0;
-                m.X0.X += delta; // pure UI drag; your app decides allow/snap
+                var delta = x - startValue;
+                startValue = x;
+                roi.X0.X += delta; // pure UI drag; your app decides allow/snap
                 // Both edges shift by the same delta, so the region width stays constant while the
                 // fill is dragged.
-                m.X1.X += delta; // move all together
+                roi.X1.X += delta; // move all together
 
                 RepositionAll();
                 e.Handled = true;
@@ -355,14 +355,14 @@ namespace Dravario.UI.PlotInteraction
                     var left = Math.Min(sx0, sx1);
                     var w = Math.Abs(sx1 - sx0);
 
-                    var halfWidthL = 0.0;
-                    var halfWidthR = 0.0;
+                    var edgeWidthL = 0.0;
+                    var edgeWidthR = 0.0;
 
                     if (_controlsById.TryGetValue(r.Id + ":L", out var l))
                     {
                         // These values are full edge widths; the code halves them below so each
                         // edge straddles a region boundary.
-                        halfWidthL = l.Bounds.Width;
+                        edgeWidthL = l.Bounds.Width;
                         Canvas.SetLeft(l, 0);
                         Canvas.SetTop(l, 0);
                         l.Height = plotH;
@@ -370,7 +370,7 @@ namespace Dravario.UI.PlotInteraction
 
                     if (_controlsById.TryGetValue(r.Id + ":R", out var rc))
                     {
-                        halfWidthR = rc.Bounds.Width;
+                        edgeWidthR = rc.Bounds.Width;
                         // The edges sit at 0 and w inside the container, so on screen the right
                         // edge is shifted by half the left edge width.
                         Canvas.SetLeft(rc, w);
@@ -382,15 +382,15 @@ namespace Dravario.UI.PlotInteraction
                     {
                         // Example: left=100, w=50 and edges 14 wide give the container Left 93 and
                         // Width 64, and the fill starts at local 7.
-                        Canvas.SetLeft(container, left - halfWidthL * 0.5);
+                        Canvas.SetLeft(container, left - edgeWidthL * 0.5);
                         Canvas.SetTop(container, 0);
-                        container.Width = w + halfWidthL * 0.5 + halfWidthR * 0.5;
+                        container.Width = w + edgeWidthL * 0.5 + edgeWidthR * 0.5;
                         container.Height = plotH;
                     }
 
                     if (_controlsById.TryGetValue(r.Id + ":Fill", out var f))
                     {
-                        Canvas.SetLeft(f, halfWidthL * 0.5);
+                        Canvas.SetLeft(f, edgeWidthL * 0.5);
                         Canvas.SetTop(f, 0);
                         f.Width = w;
                         f.Height = plotH;

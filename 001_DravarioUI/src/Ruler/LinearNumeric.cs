@@ -21,10 +21,10 @@ namespace Dravario.UI.Ruler
             double[] steps = new double[n * 3];
             for (int i = 0; i < n; i++)
             {
-                int io = ordersOfMStop - i;
-                steps[i * 3 + 0] = 5.0 * Math.Pow(10.0, io);
-                steps[i * 3 + 1] = 2.0 * Math.Pow(10.0, io);
-                steps[i * 3 + 2] = 1.0 * Math.Pow(10.0, io);
+                int order = ordersOfMStop - i;
+                steps[i * 3 + 0] = 5.0 * Math.Pow(10.0, order);
+                steps[i * 3 + 1] = 2.0 * Math.Pow(10.0, order);
+                steps[i * 3 + 2] = 1.0 * Math.Pow(10.0, order);
             }
             return steps;
         }

@@ -19,7 +19,7 @@ public class BitmapPresenterTests
                 data[y, x] = x * x + y * y;
         var presenter = new BitmapPresenter
         {
-            DataBitmap = data.ToWritableBitmap(),
+            DataBitmap = data.ToWriteableBitmap(),
             Data = [data],
             DataLabel = ["Photons"],
             DataUnit = ["ct"],
@@ -48,7 +48,7 @@ public class BitmapPresenterTests
     [AvaloniaFact]
     public void AWideBitmapZoomsAndItsEdgeBarsFrameIt()
     {
-        var presenter = new BitmapPresenter { DataBitmap = new int[2, 16].ToWritableBitmap(), ShowBoundaries = true };
+        var presenter = new BitmapPresenter { DataBitmap = new int[2, 16].ToWriteableBitmap(), ShowBoundaries = true };
         var window = HeadlessApp.Shown(presenter);
         double width = presenter.InlaySizeX;
 
