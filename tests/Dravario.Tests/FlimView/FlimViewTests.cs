@@ -110,7 +110,8 @@ public class FlimViewTests
     {
         using var tab = new FlimTab();
         var graph = tab.Document.Services.GetRequiredService<FlimGraph>();
-        FlimTab.Until(() => tab.Model.Frames.Count == 1);
+        // A split needs the recording's millisecond index read.
+        FlimTab.Until(() => tab.Model.Frames.Count == 1 && graph.Index.Index.Value is not null);
         tab.Model.Commands.SplitFrames(50);
         tab.Model.Commands.SelectFrame(1);
         tab.Model.Commands.AddRegion(RegionOutline.Of(RegionShape.Rectangle, [new(0, 0), new(32, 32)]));
