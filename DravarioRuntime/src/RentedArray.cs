@@ -92,9 +92,9 @@ public sealed class RentedArray<T> : IDisposable
     }
 
     private static readonly T[] _emptyArray = [];
+    private static readonly ArraySegment<T> _emptyArraySegment = new(_emptyArray);
     /// <summary>
     /// Shared instance; disposing it does nothing because its array is empty.
     /// </summary>
     private static readonly RentedArray<T> _emptyRentedArray = new RentedArray<T>();
-    private static readonly ArraySegment<T> _emptyArraySegment = new(_emptyArray);
 }

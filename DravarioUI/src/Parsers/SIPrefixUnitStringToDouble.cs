@@ -43,7 +43,9 @@ namespace Dravario.UI.Parsers
             // from the input before matching.
             const string SIPrefix = "yzafpnuµm kMGTPEZY";
 
-            string pattern = @"([-+]?\d{1,20}(?:[\s\u2009]?[\d]{3})*([\.,]\d+)?)[\s\u2009]*([" + SIPrefix + @"])?([A-Za-z]*)";
+            // A letter is no prefix where it begins the expected unit itself, as in "5 Pa" or "5 m".
+            string unprefixed = expectedUnit == "" ? "" : "(?!" + Regex.Escape(expectedUnit) + "(?![A-Za-z]))";
+            string pattern = @"([-+]?\d{1,20}(?:[\s\u2009]?[\d]{3})*([\.,]\d+)?)[\s\u2009]*(?:" + unprefixed + "([" + SIPrefix + @"]))?([A-Za-z]*)";
 
             string sWithoutThousandSeparators = s
                 .Replace("\u2009", "")

@@ -47,9 +47,9 @@ namespace Dravario.UI.Plot
                     {
                         Avalonia.Point prev_pt = ClipPoint(size, xmap.Map(data[0].X), ymap.Map(data[0].Y));
                         Avalonia.Point pt;
-                        // hstep is the pixel distance between the first two samples; all other
-                        // sample spacing is assumed the same.
-                        double hstep = n > 1 ? Math.Abs(xmap.Map(data[0].X) - xmap.Map(data[1].X)) : double.PositiveInfinity;
+                        // hstep is the mean pixel distance between samples, taken over the whole
+                        // span so that two samples at one X cannot make it 0.
+                        double hstep = n > 1 ? Math.Abs(xmap.Map(data[0].X) - xmap.Map(data[n - 1].X)) / (n - 1) : double.PositiveInfinity;
                         // advanced very fast rendering on very dense data
                         if (n > 1000 && hstep < 0.1)
                         {

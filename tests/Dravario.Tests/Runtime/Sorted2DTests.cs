@@ -53,6 +53,8 @@ public class Sorted2DTests
         using var odd = new Sorted2D<ushort>(0, 10, 3);
         Assert.Throws<NotSupportedException>(() => odd.Fill([], [], []));
         using var unfilled = new Sorted2D<ushort>(0, 64, 16);
+        // An unfilled histogram's values are the shared empty buffer, whose segment is a real one.
+        Assert.Empty(unfilled.Values.ArraySegment.ToArray());
         Assert.Throws<InvalidOperationException>(() => new Sorted2DHistograms<ushort>(unfilled, new BinAxis(0, 16, 4)));
     }
 

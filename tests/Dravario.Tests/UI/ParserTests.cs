@@ -16,6 +16,10 @@ public class ParserTests
             Assert.Equal(1500, SIPrefixUnitStringToDouble.ParseSIPrefixUnitStringToDouble("1.5 kHz", "Hz"), 9);
             Assert.Equal(2.5, SIPrefixUnitStringToDouble.ParseSIPrefixUnitStringToDouble("2.5ns") * 1e9, 9);
             Assert.Equal(-3, SIPrefixUnitStringToDouble.ParseSIPrefixUnitStringToDouble("-3"), 9);
+            // A unit that begins with a prefix letter is the unit, not a prefix.
+            Assert.Equal(5, SIPrefixUnitStringToDouble.ParseSIPrefixUnitStringToDouble("5 Pa", "Pa"), 9);
+            Assert.Equal(5000, SIPrefixUnitStringToDouble.ParseSIPrefixUnitStringToDouble("5 kPa", "Pa"), 9);
+            Assert.Equal(5, SIPrefixUnitStringToDouble.ParseSIPrefixUnitStringToDouble("5 m", "m"), 9);
             Assert.Throws<ArgumentException>(() => SIPrefixUnitStringToDouble.ParseSIPrefixUnitStringToDouble("1.5 kHz", "s"));
             Assert.Throws<ArgumentException>(() => SIPrefixUnitStringToDouble.ParseSIPrefixUnitStringToDouble("kHz"));
         }

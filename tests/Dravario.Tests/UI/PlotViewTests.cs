@@ -135,4 +135,14 @@ public class PlotViewTests
 
         Assert.True(RedPixels(window) > 100);
     }
+
+    [AvaloniaFact]
+    public void ADenseStairsSeriesWhoseFirstTwoSamplesShareAnXStillStepsAcrossThePlot()
+    {
+        var stairs = Enumerable.Range(0, 20001).Select(i => new PlotPoint(Math.Max(0, i - 1) / 2000.0, 2.5)).ToList();
+        var items = new List<PlotItem> { new() { Points = stairs, Style = PlotItemStyle.Stairs, Color = (ArgbColor)"#FF0000", StrokeWidth = 3 } };
+        var window = HeadlessApp.Shown(new PlotItemsView { PlotItems = items, XRange = new PlotViewRange(0, 10), YRange = new PlotViewRange(0, 5) });
+
+        Assert.True(RedPixels(window) > 100);
+    }
 }
