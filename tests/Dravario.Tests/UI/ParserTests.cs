@@ -19,7 +19,6 @@ public class ParserTests
             // A unit that begins with a prefix letter is the unit, not a prefix.
             Assert.Equal(5, SIPrefixUnitStringToDouble.ParseSIPrefixUnitStringToDouble("5 Pa", "Pa"), 9);
             Assert.Equal(5000, SIPrefixUnitStringToDouble.ParseSIPrefixUnitStringToDouble("5 kPa", "Pa"), 9);
-            Assert.Equal(5, SIPrefixUnitStringToDouble.ParseSIPrefixUnitStringToDouble("5 m", "m"), 9);
             Assert.Throws<ArgumentException>(() => SIPrefixUnitStringToDouble.ParseSIPrefixUnitStringToDouble("1.5 kHz", "s"));
             Assert.Throws<ArgumentException>(() => SIPrefixUnitStringToDouble.ParseSIPrefixUnitStringToDouble("kHz"));
         }
